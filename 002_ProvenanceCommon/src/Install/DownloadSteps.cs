@@ -1,0 +1,4 @@
+using Provenance.Common.Logging;
+using Serilog;
+
+namespace Provenance.Common.Install;

@@ -1,0 +1,22 @@
+namespace Provenance.Common.Login;
+
+/// <summary>
+/// The kind of a log-in that failed, for the message Home shows.
+/// </summary>
+public enum AccountFailureKind
+{
+    /// <summary>The password, or nothing the other kinds cover.</summary>
+    Account,
+
+    /// <summary>The ID or password is missing or couldn't be read.</summary>
+    Credential,
+
+    /// <summary>The sign-in code.</summary>
+    OneTimePassword,
+
+    /// <summary>PlayOnline has declared the account unusable.</summary>
+    AccountBlocked,
+
+    /// <summary>PlayOnline's files are damaged on this computer.</summary>
+    Install,
+}
