@@ -5,7 +5,7 @@ public static class Shown
 {
     private const string Key = "provenance.shown";
 
-    public static T Mark<T>(T ex) where T : Exception
+    public static T Mark<T>(this T ex) where T : Exception
     {
         ex.Data[Key] = true;
         return ex;
