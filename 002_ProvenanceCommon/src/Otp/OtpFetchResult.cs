@@ -6,7 +6,7 @@ namespace Provenance.Common.Otp;
 /// What fetching a one-time code gave back — a named type, so the two platforms' one-time code pages
 /// can name it when they hand it to the admin.
 /// </summary>
-public sealed record OtpFetchResult(string Code, string Problem, OtpFix Fix = OtpFix.TryAgain, string? Tool = null)
+public sealed record OtpFetchResult(string? Code, string? Problem = null, OtpFix Fix = OtpFix.TryAgain, string? Tool = null)
 {
     /// <summary>What the state was at <see cref="OtpFix.TryAgain"/> — for a message and for the log, never for a decision.</summary>
     internal string Outcome { get; init; } = "";

@@ -188,7 +188,7 @@ public static class OtpReuse
             {
                 // With allowDenial, a denied lock comes back null and the write goes ahead
                 // unlocked. A throw is logged and does the same.
-                lockHandle = AdminLock.TryAcquire(GateName, TimeSpan.FromSeconds(3), cancellationToken: default, allowDenial: true);
+                lockHandle = TryLock(allowDenial: true);
             }
             catch (Exception ex)
             {
@@ -266,11 +266,7 @@ public static class OtpReuse
         try
         {
             // allowDenial is true only for a plain prune. A removal asks without it.
-            lockHandle = AdminLock.TryAcquire(
-                GateName,
-                TimeSpan.FromSeconds(3),
-                cancellationToken: default,
-                allowDenial: remove is null);
+            lockHandle = TryLock(allowDenial: remove is null);
 
             // Without the lock, nothing is written. A line that should have been removed stays
             // until it ages past Keep.
@@ -302,6 +298,22 @@ public static class OtpReuse
         finally
         {
             lockHandle?.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The store's lock, or null when another process holds it past the wait. With <paramref name="allowDenial"/>, a lock
+    /// file this account may not open is taken as not held rather than thrown.
+    /// </summary>
+    private static IDisposable? TryLock(bool allowDenial)
+    {
+        try
+        {
+            return AdminLock.TryAcquire(GateName, TimeSpan.FromSeconds(3));
+        }
+        catch (UnauthorizedAccessException) when (allowDenial)
+        {
+            return null;
         }
     }
 

@@ -1,5 +1,3 @@
-using Provenance.Common.UI;
-
 namespace Provenance.Common.Otp;
 
 // What a live account screen shows when the command-line tool it needs is missing, too old, or can't even be checked, and

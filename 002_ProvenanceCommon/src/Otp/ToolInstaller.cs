@@ -258,7 +258,7 @@ public static class ToolInstaller
                 {
                     return (Verdict.CantCheck, (Version?)null);
                 }
-                Verdict verdict = ToolSignature.Check(held, exe, tool, requireCurrent: true);
+                Verdict verdict = ToolSignature.Check(held, exe, tool, online: true);
                 return (verdict, verdict == Verdict.Genuine ? ToolFinder.VersionOf(exe) : null);
             }, ct);
 

@@ -19,9 +19,10 @@ static class ToolProcess
     {
         get
         {
-            using var me = WindowsIdentity.GetCurrent();
+            // A test's root stands in for the user's SID as well, so no Windows identity is asked for.
+            using var me = HomeRootForTest is null ? WindowsIdentity.GetCurrent() : null;
             var home = Path.Combine(HomeRootForTest ?? ProtectedFolders.RootSubDir("home"),
-                me.User?.Value ?? "user");
+                me?.User?.Value ?? "user");
             foreach (var sub in new[] { "", @"AppData\Roaming", @"AppData\Local", "Temp" })
                 Directory.CreateDirectory(Path.Combine(home, sub));
             return home;

@@ -106,7 +106,7 @@ internal static class ToolSignature
     /// Verify by file handle, not by path, so the verdict is about the bytes
     /// behind this handle and not whatever the path points at later.
     /// </summary>
-    internal static Verdict Check(SafeFileHandle file, string path, string tool, bool online)
+    internal static Verdict Check(SafeFileHandle file, string path, string tool, bool online = false)
     {
         using var sig = WinVerify(file, path);
         try

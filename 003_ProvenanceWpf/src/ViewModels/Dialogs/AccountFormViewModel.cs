@@ -269,7 +269,7 @@ public sealed partial class AccountFormViewModel : ObservableObject
                 ShowTool(ToolFix.ViewFor(found.State));
                 return;
             }
-            ShowTool(ToolView.Present);
+            ShowTool(ToolView.Ready);
             // Only 1Password ("op") has accounts to list.
             if (tool != "op")
                 return;
@@ -326,7 +326,7 @@ public sealed partial class AccountFormViewModel : ObservableObject
         ToolButtonLabel = button is { } fix ? ToolFix.Label(fix) : null;
         ToolButtonVisible = ToolButtonLabel != null;
         // The sign-in panel exists only for Bitwarden ("bw") once its tool has been found.
-        LoginPanelVisible = view == ToolView.Present && tool == "bw";
+        LoginPanelVisible = view == ToolView.Ready && tool == "bw";
         if (!LoginPanelVisible)
             return;
         // A sign-in may still be running from before: watch it rather than start a second.
@@ -391,10 +391,10 @@ public sealed partial class AccountFormViewModel : ObservableObject
         // Otherwise only says how it ended.
         LoginText = outcome switch
         {
-            BitwardenLogin.Done => "Logged in to Bitwarden.",
+            BitwardenLogin.SignedIn => "Logged in to Bitwarden.",
             BitwardenLogin.AlreadyLoggedIn => "Bitwarden is already logged in.",
-            BitwardenLogin.BadServer => "Bitwarden didn't accept that server address.",
-            BitwardenLogin.TimedOut => "Bitwarden didn't answer.",
+            BitwardenLogin.ServerRefused => "Bitwarden didn't accept that server address.",
+            BitwardenLogin.NoAnswer => "Bitwarden didn't answer.",
             _ => "Bitwarden didn't log in.",
         };
     }
@@ -403,7 +403,7 @@ public sealed partial class AccountFormViewModel : ObservableObject
     public Task PressToolButton()
     {
         // Every view other than Present, such as a missing or failed tool, offers installing.
-        if (_view != ToolView.Present)
+        if (_view != ToolView.Ready)
             return InstallAsync();
         var said = OpenSettings();
         if (said != null)

@@ -296,7 +296,7 @@ public sealed partial class OtpPromptViewModel : ObservableObject {
         _fix = fix;
         _installTool = tool;
         // The password box replaces the button here, so the label is left as it was.
-        if (fix is OtpFix.UnlockByHand) {
+        if (fix is OtpFix.MasterPassword) {
             Step = OtpStep.NeedsPassword;
             if (_isShowing()) {
                 FocusMaster?.Invoke();
@@ -314,15 +314,15 @@ public sealed partial class OtpPromptViewModel : ObservableObject {
     public void Retry() {
         switch (_fix) {
             // InstallTool without a remembered tool falls through to fetching again.
-            case OtpFix.InstallTool when _installTool is { } tool:
+            case OtpFix.Install when _installTool is { } tool:
                 _ = InstallAsync(tool);
                 break;
-            case OtpFix.OpenSettings:
+            case OtpFix.OpenOnePasswordSettings:
                 // OpenSettings may return text to show; with none the current text stays. Fix None
                 // lets the next Retry fetch.
                 ShowProblem(OpenSettings() ?? SourceText, OtpFix.None);
                 break;
-            case OtpFix.TypeByHand:
+            case OtpFix.TypeInstead:
                 Step = OtpStep.Typing;
                 FocusFirstBox?.Invoke();
                 break;
@@ -363,15 +363,15 @@ public sealed partial class OtpPromptViewModel : ObservableObject {
         if (!_isShowing() || _code is not null || mine.IsCancellationRequested) {
             return;
         }
-        if (result is ToolInstall.Done) {
+        if (result is ToolInstall.Installed) {
             _ = FetchAsync(null);
-        } else if (result is ToolInstall.ElevationBlocked) {
-            // Asking for administrator rights can't work at all (the account isn't one it can give them), so no press of Retry will be different.
-            ShowProblem(ToolTexts.Result(tool, result), OtpFix.TypeByHand);
+        } else if (result is ToolInstall.NotSupported) {
+            // No build of the tool fits this Windows, so no press of Retry will be different.
+            ShowProblem(ToolTexts.Result(tool, result), OtpFix.TypeInstead);
         } else {
             // Any other result keeps InstallTool and the tool, so Retry installs again, under the
             // label None gives.
-            ShowProblem(ToolTexts.Result(tool, result), OtpFix.InstallTool, tool,
+            ShowProblem(ToolTexts.Result(tool, result), OtpFix.Install, tool,
                 ToolFix.Label(OtpFix.None));
         }
     }
