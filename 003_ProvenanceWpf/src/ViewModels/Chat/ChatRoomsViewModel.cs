@@ -574,8 +574,8 @@ public sealed partial class ChatRoomsViewModel : ObservableObject, IDisposable
         {
             // An unanswered join means the task is still on its way to land, so retract it first.
             var retracted = Entering
-                && HookFiles.Withdraw(pid, "chatjoin") == Withdrawal.Yours
-                | HookFiles.Withdraw(pid, "chatcreate") == Withdrawal.Yours;
+                && HookFiles.Withdraw(pid, "chatjoin") == Withdrawal.Withdrawn
+                | HookFiles.Withdraw(pid, "chatcreate") == Withdrawal.Withdrawn;
             if (Entering) _dropPassword();
             if (!retracted && !_quiet)
                 ChatRoomFiles.Leave(pid, HookFiles.NewToken(), !Entering ? "" : _joinToken ?? "");

@@ -243,7 +243,7 @@ public sealed partial class GroupChatViewModel : ObservableObject
         // A leave is filed unless the chat is still joining and withdrawing the join returns
         // NotSent. While joining, the leave carries the join's token; once in, it carries an empty
         // one.
-        if (Current != Phase.Joining || HookFiles.Withdraw(pid, "groupchatjoin") != Withdrawal.NotSent)
+        if (Current != Phase.Joining || HookFiles.Withdraw(pid, "groupchatjoin") != Withdrawal.Withdrawn)
             GroupChatFiles.Leave(pid, HookFiles.NewToken(), Current == Phase.Joining ? _join.Token ?? "" : "");
     }
 
