@@ -19,4 +19,13 @@ public enum AccountFailureKind
 
     /// <summary>PlayOnline's files are damaged on this computer.</summary>
     Install,
+
+    /// <summary>Play is switched off for FINAL FANTASY XI (<see cref="PlaySwitch"/>).</summary>
+    CantPlay,
+
+    /// <summary>Windower, Ashita, the game's update or the credential key: nothing the account can mend.</summary>
+    Platform,
+
+    /// <summary>Nothing about the account itself, so it is never turned off for it.</summary>
+    None,
 }

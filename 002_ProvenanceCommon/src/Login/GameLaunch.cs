@@ -115,7 +115,7 @@ public sealed class GameLaunch
     }
 
     /// <summary>
-    /// ProfileId is the account's Id, while the options' AccountId is its HandleKey.
+    /// ProfileId is the account's Id, while the options' HandleKey is its HandleKey.
     /// </summary>
     internal static LoginRequest RequestFor(LaunchLogin l) =>
         new(l.Pol, l.SquareEnix, l.Otp)
@@ -124,7 +124,7 @@ public sealed class GameLaunch
             Progress = l.Progress,
             AskHandleName = l.AskHandleName,
             BeforePol = l.BeforePol,
-            Options = new(l.Lean, l.ThirdPartyHookProfile, l.HomeSlot, AccountId: l.Account.HandleKey, Plain: l.Plain, Platform: l.Platform, Character: l.Character, World: l.World)
+            Options = new(l.Lean, l.ThirdPartyHookProfile, l.HomeSlot, HandleKey: l.Account.HandleKey, Plain: l.Plain, Platform: l.Platform, Character: l.Character, CharacterWorld: l.World)
         };
 
     public (string Windower, string App, PolRegion Region)? GameFolders()

@@ -28,6 +28,10 @@ public sealed partial record SessionOptions(
   // This start shows no opening movie.
   bool SkipMovie = false)
 {
+  /// <summary>Whether this launch takes over the login itself: the hook accepts the licence, picks the
+  /// character or logs back in after a drop, so the platforms' own auto-login must stay out.</summary>
+  public bool TakesOver => AcceptLicence || Restart || Character is not null || CharacterSlot is not null;
+
   /// <summary>The Windower add-ons to leave out: the auto-enter add-on when this launch takes
   /// over the login itself, none when it doesn't.</summary>
   public IReadOnlyList<string> WindowerLeaveOut =>

@@ -232,7 +232,7 @@ public sealed class SessionRecords
 
   void EndOrphan(ProcessStamp game)
   {
-    if (_ourPol.End(game, timeoutMs: 0, graceMs: 3000))
+    if (_ourPol.End(game, afterMs: 0, graceMs: 3000))
     {
       Log.Warning(
         "Ended pol.exe {Pid}: its copy of Provenance ended before the game started", game.Pid);
