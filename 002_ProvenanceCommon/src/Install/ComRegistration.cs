@@ -16,7 +16,7 @@ internal static class ComRegistration
 		var progIds = db.Query("SELECT `ProgId`,`ProgId_Parent`,`Class_`,`Description` FROM `ProgId`");
 		var classes = 0;
 		var types = 0;
-		using (var hklm = MsiRegistry.Hive(sandbox, write: false))
+		using (var hklm = MsiRegistry.Hive(sandbox, user: false))
 		{
 			foreach (var r in db.Query("SELECT `CLSID`,`Context`,`Component_`,`ProgId_Default`,`Description` FROM `Class`"))
 			{
@@ -145,7 +145,7 @@ internal static class ComRegistration
 		if (ReadTypeLib(path) is not { } a)
 			return false;
 
-		using var hklm = MsiRegistry.Hive(null, write: false);
+		using var hklm = MsiRegistry.Hive(null, user: false);
 		// Version and locale are formatted in hex, so version 1.10 is looked up under "1.a".
 		using var k = hklm.OpenSubKey($@"SOFTWARE\Classes\TypeLib\{a.guid:B}\{a.wMajorVerNum:x}.{a.wMinorVerNum:x}\{a.lcid:x}\win32");
 		return k?.GetValue("") is string main

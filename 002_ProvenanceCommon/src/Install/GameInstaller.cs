@@ -337,7 +337,7 @@ public sealed class GameInstaller
 
         // LeaveStreamOpen keeps the archive from disposing the volumes. The finally in
         // ExtractAsync owns and closes them.
-        using var archive = RarArchive.OpenArchive(volumes, readerOptions);
+        using var archive = RarArchive.Open(volumes, readerOptions);
         // Directories are created from the file paths, so their entries are skipped.
         var files = archive.Entries.Where(e => !e.IsDirectory).ToList();
         var totalUnpacked = files.Sum(e => e.Size);

@@ -27,7 +27,7 @@ public sealed class GameRepair
     {
         this._mirror = client;
         this._region = region;
-        ServerVersion = static (p, local, ct) => new PolUpdater(p, client: null).Check(local, ct).Server;
+        ServerVersion = static (p, local, ct) => new PolUpdater(p, only: null).Check(local, ct).Server;
         InstalledByWindowsInstaller = MsiInstaller.IsInstalled;
         DirectXPresent = GameInstaller.DirectXJun2010Present;
     }
@@ -50,7 +50,7 @@ public sealed class GameRepair
     {
         // Owned files are dropped from the scan, so they're never downloaded. A missing one is
         // created empty instead.
-        return (await MirrorDownloads.ScanAsync(folder, index, progress, ct, canonicalUnsplit: true))
+        return (await MirrorDownloads.ScanAsync(folder, index, progress, ct, keepLargeAddressAware: true))
             .Where(e => !IsOwned(slug, e.Path)).ToList();
     }
 
@@ -231,7 +231,7 @@ public sealed class GameRepair
             var result = await Task.Run(() =>
             {
                 using var msi = new MsiPackage(p.Msi);
-                return msi.Apply(installRoot, p.Properties, uninstall: p.Uninstall, disableRollback: true, ct: ct);
+                return msi.Apply(installRoot, p.Properties, null, ct, uninstall: p.Uninstall, keepExisting: true);
             }, ct);
             Say($"{p.Name} put back what was missing or wrong: {result.RegistryValues} registry values, {result.Classes} COM classes, " +
                 $"{result.ProgIds} ProgIDs, {result.TypeLibs} type libraries, uninstall entry: {result.Uninstall}");
@@ -326,7 +326,7 @@ public sealed class GameRepair
         // end when it no longer matches.
         PatchVer.Drop(product.Folder);
         Status?.Invoke("Downloading replacement files...");
-        var rest = await MirrorDownloads.DownloadAllAsync(_mirror, _region, product.Folder, work, progress: progress, ct: ct, onError: (e, ex) =>
+        var rest = await MirrorDownloads.DownloadAllAsync(_mirror, _region, product.Folder, work, progress: progress, ct: ct, onFailure: (e, ex) =>
              Say($"{slug} file {e.Path} failed: {ex.GetType().Name}: {ex.Message}"));
         // A file counts as replaced only if it isn't among the failures. Paths are compared
         // ignoring case.
@@ -370,7 +370,7 @@ public sealed class GameRepair
                 progress.Report(new Provenance.Common.Progress.ByteProgress(p.DoneBytes, p.TotalBytes));
         });
         var data = await install.FetchInstallDataAsync(StagingDir,
-            only: installDirectX ? null : e => !e.Path.StartsWith("redist/", StringComparison.OrdinalIgnoreCase), dataProgress, ct)
+            include: installDirectX ? null : e => !e.Path.StartsWith("redist/", StringComparison.OrdinalIgnoreCase), dataProgress, ct)
             ?? throw new MirrorUnusableException(install.SkipReason ?? "the mirror has no install data");
         var packages = new List<Package>();
         foreach (var game in GameProduct.All)

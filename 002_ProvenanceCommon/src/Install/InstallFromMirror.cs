@@ -313,7 +313,7 @@ public sealed class InstallFromMirror
             // Concurrent, so onFailure may be called from several downloads at once.
             var reasons = new ConcurrentDictionary<string, Exception>(StringComparer.OrdinalIgnoreCase);
             var failed = await MirrorDownloads.DownloadAllAsync(_client, _region, folder, entries[i],
-                bytes: Bytes(progress, label, DownloadText, needed, download: true), ct: ct,
+                progress: Bytes(progress, label, DownloadText, needed, download: true), ct: ct,
                 onFailure: (file, ex) =>
                 {
                     reasons[file.Path] = ex;

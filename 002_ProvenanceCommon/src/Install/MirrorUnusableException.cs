@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace Provenance.Common.Install;
 
 /// <summary>A mirror was judged to be unusable.</summary>
-public sealed class MirrorUnusableException(string message, IReadOnlyList<string> files) : Exception(message)
+public sealed class MirrorUnusableException(string message, IReadOnlyList<string>? files = null) : Exception(message)
 {
     /// The files that were given along with the failure.
-    public IReadOnlyList<string> Files { get; } = files;
+    public IReadOnlyList<string> Files { get; } = files ?? [];
 }

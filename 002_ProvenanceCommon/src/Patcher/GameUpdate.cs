@@ -23,7 +23,7 @@ public static class GameUpdate
         var slug = product.Game.Slug;
         var folder = MirrorLayout.RegionFolder(installed);
 
-        var updater = new PolUpdater(product, progress: null, download)
+        var updater = new PolUpdater(product, only: null, download)
         {
             KeepLargeAddressAware = true,
             Connector = connector ?? DirectPatchConnector.Instance,

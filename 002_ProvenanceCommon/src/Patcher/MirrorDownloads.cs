@@ -183,7 +183,7 @@ public static class MirrorDownloads
     /// <remarks>A body a pack holds once but the index names more than once is downloaded once and written to every place it
     /// belongs. Up to three rounds go over whatever is still missing; an entry whose failure is local is not tried again.</remarks>
     public static async Task<IReadOnlyList<MirrorEntry>> DownloadAllAsync(MirrorClient client, string region, string folder,
-        IReadOnlyList<MirrorEntry> work, int parallel, IProgress<ByteProgress>? progress, CancellationToken ct,
+        IReadOnlyList<MirrorEntry> work, int parallel = DefaultParallel, IProgress<ByteProgress>? progress = null, CancellationToken ct = default,
         Action<MirrorEntry, Exception>? onFailure = null, TimeSpan? idleTimeout = null, Action<MirrorEntry, int, Exception>? onRetry = null)
     {
         // Every path is checked before anything is fetched, so one unsafe path throws before any

@@ -29,7 +29,7 @@ public sealed class PatchSession
     {
         _product = product; _connector = connector; _serverName = serverName;
         // The product's own host starts unverified, pinned only if the caller passed an address.
-        Target = new PatchTarget(_product.Host, _product.Port, pinned, Verify: false);
+        Target = new PatchTarget(_product.Host, _product.Port, pinned, Optional: false);
     }
 
     /// <summary>Connect to the product's update server.</summary>
@@ -67,7 +67,7 @@ public sealed class PatchSession
     {
         // The named host is verified on this first contact. Only after it connects is the target
         // pinned to the reached address, unverified, for later links.
-        PatchConnection c = _connector.Open(new PatchTarget(r.S1, _product.Port, null, Verify: true), closeFirst, ct);
+        PatchConnection c = _connector.Open(new PatchTarget(r.S1, _product.Port, null, Optional: true), closeFirst, ct);
         // A null connection leaves the previous target in place.
         if (c != null) Target = new PatchTarget(r.S1, _product.Port, c.Address, false);
         return c;

@@ -3,6 +3,7 @@ using System.Net;
 using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Text.RegularExpressions;
+using Provenance.Common.PolFormat;
 using Provenance.Common.Progress;
 
 namespace Provenance.Common.Patcher;
@@ -10,7 +11,7 @@ namespace Provenance.Common.Patcher;
 /// <summary>Leaves a product's game files at the version PlayOnline's server names. It tells the
 /// server what it has, fetches only the files that changed, applies them, and records the new
 /// version.</summary>
-public sealed class PolUpdater(PatchProduct product, Func<string, bool>? only = null, int connections = DefaultConnections)
+public sealed class PolUpdater(PatchProduct product, Func<string, bool>? only = null, int connections = PolUpdater.DefaultConnections)
 {
     /// <summary>Parallel connections to the update server by default.</summary>
     public const int DefaultConnections = 4;

@@ -1,4 +1,5 @@
 using System.Net;
+using Provenance.Common.PolFormat;
 
 namespace Provenance.Common.Patcher;
 

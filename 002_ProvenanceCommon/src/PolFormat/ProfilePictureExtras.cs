@@ -104,7 +104,7 @@ public static partial class ProfilePictureExtras
             var failed = names.Count > 0 &&
                          (await MirrorDownloads.DownloadAllAsync(client, Region,
                              folder, names, 8, ct: ct,
-                             onError: (e, ex) => Log.Information("Profile pictures: {Path} didn't come down: {Why}",
+                             onFailure: (e, ex) => Log.Information("Profile pictures: {Path} didn't come down: {Why}",
                                  e.Path, ex.Message))).Count > 0;
             // Any file that failed leaves the marker unwritten, so the next run rescans and
             // fetches what is still missing.
