@@ -116,7 +116,7 @@ public sealed class CredentialService : ICredentialService
            && _store.Exists(KeyFor(SquareEnixBaseKey, profileId));
 
     /// <inheritdoc />
-    public (string? PolId, string? Username) ReadIds(string profileId)
+    public (string? PolId, string? SquareEnixId) ReadIds(string profileId)
         => (ReadPolId(profileId), ReadId(KeyFor(SquareEnixBaseKey, profileId)));
 
     /// <inheritdoc />
@@ -141,7 +141,7 @@ public sealed class CredentialService : ICredentialService
             KeyFor(POLBaseKey, profileId),
             account.PolId,
             account.Password,
-            persist: false);
+            oneShot: false);
     }
 
     /// <inheritdoc />
@@ -152,7 +152,7 @@ public sealed class CredentialService : ICredentialService
             KeyFor(SquareEnixBaseKey, profileId),
             account.Username,
             account.Password,
-            persist: false);
+            oneShot: false);
     }
 
     /// <inheritdoc />

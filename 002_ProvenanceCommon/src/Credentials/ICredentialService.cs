@@ -20,7 +20,7 @@ public interface ICredentialService
     string? ReadPolId(string profileId);
 
     /// <summary>Stored POLID and member ID in one read.</summary>
-    (string PolId, string MemberId) ReadIds(string profileId);
+    (string? PolId, string? SquareEnixId) ReadIds(string profileId);
 
     void SavePolAccount(string profileId, PolAccount account);
     void SaveSquareEnixAccount(string profileId, SquareEnixAccount account);

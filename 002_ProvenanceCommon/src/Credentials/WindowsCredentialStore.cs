@@ -49,7 +49,7 @@ public sealed class WindowsCredentialStore
         _wrapKey = wrapKey;
     }
 
-    public void Save(string key, string userName, string secret, bool sessionOnly = false)
+    public void Save(string key, string userName, string secret, bool oneShot = false)
     {
         if (string.IsNullOrWhiteSpace(key)) throw new ArgumentException("key required", nameof(key));
         ArgumentNullException.ThrowIfNull(userName);
@@ -87,7 +87,7 @@ public sealed class WindowsCredentialStore
             Marshal.Copy(wrapped, 0, blob, wrapped.Length);
             // The credential's own UserName field is left empty because the real user name travels
             // inside the blob. Session persistence is dropped at logoff.
-            Write(target, "", blob, (uint)wrapped.Length, sessionOnly ? CRED_PERSIST_SESSION : CRED_PERSIST_LOCAL_MACHINE);
+            Write(target, "", blob, (uint)wrapped.Length, oneShot ? CRED_PERSIST_SESSION : CRED_PERSIST_LOCAL_MACHINE);
         }
         finally
         {
