@@ -177,7 +177,7 @@ public partial class App : Application
         CatchUpHookLogs();
         SelfUpdate.TellIfUpdateWaiting(mainVm.UpdateNotice);
         SelfUpdate.TellIfHeldBack(args, mainVm.Notice);
-        StartMainViewModel(mainVm, noAutoLogin);
+        StartMainViewModel(mainVm, noAutoLogin, settings.Current.SearchServer);
         // Queued on the dispatcher so the logs notice comes after the current start-up work.
         _ = Dispatcher.InvokeAsync(() =>
             LogsNotice.Tell(WpfDialogs.Default, Program.LogsProblem));
@@ -432,7 +432,7 @@ public partial class App : Application
         return ask;
     }
 
-    private void StartMainViewModel(MainViewModel mainVm, bool suppressed)
+    private void StartMainViewModel(MainViewModel mainVm, bool suppressed, string? searchServer)
     {
         Task.Run(() => BannerImages.Prune(TimeSpan.FromDays(60)));
         if (mainVm.News.WindowShown)
@@ -440,7 +440,7 @@ public partial class App : Application
             mainVm.News.LoadFeedsAsync(false);
             mainVm.News.LoadWorldsAsync();
         }
-        mainVm.Social.ZoneSearch = FriendZoneSearch.Retail();
+        mainVm.Social.ZoneSearch = FriendZoneSearch.Retail(searchServer);
         mainVm.Startup(suppressed);
         if (MainWindow is { } window)
             ShowIfNothingStarted(window, mainVm);

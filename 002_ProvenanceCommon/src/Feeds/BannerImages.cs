@@ -30,7 +30,15 @@ public static class BannerImages
 	private const int MaxImageBytes = 8 * 1024 * 1024;
 
 	/// <summary>The client the banners are downloaded with.</summary>
-	internal static HttpClient ImageHttp { get; set; }
+	internal static HttpClient ImageHttp { get; set; } = NewClient();
+
+	/// <summary>A client with the feed's 15-second timeout and the app's User-Agent.</summary>
+	private static HttpClient NewClient()
+	{
+		var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+		HttpAgent.Set(http);
+		return http;
+	}
 
 	/// <summary>The path of the cached banner for <paramref name="url"/>, downloading it first
 	/// if this is the first time it's been shown.</summary>

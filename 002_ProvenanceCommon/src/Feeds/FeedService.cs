@@ -18,10 +18,13 @@ public sealed class FeedService
     private ISettingsService settings;
 
     /// <summary>
-    /// The worker Provenance fetches the Square Enix feed from. The host comes from
-    /// a compile-time constant, never a setting or a remote document.
+    /// The worker Provenance fetches the Square Enix feed from, unless
+    /// <see cref="LauncherSettings.FeedWorker"/> names another.
     /// </summary>
     public const string Worker = "https://news.launcher-feed.example";
+
+    /// <summary>The worker a load reads from.</summary>
+    private string Source => settings.Current.FeedWorker is { Length: > 0 } own ? own : Worker;
 
     private readonly FeedClient _client;
 
@@ -87,12 +90,12 @@ public sealed class FeedService
         // loaded.
         var region = Region;
         _loadedRegion = region;
-        Log.Information("Loading news and status for {Region} from {Source}", FeedClient.Code(region).ToUpperInvariant(), Worker);
+        Log.Information("Loading news and status for {Region} from {Source}", FeedClient.Code(region).ToUpperInvariant(), Source);
 
         // Both fetches start before either is awaited, so they run at once. WhenAll rethrows if
         // either faults.
-        var news = _client.GetAsync(region, FeedKind.News, Worker, ct);
-        var status = _client.GetAsync(region, FeedKind.Status, Worker, ct);
+        var news = _client.GetAsync(region, FeedKind.News, Source, ct);
+        var status = _client.GetAsync(region, FeedKind.Status, Source, ct);
         await Task.WhenAll(news, status);
         // Both tasks have completed here, so Result returns at once without blocking.
         return (news.Result, status.Result);
@@ -103,7 +106,7 @@ public sealed class FeedService
     /// <see cref="WorldStatus"/> and who is on.
     /// </summary>
     public Task<FeedFetch<WorldStatus>> LoadWorldsAsync(CancellationToken ct = default)
-        => _client.GetWorldsAsync(Region, Worker, ct);
+        => _client.GetWorldsAsync(Region, Source, ct);
 
     /// <summary>
     /// Puts <see cref="BannerImages"/>' local copy behind each item's banner URL.

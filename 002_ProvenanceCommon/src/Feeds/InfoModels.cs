@@ -24,5 +24,3 @@ public enum InfoBadge
     Recovery,
     FollowUp,
 }
-
-public enum FeedKind { News, Status }

@@ -119,6 +119,13 @@ public sealed class LauncherSettings
 
     public double MessagesPaneWidth { get; set; }
 
+    /// <summary>The feed worker news and world status are read from instead of <c>FeedService.Worker</c>; null for that one.</summary>
+    public string? FeedWorker { get; set; }
+
+    /// <summary>The search server ("host" or "host:port") every world's friend zones are asked of instead of the
+    /// retail ones; null for those.</summary>
+    public string? SearchServer { get; set; }
+
     /// <summary>The settings of a new install, before anything is chosen: the setup card comes first.</summary>
     public static LauncherSettings FirstStart() => new() { SetupPending = true };
 }

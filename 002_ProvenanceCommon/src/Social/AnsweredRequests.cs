@@ -29,8 +29,8 @@ public sealed class AnsweredRequests
         }
 
         _file = new EncryptedJsonFile<Dictionary<string, long>>(
-            Path.Combine(root, profileId + ".answered.dat"), Entropy, "Messages", logOnFirstUse: false);
-        if (_file.Load(enforceMarker: true) is { } stored)
+            Path.Combine(root, profileId + ".answered.dat"), Entropy, "Messages", setAsideUnreadable: false);
+        if (_file.Load(wait: true) is { } stored)
         {
             foreach ((string key, long time) in stored)
             {
@@ -65,7 +65,7 @@ public sealed class AnsweredRequests
 
         if (_file is { Unread: true })
         {
-            if (_file.Load(enforceMarker: false) is { } later)
+            if (_file.Load(wait: false) is { } later)
             {
                 foreach ((string key, long time) in later)
                 {

@@ -43,6 +43,11 @@ public sealed record ChatEntry(string Key, string Peer, bool Outgoing, string Su
     /// Whose inbox this message is in; null when there's nothing to say it by.
     /// </summary>
     public bool? ToOther { get; init; }
+    /// <summary>
+    /// The key of PlayOnline's own record of the message, which FINAL FANTASY XI and PlayOnline
+    /// Viewer keep in their files; empty for a line only Provenance holds.
+    /// </summary>
+    public string UserData { get; init; } = "";
 
     [JsonIgnore]
     public DateTimeOffset When => DateTimeOffset.FromUnixTimeSeconds(Time).ToLocalTime();

@@ -4,7 +4,7 @@ using Provenance.Common.PolFormat;
 
 namespace Provenance.Common.Social;
 
-using JsonFields = Provenance.Common.Json.JsonFields;
+using JsonFields = Provenance.Common.JsonFields;
 using PolCharacters = Provenance.Common.PolFormat.PolCharacters;
 
 /// <summary>The decoded chat lines a room last told the hook.</summary>
@@ -183,9 +183,9 @@ public static class ChatRoomFiles
       return new ChatRoomLines(JsonFields.Str(root, "room"),
         JsonFields.Arr(root, "lines", l => new ChatLine(
           JsonFields.Long(l, "seq"), JsonFields.Long(l, "time"), JsonFields.Str(l, "kind"),
-          JsonFields.Int(l, "from"), JsonFields.Bool(l, "me"),
+          JsonFields.Int(l, "from", 0), JsonFields.Bool(l, "me"),
           JsonFields.Str(l, "name"), JsonFields.Str(l, "text"))
-        { Colour = JsonFields.Int(l, "colour", -1), Emote = JsonFields.Int(l, "emote") }));
+        { Colour = JsonFields.Int(l, "colour", -1), Emote = JsonFields.Int(l, "emote", 0) }));
     }
     catch { return null; }
   }

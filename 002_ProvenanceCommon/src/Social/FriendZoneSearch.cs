@@ -46,10 +46,18 @@ public sealed class FriendZoneSearch
     }
 
     /// <summary>
-    ///     The real servers — a test program asking them is an exception.
+    ///     The real servers — a test program asking them is an exception — or, where <paramref name="server"/> names
+    ///     one ("host" or "host:port", from <c>LauncherSettings.SearchServer</c>), that one for every world.
     /// </summary>
-    public static FriendZoneSearch Retail()
+    public static FriendZoneSearch Retail(string? server = null)
     {
+        if (server is { Length: > 0 })
+        {
+            var at = server.LastIndexOf(':') is var colon and > 0 && int.TryParse(server[(colon + 1)..], out var port)
+                ? new SearchEndpoint(server[..colon], port)
+                : new SearchEndpoint(server, SearchPackets.Port);
+            return new FriendZoneSearch(world => FfxiWorlds.Name(world) is null ? null : at);
+        }
         var entry = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name ?? "";
         // Program names are compared by exact ordinal text.
         if (entry.EndsWith("-tests", System.StringComparison.Ordinal) || entry == "provenance-screens")

@@ -54,7 +54,7 @@ public sealed class GroupChatLog
             root = Path.Combine(AppPaths.UserData, "messages");
         }
         _file = new(Path.Combine(root, profileId + ".groups.dat"), Entropy, "Group chat log", true);
-        if (_file.Load(quiet: true) is { } groups)
+        if (_file.Load(wait: true) is { } groups)
             foreach (var (group, lines) in groups) _groups[group] = lines;
     }
 

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Security.Cryptography;
+using Provenance.Common.Hook;
 
 namespace Provenance.Common.Social;
 
@@ -67,7 +68,7 @@ internal static class SearchPackets
         MD5.HashData(packet.AsSpan(8, end - 16), packet.AsSpan(end - 8, 16));
         // Hashing comes first, so the checksum is taken over the plain bytes. Enciphering starts
         // at byte 8, which leaves the length and tag readable.
-        new SearchCipher(Key(keyHalf)).Run(packet, 8, end, read: false);
+        new SearchCipher(Key(keyHalf)).Run(packet, 8, end, decrypt: false);
         // The key half is written after enciphering so it stays readable. The reader rebuilds the
         // key from it, as TryRead does with the last four bytes.
         keyHalf.CopyTo(packet.AsSpan(end + 8));
@@ -108,7 +109,7 @@ internal static class SearchPackets
         // A copy is deciphered, so the caller's buffer stays as it was.
         var data = packet.ToArray();
         // The reply's key adds `x` to the key half taken from its last four bytes.
-        new SearchCipher(Key(data.AsSpan(length - 4, 4), x)).Run(data, 8, length - 12, read: true);
+        new SearchCipher(Key(data.AsSpan(length - 4, 4), x)).Run(data, 8, length - 12, decrypt: true);
 
         // For a 44-byte reply, bytes 8 to 24 are hashed and compared with the checksum at 24 to
         // 40. Bytes 40 to 44 hold the key half.

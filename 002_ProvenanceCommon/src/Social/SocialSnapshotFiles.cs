@@ -48,7 +48,7 @@ public static class SocialSnapshotFiles
                 });
             var messages = JsonFields.Arr(root, "messages", ReadMessage);
             // The kind, total and tooMany reads are guarded by hasSearch, so a missing "search"
-            // object yields UserCode, 0 and false.
+            // object yields Handle, 0 and false.
             var srch = JsonFields.Obj(root, "search");
             var hasSearch = srch.ValueKind is JsonValueKind.Object;
             // The "profile" and "ffxiprofile" keys are each read twice: once as job state and once
@@ -104,7 +104,7 @@ public static class SocialSnapshotFiles
             snap.PictureJob = JsonFields.Job(root, "pic");
             snap.SearchJob = JsonFields.Job(root, "search");
             snap.Search = new SearchResult(
-                hasSearch ? FriendSearch.FromWire(JsonFields.Str(srch, "kind")) : FriendSearchKind.UserCode,
+                hasSearch ? FriendSearch.FromWire(JsonFields.Str(srch, "kind")) : FriendSearchKind.Handle,
                 hasSearch ? JsonFields.Int(srch, "total", 0) : 0,
                 hasSearch && JsonFields.Bool(srch, "tooMany"),
                 JsonFields.Arr(srch, "results", h => new PolSearchHit(

@@ -295,7 +295,7 @@ public sealed partial class ChatRoomsViewModel : ObservableObject, IDisposable
         // With remove, the password stays null, so the SetOption request carries no password.
         if (!remove && (password = AskNewPassword()) == null) return;
         if (!Confirm("Update chat room settings?")) return;
-        SendMaster(ChatRoomFiles.MasterOp.SetOption, MasterJob.Password, 0, "", password);
+        SendMaster(ChatRoomFiles.MasterOp.Password, MasterJob.Password, 0, "", password);
     }
 
     private void SendMaster(ChatRoomFiles.MasterOp op, MasterJob kind, int key, string name, string? password)

@@ -95,10 +95,10 @@ internal sealed class GameStart
         }
         _links.SetPhase(SessionPhase.StartingGame);
         PreLaunchResult linked = await LinkBeforePlayAsync();
-        if (linked != PreLaunchResult.Continue)
+        if (linked != PreLaunchResult.Play)
         {
             _links.SetPhase(SessionPhase.LoggedIn);
-            if (linked == PreLaunchResult.Busy) _links.ShowHandles();
+            if (linked == PreLaunchResult.ShowList) _links.ShowHandles();
             return;
         }
         // Read again because the block can change during the update and linking awaits above.

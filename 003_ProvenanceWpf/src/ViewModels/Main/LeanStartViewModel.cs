@@ -252,7 +252,7 @@ internal sealed partial class LeanStartViewModel
 			return Told(() => dialogs.Error(CantStart, gate.Text, false));
 		// A game content id with a negative handle, or a handle made during this login, means the
 		// full window plays through PlayAsync.
-		if (_madeHandle || snap.ContentIds.Any(c => c.Type == ContentIdType.Game && c.Handle < 0))
+		if (_madeHandle || snap.ContentIds.Any(c => c.Type == ContentIdType.Ffxi && c.Handle < 0))
 			return PlayAsync;
 		return null;
 	}

@@ -146,7 +146,7 @@ public sealed partial class EditProfileViewModel : ObservableObject, IDisposable
             // without a new request.
             _social.OwnCharacterProfiles[awaiting.Character!.Key] = got;
             // The title is replaced only for a card that had no name and so showed "Content ID".
-            if (awaiting.Character.Name.Length == 0 && got.NameState == ProfileFieldState.None && got.Name.Length > 0)
+            if (awaiting.Character.Name.Length == 0 && got.NameState == ProfileFieldState.Shown && got.Name.Length > 0)
                 awaiting.Title = _social.Viewer.Filtered(got.Name);
             ShowRows(awaiting, got);
             return;

@@ -212,9 +212,9 @@ public sealed partial class FriendProfileViewModel(SocialViewModel social) : Obs
 
     private string PrivacyText(PrivacyLevel level) => level switch
     {
-        PrivacyLevel.PrivateToAll => _social.Viewer.Text(19069, "Private"),
-        PrivacyLevel.FriendsOnly => _social.Viewer.Text(19070, "Show to friends"),
-        PrivacyLevel.PublicToAll => _social.Viewer.Text(19068, "Show to all"),
+        PrivacyLevel.Private => _social.Viewer.Text(19069, "Private"),
+        PrivacyLevel.Friends => _social.Viewer.Text(19070, "Show to friends"),
+        PrivacyLevel.Public => _social.Viewer.Text(19068, "Show to all"),
         _ => "",
     };
 
@@ -386,7 +386,7 @@ public sealed partial class FriendProfileViewModel(SocialViewModel social) : Obs
             ? StateText(ProfileFieldState.Private)
             : _social.Viewer.Filtered(r.Name);
         // Every caption with its value, and the emblem the row names beside it.
-        foreach (var (label, text, picture) in FfxiProfileText.Rows(r, StateText(ProfileFieldState.Private), StateText(ProfileFieldState.Hidden), _social.Viewer.Filtered))
+        foreach (var (label, text, picture) in FfxiProfileText.Rows(r, StateText(ProfileFieldState.Private), StateText(ProfileFieldState.NotSet), _social.Viewer.Filtered))
             Rows.Add(new RowItem(label, text, null, NationEmblems.Image(picture)));
     }
 
@@ -423,7 +423,7 @@ public sealed partial class FriendProfileViewModel(SocialViewModel social) : Obs
                 var lines = row.Lines.Where(l => l.Length > 0).Select(_social.Viewer.Filtered).ToList();
                 // A shown field is told in the field's text only when at least one line isn't
                 // empty.
-                Rows.Add(new RowItem(row.Label, shown && lines.Count > 0 ? string.Join("\n", lines) : StateText(shown ? ProfileFieldState.Hidden : row.State), null));
+                Rows.Add(new RowItem(row.Label, shown && lines.Count > 0 ? string.Join("\n", lines) : StateText(shown ? ProfileFieldState.NotSet : row.State), null));
             }
         }
         // The away message without its blank lines.

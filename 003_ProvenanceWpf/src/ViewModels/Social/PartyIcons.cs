@@ -21,8 +21,8 @@ public static class PartyIcons {
     /// Only these two states have an icon; any other PartyState falls through to "" in For.
     /// </summary>
     internal static readonly Dictionary<PartyState, string> Files = new() {
-        [ PartyState.Grouped ]     = "party.svg",
-        [ PartyState.GroupLeader ] = "party-leader.svg",
+        [ PartyState.Member ]      = "party.svg",
+        [ PartyState.Leader ]      = "party-leader.svg",
     };
 
 

@@ -375,7 +375,7 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
     {
         // Only a dropped session leaves the waiting sends without grounding them. The failure
         // reason records whether the game or the session ended.
-        Sends.Settle(_social.Chat!, ground: end != SessionEnd.Dropped, end == SessionEnd.Game ? "failed:game" : "failed:session");
+        Sends.Settle(_social.Chat!, drained: end != SessionEnd.Dropped, end == SessionEnd.Game ? "failed:game" : "failed:session");
         // Only the end of the game reopens the queue for sending.
         if (end == SessionEnd.Game) Sends.Reopen();
         _social.SaveChat();

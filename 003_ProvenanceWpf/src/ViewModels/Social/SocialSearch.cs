@@ -82,19 +82,19 @@ public sealed partial class SocialSearch : ObservableObject
     /// option being checked sets it.
     /// </summary>
     public bool ByHandle { get => Kind == FriendSearchKind.Handle; set { if (value) Kind = FriendSearchKind.Handle; } }
-    public bool ByHid { get => Kind == FriendSearchKind.HId; set { if (value) Kind = FriendSearchKind.HId; } }
+    public bool ByHid { get => Kind == FriendSearchKind.Hid; set { if (value) Kind = FriendSearchKind.Hid; } }
     public bool ByCharacter { get => Kind == FriendSearchKind.Character; set { if (value) Kind = FriendSearchKind.Character; } }
 
     public string Hint => Kind switch
     {
-        FriendSearchKind.HId => "H-ID, like 00-1234567",
+        FriendSearchKind.Hid => "H-ID, like 00-1234567",
         FriendSearchKind.Character => "Character name",
         _ => "Handle name",
     };
 
     public string Intro => Kind switch
     {
-        FriendSearchKind.HId => "Search PlayOnline for a handle by its H-ID. Every handle has its own, shown in its profile.",
+        FriendSearchKind.Hid => "Search PlayOnline for a handle by its H-ID. Every handle has its own, shown in its profile.",
         FriendSearchKind.Character => "Search for a FINAL FANTASY XI character by name. The same name can be on more than one world, so check the world.",
         _ => "Search PlayOnline for a handle name. Many people can share one name, so check the picture.",
     };
@@ -102,7 +102,7 @@ public sealed partial class SocialSearch : ObservableObject
     /// <summary>
     /// An H-ID allows 20 characters. Handle and character names allow 15.
     /// </summary>
-    public int MaxLength => Kind == FriendSearchKind.HId ? 20 : 15;
+    public int MaxLength => Kind == FriendSearchKind.Hid ? 20 : 15;
 
     /// <summary>Switching the kind of search drops the results of the last one, unless one is running.</summary>
     partial void OnKindChanged(FriendSearchKind value)
@@ -139,7 +139,7 @@ public sealed partial class SocialSearch : ObservableObject
         {
             Note.Fail(byHandle switch
             {
-                FriendSearchKind.HId => "Type an H-ID in numbers, like 00-1234567.",
+                FriendSearchKind.Hid => "Type an H-ID in numbers, like 00-1234567.",
                 FriendSearchKind.Character => "Type a character name of up to 15 English letters, with no spaces, numbers or symbols.",
                 _ => "Type a handle name of up to 15 English letters, numbers or symbols.",
             });
@@ -428,7 +428,7 @@ public sealed partial class SocialSearch : ObservableObject
                     Note.Show(Hits.Count == 0
                         ? _login.SearchedKind switch
                         {
-                            FriendSearchKind.HId => "PlayOnline didn't find a handle with that H-ID.",
+                            FriendSearchKind.Hid => "PlayOnline didn't find a handle with that H-ID.",
                             FriendSearchKind.Character => "PlayOnline didn't find a FINAL FANTASY XI character with that name.",
                             _ => "PlayOnline didn't find a handle with that name.",
                         }

@@ -275,7 +275,7 @@ public partial class SocialViewModel : ObservableObject, ISocialSession
     private bool _applyingSnapshot;
 
     static readonly PolStatus[] StatusChoices =
-        [PolStatus.Online, PolStatus.Away, PolStatus.DoNotDisturb];
+        [PolStatus.Online, PolStatus.Away, PolStatus.Busy];
 
     partial void OnMyStatusIndexChanged(int value)
     {
@@ -309,7 +309,7 @@ public partial class SocialViewModel : ObservableObject, ISocialSession
         // Puts the box back to the status last reported, shown as Online when Invisible. The fence
         // makes the assignment re-enter OnMyStatusIndexChanged and return at once instead of
         // sending again.
-        int MapBack() { var s = _login.Last.MyStatus; var l = s == PolStatus.Invisible ? PolStatus.Online : s; _applyingSnapshot = true; try { return MyStatusIndex = Array.IndexOf(StatusChoices, l); } finally { _applyingSnapshot = false; } };
+        int MapBack() { var s = _login.Last.MyStatus; var l = s == PolStatus.AppearOffline ? PolStatus.Online : s; _applyingSnapshot = true; try { return MyStatusIndex = Array.IndexOf(StatusChoices, l); } finally { _applyingSnapshot = false; } };
         MapBack();
     }
 
@@ -679,7 +679,7 @@ public partial class SocialViewModel : ObservableObject, ISocialSession
         // a passing state isn't stored. Invisible is stored as Online.
         if (_login.RequestedStatus is not null || snap.StatusBusy) return;
 
-        var code = PolStatusText.Code(snap.MyStatus == PolStatus.Invisible ? PolStatus.Online : snap.MyStatus);
+        var code = PolStatusText.Code(snap.MyStatus == PolStatus.AppearOffline ? PolStatus.Online : snap.MyStatus);
         if (_settings.Current.PlayOnlineStatus != code)
             _settings.SaveChange(s => s.PlayOnlineStatus = code);
     }
@@ -1133,7 +1133,7 @@ public partial class SocialViewModel : ObservableObject, ISocialSession
         // stays shown. Invisible is shown as Online. A status outside the choices gives -1, which
         // OnMyStatusIndexChanged ignores.
         if (!_login.RequestedStatus.HasValue)
-            MyStatusIndex = Array.IndexOf(StatusChoices, snap.MyStatus == PolStatus.Invisible ? PolStatus.Online : snap.MyStatus);
+            MyStatusIndex = Array.IndexOf(StatusChoices, snap.MyStatus == PolStatus.AppearOffline ? PolStatus.Online : snap.MyStatus);
     }
 
     private bool MergeChat(ChatStore chat, PolSocialSnapshot snap)
@@ -1560,7 +1560,7 @@ public partial class SocialViewModel : ObservableObject, ISocialSession
 
     public void RemoveFriend(FriendItem f)
     {
-        if (f.IsFriend && f.Key.Length > 0) EditFriend(FriendEdit.Remove, f.Row, f.Key);
+        if (f.IsFriend && f.Key.Length > 0) EditFriend(FriendEdit.Delete, f.Row, f.Key);
     }
 
     // All handles of a person, or one handle only.
@@ -1568,7 +1568,7 @@ public partial class SocialViewModel : ObservableObject, ISocialSession
     {
         // "1" ignores every handle of the person, "0" only this one.
         if (f.IsFriend && !f.Pending && f.Key.Length > 0)
-            EditFriend(FriendEdit.IgnorePerson, f.Row, f.Key, allHandles ? "1" : "0");
+            EditFriend(FriendEdit.Ignore, f.Row, f.Key, allHandles ? "1" : "0");
     }
 
     public void Unignore(PolBlocked b) => EditFriend(FriendEdit.Unignore, b.Index, b.Key);
@@ -1780,7 +1780,7 @@ public partial class SocialViewModel : ObservableObject, ISocialSession
 
     private void DeclineRequest(FriendItem f)
     {
-        if (ConfirmDestructive("Decline friend request", "Decline the friend request from " + f.Name + "?", "DECLINE")) Search.AnswerRequest(f, RequestAnswer.Deny);
+        if (ConfirmDestructive("Decline friend request", "Decline the friend request from " + f.Name + "?", "DECLINE")) Search.AnswerRequest(f, RequestAnswer.Decline);
     }
 
     private void IgnoreRequest(FriendItem f)
@@ -1788,7 +1788,7 @@ public partial class SocialViewModel : ObservableObject, ISocialSession
         // The friend is on the list when a non-pending friend has the same key, which changes the
         // question asked.
         var onList = f.Key.Length > 0 && Friends.Any(x => x.IsFriend && !x.Pending && x.Key == f.Key);
-        if (ConfirmDestructive("Ignore " + f.Name, IgnoreRequestQuestion(f.Name, onList), "IGNORE")) Search.AnswerRequest(f, RequestAnswer.IgnoreHandles);
+        if (ConfirmDestructive("Ignore " + f.Name, IgnoreRequestQuestion(f.Name, onList), "IGNORE")) Search.AnswerRequest(f, RequestAnswer.Ignore);
     }
 
     public void AnswerWith(FriendItem f, RequestChoice choice)

@@ -36,7 +36,7 @@ public partial class AddFriendDialog : AppWindow
 		{
 			// Any search still running is stopped before the kind and text are changed under it.
 			Search.Cancel();
-			Search.Kind = FriendSearchKind.Name;
+			Search.Kind = FriendSearchKind.Handle;
 			NameBox.Text = handleName;
 			// This Loaded handler runs after the focus one, because handlers run in the order they
 			// were added.

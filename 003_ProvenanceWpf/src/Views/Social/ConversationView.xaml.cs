@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
+using Provenance.Common.Social;
 using Provenance.Wpf.Controls.Behaviours;
 using Provenance.Wpf.ViewModels.Social;
 
