@@ -2,22 +2,26 @@ using System.Numerics;
 
 namespace Provenance.Common.Hook;
 
-/// <summary>The start values <see cref="SearchCipher"/> keys from: Blowfish's, the 18 words of P and
-/// then the 1024 of the four S-boxes, which are the hexadecimal digits of pi's fraction, in order.</summary>
+/// <summary>The start values of <see cref="SearchCipher"/>: Blowfish's, the hexadecimal digits of pi's fraction
+/// (0x243F6A88, 0x85A308D3, ...), 18 words of P-array then four 256-word S-boxes.</summary>
 internal static class SearchCipherTable
 {
-    /// <summary>1042 words: 8336 hex digits of pi after the point, eight to a word.</summary>
-    public static readonly uint[] Words = PiWords(18 + 1024);
+    private const int Count = 18 + 4 * 256;
 
-    /// <summary>Pi by Machin's formula, 16 atan(1/5) - 4 atan(1/239), in fixed point with 64 bits
-    /// more than the words need, so the truncation of each term stays below the last word.</summary>
-    private static uint[] PiWords(int count)
+    /// <summary>Worked out once, on first use; <see cref="SearchCipher"/> copies what it changes.</summary>
+    public static uint[] Words => Table.Value;
+
+    private static readonly Lazy<uint[]> Table = new(Compute);
+
+    /// <summary>pi = 16 atan(1/5) - 4 atan(1/239) (Machin), in fixed point with 64 guard bits.</summary>
+    private static uint[] Compute()
     {
-        var bits = (count * 32) + 64;
-        var one = BigInteger.One << bits;
-        var fraction = ((16 * ArcTan(5, one)) - (4 * ArcTan(239, one)) - (3 * one)) >> 64;
-        var words = new uint[count];
-        for (var i = count - 1; i >= 0; i--)
+        int bits = Count * 32 + 64;
+        BigInteger one = BigInteger.One << bits;
+        BigInteger pi = 16 * ArcTanInverse(5, one) - 4 * ArcTanInverse(239, one);
+        BigInteger fraction = (pi - 3 * one) >> 64;
+        var words = new uint[Count];
+        for (var i = Count - 1; i >= 0; i--)
         {
             words[i] = (uint)(fraction & uint.MaxValue);
             fraction >>= 32;
@@ -25,16 +29,15 @@ internal static class SearchCipherTable
         return words;
     }
 
-    /// <summary>atan(1/x) scaled by <paramref name="one"/>: 1/x - 1/3x^3 + 1/5x^5 - ...</summary>
-    private static BigInteger ArcTan(int x, BigInteger one)
+    /// <summary>atan(1/x) scaled by <paramref name="one"/>: the sum of (-1)^k / ((2k+1) x^(2k+1)).</summary>
+    private static BigInteger ArcTanInverse(int x, BigInteger one)
     {
-        var power = one / x;
-        var sum = power;
-        var squared = x * x;
-        for (var n = 3; !power.IsZero; n += 2)
+        BigInteger power = one / x, sum = power, xx = x * x;
+        for (var k = 1; !power.IsZero; k++)
         {
-            power /= squared;
-            sum += (n % 4 == 1 ? 1 : -1) * (power / n);
+            power /= xx;
+            BigInteger term = power / (2 * k + 1);
+            sum += k % 2 == 0 ? term : -term;
         }
         return sum;
     }
