@@ -68,7 +68,7 @@ public static class GameBackupPolicy
     public static BackupSources? SourcesFor(
         LauncherSettings s,
         PolRegion region,
-        string? accountBoot,
+        string? accountBoot = null,
         ThirdPartyHook? platform = null)
     {
         var install = PolPaths.TryGetInstallFolder(region, GameProduct.Game);

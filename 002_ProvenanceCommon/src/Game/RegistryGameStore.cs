@@ -11,7 +11,9 @@ namespace Provenance.Common.Game;
 public sealed class RegistryGameStore(PolRegion? region, Func<bool, RegistryKey?>? openKey = null)
 	: IGameSettingsStore
 {
-	public string Key => $"registry|{region}";
+	/// <summary>The start of every registry store's <see cref="Key"/>.</summary>
+	public const string MainKey = "registry";
+	public string Key => $"{MainKey}|{region}";
 	public ThirdPartyHook? Platform => null;
 	public string? ProfileName => null;
 	public string? ProfileDisplay => null;

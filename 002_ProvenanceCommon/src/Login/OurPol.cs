@@ -38,8 +38,8 @@ internal sealed class OurPol
     private static bool End(ProcessStamp stamp, int graceMs, int afterMs, Func<ProcessStamp, bool> alsoIf)
     {
         var ending = stamp.EndIfStill(graceMs, afterMs, alsoIf);
-        // Every outcome except Kept puts the screen saver back, though only Ended returns true.
-        if (ending != ProcessStamp.Ending.Kept) ScreenSaver.PutBack();
+        // Every outcome except NotThat puts the screen saver back, though only Ended returns true.
+        if (ending != ProcessStamp.Ending.NotThat) ScreenSaver.PutBack();
         return ending == ProcessStamp.Ending.Ended;
     }
 }

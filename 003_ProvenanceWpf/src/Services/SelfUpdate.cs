@@ -1287,7 +1287,7 @@ public static partial class SelfUpdate
     {
         /// <summary>The live operations.</summary>
         public static readonly GameOps Real = new(s => s.IsRunning(), s => GameWindow.AskToClose(s.Pid),
-            s => s.EndIfStill(0, HardEndMs, null) == ProcessStamp.Ending.AlreadyEnded);
+            s => s.EndIfStill(0, HardEndMs, null) == ProcessStamp.Ending.Ended);
     }
 
     /// <summary>What starts Update.exe and what Provenance is started again with afterwards.</summary>

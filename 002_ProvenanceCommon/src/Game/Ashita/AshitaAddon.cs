@@ -21,8 +21,8 @@ public static partial class AshitaAddons
     public static IReadOnlyList<AshitaAddon> Scan(string ashitaDir, IReadOnlyDictionary<string, AddonDocs>? docs = null)
     {
         docs ??= AshitaDocs.Scan(ashitaDir);
-        return LuaAddonFolders.Walk(Path.Combine(ashitaDir, "addons"), FormerNames: true)
-            .Select(Folder => Read(Folder.Dir, Folder.Name, Folder.Main, docs))
+        return LuaAddonFolders.Walk(Path.Combine(ashitaDir, "addons"), skipDotted: true)
+            .Select(Folder => Read(Folder.Folder, Folder.Name, Folder.Script, docs))
             .OfType<AshitaAddon>()
             .OrderBy(a => a.Listing.Key, StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -77,12 +77,12 @@ public static partial class AshitaAddons
 
         return new AshitaAddon(
             new AddonListing(
-                Folder: name,
+                Key: name,
                 Name: Fields.GetValueOrDefault("name") ?? name,
                 Version: Fields.GetValueOrDefault("version"),
                 Author: Fields.GetValueOrDefault("author"),
                 Description: Fields.GetValueOrDefault("desc"),
-                Dir: dir)
+                Location: dir)
             {
                 // The addon's own readme first, else the docs folder's entry for it.
                 Docs = ReadmeFiles.Find(dir) ?? docs.GetValueOrDefault(name),

@@ -77,7 +77,7 @@ public sealed class AshitaIniFile
 	}
 
 	/// <summary>Ashita reads boot files with the PC's code page for non-Unicode programs.</summary>
-	internal static Encoding Ansi(int codePage) => Encoding.GetEncoding(codePage == 0 ? Provenance.Common.Win32.Kernel32.GetACP() : codePage);
+	internal static Encoding Ansi(int codePage = 0) => Encoding.GetEncoding(codePage == 0 ? Provenance.Common.Win32.Kernel32.GetACP() : codePage);
 
 	/// <summary>Whether <paramref name="text"/> would come back unchanged through this code page.</summary>
 	private static bool Fits(Encoding ansi, string text) => ansi.GetString(ansi.GetBytes(text)) == text;
@@ -277,7 +277,7 @@ public sealed class AshitaIniFile
 		return found;
 	}
 
-	public IReadOnlyList<(string Key, string Value)> Entries(string section)
+	public IReadOnlyList<(string Name, string Value)> Entries(string section)
 	{
 		var p = Scan();
 		var list = new List<(string, string)>();

@@ -196,7 +196,7 @@ public static class AddonSwitches
         try
         {
             // A blank configuration held only in memory; nothing is written.
-            new AshitaBootConfig(AshitaIniFile.FromText("", AshitaTextFile.LineBreakStyle.Windows)).SetPolPlugin(name, true);
+            new AshitaBootConfig(AshitaIniFile.FromText("")).SetPolPlugin(name, true);
             return true;
         }
         catch (ArgumentException)

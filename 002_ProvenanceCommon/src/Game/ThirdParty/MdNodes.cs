@@ -23,3 +23,31 @@ public sealed record MdLink(IReadOnlyList<MdInline> Inner, System.Uri Web) : MdI
 
 /// <summary>A hard line break - two trailing spaces or a backslash before the newline.</summary>
 public sealed record MdBreak : MdInline;
+
+/// <summary>A parsed readme: its blocks in order, and whether the text was cut short.</summary>
+/// <param name="Truncated">The text or the parser's budget ran out, so blocks after these were left out.</param>
+public sealed record MarkdownDoc(IReadOnlyList<MdBlock> Blocks, bool Truncated);
+
+/// <summary>One block of a page: a heading, a paragraph, code, a list, a quote, a rule or a table.</summary>
+public abstract record MdBlock;
+
+/// <summary>A heading of <paramref name="Level"/> one to six.</summary>
+public sealed record MdHeading(int Level, IReadOnlyList<MdInline> Text) : MdBlock;
+
+public sealed record MdParagraph(IReadOnlyList<MdInline> Text) : MdBlock;
+
+/// <summary>Fenced or indented code, its lines joined by newlines.</summary>
+public sealed record MdCode(string Text) : MdBlock;
+
+/// <summary>A list; each item is blocks of its own.</summary>
+/// <param name="Start">An ordered list's first number, or null for a bullet list.</param>
+public sealed record MdList(int? Start, IReadOnlyList<IReadOnlyList<MdBlock>> Items) : MdBlock;
+
+public sealed record MdQuote(IReadOnlyList<MdBlock> Blocks) : MdBlock;
+
+/// <summary>A thematic break.</summary>
+public sealed record MdRule : MdBlock;
+
+/// <summary>A pipe table: the header's cells, then each row's, every row as wide as the header.</summary>
+public sealed record MdTable(IReadOnlyList<IReadOnlyList<MdInline>> Header,
+    IReadOnlyList<IReadOnlyList<IReadOnlyList<MdInline>>> Rows) : MdBlock;

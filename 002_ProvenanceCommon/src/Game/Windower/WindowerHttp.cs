@@ -168,7 +168,7 @@ public sealed class WindowerHttp : IDisposable
 
     /// <summary>For answers that are read into memory rather than saved to a file.</summary>
     public async Task<(WindowerFetch Fetch, byte[]? Body)> GetBytesAsync(
-        Uri site, string url, DateTime? modified, CancellationToken ct)
+        Uri site, string url, DateTime? modified = null, CancellationToken ct = default)
     {
         // The bytes are copied out only on success, so a cut-off or oversized answer yields a null
         // body.

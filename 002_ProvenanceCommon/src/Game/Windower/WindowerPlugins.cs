@@ -144,7 +144,7 @@ public static class WindowerPlugins
     /// Only 32-bit x86 images that export both functions count.
     /// </summary>
     internal static bool IsPlugin(PeFile? pe) =>
-        pe != null && pe.Machine == PeFile.IMAGE_FILE_MACHINE_I386 && RequiredExports.All(pe.Exports.ContainsKey);
+        pe != null && pe.Machine == PeFile.MachineI386 && RequiredExports.All(pe.Exports.ContainsKey);
 
     /// <summary>
     /// Everything that's read from a file on disk about which plugin it is. </summary>

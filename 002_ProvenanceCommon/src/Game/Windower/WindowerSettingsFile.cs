@@ -118,7 +118,8 @@ public sealed class WindowerSettingsFile
         XDocument? doc;
         try
         {
-            XmlReaderSettings settings = TextFiles.XmlSettings(ignoreComments: true);
+            XmlReaderSettings settings = TextFiles.XmlSettings();
+            settings.IgnoreComments = true;
             using XmlReader reader = XmlReader.Create(s, settings);
             doc = XDocument.Load(reader);
         }

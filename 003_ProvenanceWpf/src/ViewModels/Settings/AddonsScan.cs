@@ -31,7 +31,7 @@ internal sealed record WindowerScan(
     {
         // A null tree means no Lua key loads. Matching ignores case and returns the tree's own
         // spelling, so "foo" may come back as "Foo".
-        if (kind == AddonKind.Lua)
+        if (kind == AddonKind.Addon)
             return Tree?.Addons.FirstOrDefault(a => string.Equals(a.Name, key, StringComparison.OrdinalIgnoreCase))?.Name;
         // Plugins outside the manifest never match. If several keys differ only in case, the first
         // in list order wins.

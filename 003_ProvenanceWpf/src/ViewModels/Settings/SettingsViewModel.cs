@@ -363,10 +363,10 @@ public partial class SettingsViewModel : ObservableObject, System.IDisposable
         catch (System.Exception e)
         {
             Serilog.Log.Error(e, "Large Address Aware change failed");
-            outcome = Provenance.Common.Game.LargeAddressAwareSwitch.Outcome.Failed;
+            outcome = Provenance.Common.Game.LargeAddressAwareSwitch.Outcome.NextStart;
         }
         // Turning it off didn't go through, so it's cleared at the start of the next launch.
-        if (outcome != Provenance.Common.Game.LargeAddressAwareSwitch.Outcome.Changed && !on)
+        if (outcome != Provenance.Common.Game.LargeAddressAwareSwitch.Outcome.Done && !on)
         {
             _settings.SaveChange(s => s.LargeAddressAwareClearAtStart = true);
         }
