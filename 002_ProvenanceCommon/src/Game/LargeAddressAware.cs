@@ -19,7 +19,7 @@ public static class LargeAddressAware
     /// The (without, with) hash pairs of the known viewer builds, one per distinct build.
     /// </summary>
     internal static readonly (string Without, string With)[] Known =
-        [.. ViewerBuild.Known.PolExes.Select(p => (p.NoFlag, p.Flag)).Distinct()];
+        [.. ViewerBuild.Known.PolExes.Select(p => (p.PolExe, p.PolExeLaa)).Distinct()];
     /// <summary>
     /// Bit 0x20 of the Characteristics byte located by PeFile, the PE large-address-aware flag.
     /// </summary>
