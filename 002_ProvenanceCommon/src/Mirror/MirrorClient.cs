@@ -109,11 +109,19 @@ public sealed class MirrorClient
             await using (var brotli = new BrotliStream(stored, CompressionMode.Decompress, leaveOpen: true))
             {
                 var buffer = new byte[81920];
-                for (int n; (n = await brotli.ReadAsync(buffer, ct)) > 0;)
+                try
                 {
-                    hash.AppendData(buffer, 0, n);
-                    await output.WriteAsync(buffer.AsMemory(0, n), ct);
-                    size += n;
+                    for (int n; (n = await brotli.ReadAsync(buffer, ct)) > 0;)
+                    {
+                        hash.AppendData(buffer, 0, n);
+                        await output.WriteAsync(buffer.AsMemory(0, n), ct);
+                        size += n;
+                    }
+                }
+                // The decoder reports bytes that aren't Brotli this way.
+                catch (InvalidOperationException e)
+                {
+                    throw new InvalidDataException($"mirror entry {entry.Path} doesn't decode: {e.Message}", e);
                 }
             }
             // Whatever the decoder left of the stored bytes is read too, so the body stands at the next
