@@ -13,8 +13,8 @@ internal sealed class TestMirror : IDisposable
     public static readonly DateTimeOffset Floor = new(2027, 1, 1, 0, 0, 0, TimeSpan.Zero);
     public readonly ECDsa Key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     public readonly Dictionary<string, byte[]> Store = new(StringComparer.Ordinal);
-    /// <summary>Every range asked for, as "key start-end".</summary>
-    public readonly List<string> Ranges = [];
+    /// <summary>Every key asked for, and every range, as "key start-end".</summary>
+    public readonly List<string> Gets = [], Ranges = [];
     public readonly string BaseUrl;
     private readonly HttpListener _listener = new();
 
@@ -70,16 +70,18 @@ internal sealed class TestMirror : IDisposable
             catch (Exception) { return; }
             var key = context.Request.Url!.AbsolutePath.TrimStart('/');
             var response = context.Response;
+            lock (Gets) Gets.Add(key);
             if (!Store.TryGetValue(key, out var body))
                 response.StatusCode = 404;
             else if (context.Request.Headers["Range"] is { } range)
             {
-                var bounds = range["bytes=".Length..].Split('-').Select(long.Parse).ToArray();
-                lock (Ranges) Ranges.Add($"{key} {bounds[0]}-{bounds[1]}");
-                var end = Math.Min(bounds[1], body.Length - 1);
+                var bounds = range["bytes=".Length..].Split('-');
+                lock (Ranges) Ranges.Add($"{key} {range["bytes=".Length..]}");
+                var start = long.Parse(bounds[0]);
+                var end = bounds[1].Length == 0 ? body.Length - 1 : Math.Min(long.Parse(bounds[1]), body.Length - 1);
                 response.StatusCode = 206;
-                response.Headers["Content-Range"] = $"bytes {bounds[0]}-{end}/{body.Length}";
-                body = body[(int)bounds[0]..(int)(end + 1)];
+                response.Headers["Content-Range"] = $"bytes {start}-{end}/{body.Length}";
+                body = body[(int)start..(int)(end + 1)];
             }
             try { await response.OutputStream.WriteAsync(body ?? []); response.Close(); }
             catch (Exception) { }
