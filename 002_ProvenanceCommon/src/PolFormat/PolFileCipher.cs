@@ -1,5 +1,5 @@
 using System.Buffers.Binary;
-using System.Numerics;
+using Provenance.Common.Hook;
 
 namespace Provenance.Common.PolFormat;
 
@@ -13,11 +13,12 @@ public sealed class PolFileCipher
     /// <summary>What a sealed file holds: its data, at its true length.</summary>
     public readonly record struct Plaintext(byte[] Data);
 
-    /// <summary>Blowfish's start values: the first 1042 words of pi's fraction in hex, 18 for P, then the four boxes.</summary>
-    private static readonly uint[] PiWords = Pi(18 + 1024);
-
-    private readonly uint[] _p = PiWords[..18];
-    private readonly uint[] _s = PiWords[18..];
+    /// <summary>
+    /// Blowfish's start values, pi's hex digits, as the Search cipher has them; a range copies them, so the key
+    /// schedule never changes the shared table.
+    /// </summary>
+    private readonly uint[] _p = SearchCipherTable.Words[..18];
+    private readonly uint[] _s = SearchCipherTable.Words[18..];
 
     /// <param name="key">The key, eight bytes for every file PlayOnline seals.</param>
     public PolFileCipher(byte[] key)
@@ -114,26 +115,5 @@ public sealed class PolFileCipher
         }
         left = r ^ _p[0];
         right = l ^ _p[1];
-    }
-
-    /// <summary>The first <paramref name="count"/> 32-bit words of pi's fraction, by Machin's formula
-    /// (pi = 16 atan 1/5 - 4 atan 1/239) in fixed point, with a word to spare for rounding.</summary>
-    private static uint[] Pi(int count)
-    {
-        var bits = 32 * (count + 1);
-        var one = BigInteger.One << bits;
-        var fraction = (16 * Atan(5, one) - 4 * Atan(239, one) - 3 * one) >> 32;
-        var words = new uint[count];
-        for (var i = 0; i < count; i++)
-            words[i] = (uint)((fraction >> (32 * (count - 1 - i))) & uint.MaxValue);
-        return words;
-
-        static BigInteger Atan(int x, BigInteger one)
-        {
-            BigInteger sum = 0, power = one / x;
-            for (var k = 0; !power.IsZero; k++, power /= x * x)
-                sum += (k % 2 == 0 ? power : -power) / (2 * k + 1);
-            return sum;
-        }
     }
 }
