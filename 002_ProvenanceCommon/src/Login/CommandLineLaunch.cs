@@ -70,7 +70,7 @@ public static class CommandLineLaunch
 		// The install can disappear between the screen that offered it and this looking at it.
 		if (target.Dir is null) return null;
 		if (platform == ThirdPartyHook.Ashita)
-			return new(AshitaBootFiles.Names(target.Dir).Select(n => (Folder: n.Folder, Name : n.Name)).ToList());
+			return new(AshitaBootFiles.Names(target.Dir).Select(n => (Folder: n.Item1, Name : n.Item2)).ToList());
 		var names = WindowerInstall.Profiles(target.Dir);
 		// DisplayName is given the whole list, so one profile's shown name can depend on the
 		// others.

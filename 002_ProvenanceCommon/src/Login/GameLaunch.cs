@@ -146,7 +146,7 @@ public sealed class GameLaunch
     /// <summary>
     ///     Ahead of the game's version poll, so it can't be mid-poll when the patch starts.
     /// </summary>
-    public Task<PlaySwitchState> PlaySwitchAsync(CancellationToken ct, bool fresh = false)
+    public Task<PlaySwitchState> PlaySwitchAsync(CancellationToken ct = default, bool fresh = false)
     {
         if (PlaySwitchSeam != null)
         {

@@ -382,6 +382,9 @@ public sealed partial class PolSession : IDisposable
 
     public event Action? PidChanged;
 
+    /// <summary>Whether this session holds a pol.exe, logged in or played: no pre-start then.</summary>
+    private bool SessionHeld() => Pid.HasValue;
+
     private void Watch(int pid)
     {
         lock (_games)

@@ -143,7 +143,7 @@ public sealed class Prestarter
         try
         {
             var (viewer, game, launcher) = _watcher.FindFiles();
-            if (game == null || !_gameIsInstalled() || SignedBuilds.Check(viewer) != SignedCheck.Ok) return null;
+            if (game == null || !_gameIsInstalled() || SignedBuilds.Check(viewer) != ViewerBuild.State.Supported) return null;
             if (ViewerQueue.QueuedWorkPending(viewer))
             {
                 Log.Information("Not pre-starting pol.exe: the PlayOnline Viewer has update work queued, the next login finishes it first");

@@ -6,8 +6,8 @@ namespace Provenance.Common.Login;
 /// <summary>Everything one "play" was asked for. Copied from the settings when a start begins,
 /// so a setting changed while the game starts can't redirect the command already in flight.</summary>
 public sealed partial record SessionOptions(
-  bool Lean,
-  string ThirdPartyHookProfile,
+  bool Lean = false,
+  string ThirdPartyHookProfile = null,
   int HomeSlot = 0,
   IReadOnlyDictionary<string, WindowerAddonList> WindowerLists = null,
   WindowerAddonList WindowerShared = null,

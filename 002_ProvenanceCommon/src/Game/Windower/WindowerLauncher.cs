@@ -555,7 +555,7 @@ public sealed class WindowerLauncher : IDisposable
     public string[] Arguments(string launchId)
     {
         _launchId = launchId;
-        return [ "--windower", HookDll, _setup.PolExe, WatcherProcess.HookDllPath ];
+        return [ "--windower", HookDll, _setup.PolExe, Watcher.HookDllPath ];
     }
     public void Dispose()
     {

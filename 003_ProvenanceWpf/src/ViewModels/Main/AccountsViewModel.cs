@@ -26,7 +26,7 @@ public partial class AccountsViewModel : ObservableObject
     private void LearnCharacters(string? profileId, PolSocialSnapshot snap)
     {
         if (profileId is null || Profiles.FirstOrDefault(p => p.Id == profileId) is not { } owner) return;
-        if (AutoLogin.Learn(owner, snap)) PersistProfileList();
+        if (Provenance.Common.Login.AutoLogin.Learn(owner, snap)) PersistProfileList();
     }
 
     public AccountsViewModel(IDialogs dialogs, ICredentialService credentials, ISettingsService settings, AvatarService avatars)
@@ -477,8 +477,8 @@ public partial class AccountsViewModel : ObservableObject
 
         var polEdit = AccountRules.SideEditOf(result.PolId, result.PolPassword);
         var seaEdit = AccountRules.SideEditOf(result.SeaId, result.SeaPassword);
-        var existingPol = polEdit == AccountRules.SideEdit.Kept ? _credentials.LoadPolAccount(p.Id) : null;
-        var existingSea = seaEdit == AccountRules.SideEdit.Kept ? _credentials.LoadSquareEnixAccount(p.Id) : null;
+        var existingPol = polEdit == AccountRules.SideEdit.Fill ? _credentials.LoadPolAccount(p.Id) : null;
+        var existingSea = seaEdit == AccountRules.SideEdit.Fill ? _credentials.LoadSquareEnixAccount(p.Id) : null;
         // A side whose kept details cannot be loaded cannot be filled in, so the dialog opens again with
         // every detail required and the typed IDs still shown.
         if (AccountRules.FillFailed(polEdit, existingPol, seaEdit, existingSea))
@@ -488,14 +488,14 @@ public partial class AccountsViewModel : ObservableObject
         // This must be computed before the saves and the OTP assignments below, which overwrite
         // what it compares against.
         var tried = earlier is not null && AccountRules.ChangesLogIn(result,
-            _credentials.ReadIds(p.Id), keptOtp: p.UseOtp, keptSource: p.OtpSource,
-            keptItem: p.OtpItem, keptAccount: p.OtpAccount);
+            _credentials.ReadIds(p.Id), useOtp: p.UseOtp, otpSource: p.OtpSource,
+            otpItem: p.OtpItem, otpAccount: p.OtpAccount);
         // A blank field keeps the saved value on that side.
-        if (polEdit != AccountRules.SideEdit.Untouched)
+        if (polEdit != AccountRules.SideEdit.Keep)
             _credentials.SavePolAccount(p.Id, new PolAccount(
                 result.PolId.Length > 0 ? result.PolId : existingPol!.PolId,
                 result.PolPassword.Length > 0 ? result.PolPassword : existingPol!.Password));
-        if (seaEdit != AccountRules.SideEdit.Untouched)
+        if (seaEdit != AccountRules.SideEdit.Keep)
             _credentials.SaveSquareEnixAccount(p.Id, new SquareEnixAccount(
                 result.SeaId.Length > 0 ? result.SeaId : existingSea!.Username,
                 result.SeaPassword.Length > 0 ? result.SeaPassword : existingSea!.Password));

@@ -77,7 +77,7 @@ internal static class AutoLoginAtOpen
         if (Provenance.Common.Login.PolSession.HeldByAnotherCopy(account.Id)) return;
         try
         {
-            pol.StartAhead(account.Id, new Provenance.Common.Login.SessionOptions(PassAddons: false));
+            pol.StartAhead(account.Id, new Provenance.Common.Login.SessionOptions());
         }
         catch (Exception ex)
         {

@@ -260,7 +260,7 @@ public partial class MainViewModel : ObservableObject
         }
         TrackTimeLeft(p.Patch);
         _progressLog.Write(p);
-        if (p.Kind is LaunchProgressKind.Failed or LaunchProgressKind.Denied)
+        if (p.Kind is LaunchProgressKind.Failed)
         {
             _elapsedTimer.Stop();
         }
@@ -383,8 +383,8 @@ public partial class MainViewModel : ObservableObject
             // A failure here is logged and never stops the login.
             switch (AccountCheckRules.Judge(code, _pol.LastRefusalReason))
             {
-                case AccountCheckVerdict.Success: _refused.Clear(polId); break;
-                case AccountCheckVerdict.WrongPassword: _refused.Add(polId); break;
+                case AccountCheckVerdict.Accepted: _refused.Clear(polId); break;
+                case AccountCheckVerdict.Refused: _refused.Add(polId); break;
                 case AccountCheckVerdict.Locked: _refused.MarkLocked(polId); break;
             }
         }
@@ -1024,7 +1024,7 @@ public partial class MainViewModel : ObservableObject
         var progress = new Progress<LaunchProgress>(p =>
         {
             OnProgress(p);
-            if (p.Kind is LaunchProgressKind.Failed or LaunchProgressKind.Denied) { lastFailure = p.Detail; }
+            if (p.Kind is LaunchProgressKind.Failed) { lastFailure = p.Detail; }
         });
         try
         {
@@ -1054,7 +1054,7 @@ public partial class MainViewModel : ObservableObject
                     loggedIn = true;
                     startAfter = !lean && Accounts.StartGameImmediately;
                 }
-                else if (Restarting is not null && !token.IsCancellationRequested && Restart.Judge(code, _pol.LastRefusalReason, lastFailure) == RestartEnd.Retry)
+                else if (Restarting is not null && !token.IsCancellationRequested && Restart.Judge(code, _pol.LastRefusalReason, lastFailure) == RestartEnd.TryAgain)
                 {
                     CanCancel = false;
                     await ReleaseHeldSessionAsync();
@@ -1067,7 +1067,7 @@ public partial class MainViewModel : ObservableObject
                     CanCancel = false;
                     Lean.Finish(commandLine is null);
                     await ReleaseHeldSessionAsync();
-                    if (Restarting is not null && Restart.Judge(code, _pol.LastRefusalReason, lastFailure) == RestartEnd.StopAccount)
+                    if (Restarting is not null && Restart.Judge(code, _pol.LastRefusalReason, lastFailure) == RestartEnd.GiveAndStop)
                     {
                         StopRestarts(profile.Id);
                     }

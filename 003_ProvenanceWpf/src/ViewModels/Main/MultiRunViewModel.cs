@@ -302,7 +302,7 @@ public partial class MultiRunViewModel : ObservableObject, Provenance.Common.Log
 			account.ProfileId, failure.Kind, failure.Text);
 		// Only these two kinds turn the account off; every other failure leaves it enabled for the
 		// next run.
-		if (failure.Kind is not (AccountFailureKind.CredentialsRefused or AccountFailureKind.BlockedByPatch)) return;
+		if (failure.Kind is not (AccountFailureKind.Credential or AccountFailureKind.AccountBlocked)) return;
 		// An account removed from the entries since the run started is left alone.
 		if (!_settings.Current.MultiAccounts.Any(e => e.ProfileId == account.ProfileId)) return;
 		_settings.SaveChange(s =>
@@ -312,7 +312,7 @@ public partial class MultiRunViewModel : ObservableObject, Provenance.Common.Log
 			if (entry is null) return;
 			entry.Enabled = false;
 			entry.Problem = failure.Text;
-			if (failure.Kind == AccountFailureKind.CredentialsRefused) entry.CredentialsRefused = true;
+			if (failure.Kind == AccountFailureKind.Credential) entry.CredentialsRefused = true;
 		});
 		Refresh();
 		_session.NoteRunChanged();
@@ -414,7 +414,7 @@ public partial class MultiRunViewModel : ObservableObject, Provenance.Common.Log
 			// A code entered after Stop is not used.
 			return ct.IsCancellationRequested ? null : code;
 		}
-		var claim = _launch.Claim(profile, Otp, before: null);
+		var claim = _launch.Claim(profile, Otp, claimed: null);
 		if (claim.InUse is { } inUse)
 			return new AccountFailure(AccountFailureKind.None, inUse);
 		// A cancelled one-time password prompt is this account's alone, unless the run
@@ -475,7 +475,7 @@ public partial class MultiRunViewModel : ObservableObject, Provenance.Common.Log
 		{
 			logIn = await _launch.LogInAsync(new LaunchLogin(
 				profile, pol, squareEnix, otp, _accounts.EnsureHomeSlot(profile), true, hookProfile, progress,
-				PromptHandleName: () =>
+				AskHandleName: () =>
 				{
 					// The handle prompt is the one place the run asks a question: the
 					// guard is paused while it is open and armed again once it is answered.
@@ -515,7 +515,7 @@ public partial class MultiRunViewModel : ObservableObject, Provenance.Common.Log
 		// Both switches off fails here, before any update. With only the patch switch on, the
 		// update still runs and the account fails at the PlayOn check after it.
 		if (playSwitch is { PlayOn: false, PatchOn: false })
-			return await FailHere(AccountFailureKind.GameClosed, PlaySwitch.Text(playSwitch));
+			return await FailHere(AccountFailureKind.CantPlay, PlaySwitch.Text(playSwitch));
 
 		// A game update, with its progress on the run's status line.
 		if (_launch.GameFolders() is not null)
@@ -553,7 +553,7 @@ public partial class MultiRunViewModel : ObservableObject, Provenance.Common.Log
 		}
 
 		if (!playSwitch.PlayOn)
-			return await FailHere(AccountFailureKind.GameClosed, PlaySwitch.Text(playSwitch));
+			return await FailHere(AccountFailureKind.CantPlay, PlaySwitch.Text(playSwitch));
 		if (token.IsCancellationRequested) return await StoppedHere();
 		await _launch.FinishWindowerUpdateAsync(s => SetRunStatus("Finishing Windower's update... " + step), token);
 		if (token.IsCancellationRequested) return await StoppedHere();
