@@ -38,6 +38,10 @@ public sealed class LaunchArgs
 	/// <summary>What is wrong with what was asked for on the command line; null where nothing is.</summary>
 	public string? Problem { get; }
 
+	/// <summary>Whether the command line asked for a log-in: a play request, or switches that couldn't be
+	/// used, which <see cref="Problem"/> names.</summary>
+	public bool FromCommandLine => Play is not null || Problem is not null;
+
 	/// <summary>The pid given after <see cref="RestartSwitch"/>, 0 where none could be read, and
 	/// null where the switch wasn't given.</summary>
 	public int? Restart { get; }

@@ -45,6 +45,14 @@ public class AppWindow : Window
             nameof(WideShadow), typeof(bool), typeof(AppWindow), new PropertyMetadata(false));
 
     /// <summary>
+    /// Every window derived from this one takes AppWindow's style in Themes/Generic.xaml.
+    /// </summary>
+    static AppWindow()
+    {
+        DefaultStyleKeyProperty.OverrideMetadata(typeof(AppWindow), new FrameworkPropertyMetadata(typeof(AppWindow)));
+    }
+
+    /// <summary>
     /// Set once the owner window has started closing.
     /// </summary>
     protected bool OwnerClosing { get; private set; }

@@ -342,7 +342,7 @@ public sealed class SvgIcon : Grid
 
         _disc.SetResourceReference(Shape.FillProperty, State switch
         {
-            IconState.Hover or IconState.Selected => "Btn.Fill.Hover",
+            IconState.Transition or IconState.Selected => "Btn.Fill.Hover",
             IconState.Active => "Btn.Icon.Active",
             _ => "Btn.Fill",
         });

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Win32;
 using Provenance.Common.Login;
 using Provenance.Common.Social;
-using Provenance.Wpf.Messages;
 using Provenance.Wpf.ViewModels.Chat;
 using Provenance.Wpf.ViewModels.Main;
 using Provenance.Wpf.Views.Chat;

@@ -15,7 +15,7 @@ internal static class DocsOpener
                 // ArgumentException, which isn't caught here.
                 Explorer.OpenLink(new(docs.Target));
                 break;
-            case AddonDocsKind.File:
+            case AddonDocsKind.Page:
                 Explorer.OpenFile(docs.Target);
                 break;
             default:

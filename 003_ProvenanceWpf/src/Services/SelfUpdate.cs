@@ -1277,6 +1277,8 @@ public static partial class SelfUpdate
     /// <summary>A failure found while bringing Provenance up to date, thrown so <see cref="Attempt"/> can offer trying again.</summary>
     internal sealed partial class UpdateProblem : Exception
     {
+        public UpdateProblem(Problem problem) : base(problem.Detail) => Problem = problem;
+
         /// <summary>The problem to show, including whether trying again is worth offering.</summary>
         public Problem Problem { get; }
     }

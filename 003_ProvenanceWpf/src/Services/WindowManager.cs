@@ -12,9 +12,6 @@ using Provenance.Wpf.Views.Social;
 
 namespace Provenance.Wpf.Services;
 
-/// <summary>The windows that can be closed by kind.</summary>
-public enum SecondWindow { Friends, Groups, ChatRooms, Profile }
-
 /// <summary>
 /// Owns the windows by kind rather than by which one the controller
 /// asked for: showing one that is already open brings it forward; asking

@@ -14,6 +14,75 @@ internal static class Dwmapi
     internal static extern int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
 }
 
+internal static class User32
+{
+    [DllImport("user32.dll")]
+    internal static extern short GetAsyncKeyState(int virtualKey);
+
+    [DllImport("user32.dll")]
+    internal static extern uint MapVirtualKeyW(uint code, uint mapType);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    internal static extern uint RegisterWindowMessageW(string name);
+
+    [DllImport("user32.dll")]
+    internal static extern nint SendMessageTimeoutW(nint hwnd, uint message, UIntPtr wParam, nint lParam, uint flags,
+        uint timeoutMs, out nint result);
+
+    [DllImport("user32.dll")]
+    internal static extern bool ChangeWindowMessageFilterEx(nint hwnd, uint message, uint action, nint changeInfo);
+
+    [DllImport("user32.dll")]
+    internal static extern nint MonitorFromWindow(nint hwnd, uint flags);
+
+    [DllImport("user32.dll")]
+    internal static extern nint MonitorFromPoint(POINT point, uint flags);
+
+    [DllImport("user32.dll")]
+    internal static extern bool GetMonitorInfo(nint monitor, ref MONITORINFO info);
+
+    [DllImport("user32.dll")]
+    internal static extern bool FlashWindowEx(ref FLASHWINFO info);
+
+    [DllImport("user32.dll")]
+    internal static extern bool DestroyIcon(nint icon);
+}
+
+/// <summary>
+/// FLASHWINFO's dwFlags.
+/// </summary>
+internal static class FlashBits
+{
+    internal const uint CAPTION = 1;
+    internal const uint TRAY = 2;
+    internal const uint TIMERNOFG = 12;
+}
+
+/// <summary>
+/// NOTIFYICONDATAW's uFlags.
+/// </summary>
+internal static class NIF
+{
+    internal const uint INFO = 0x10;
+}
+
+/// <summary>
+/// NOTIFYICONDATAW's dwInfoFlags.
+/// </summary>
+internal static class NIIF
+{
+    internal const uint USER = 4;
+    internal const uint LARGE_ICON = 0x20;
+}
+
+/// <summary>
+/// Shell_NotifyIconW's messages.
+/// </summary>
+internal static class NIM
+{
+    internal const uint MODIFY = 1;
+}
+
 internal static class Shell32
 {
     [DllImport("shell32.dll")]

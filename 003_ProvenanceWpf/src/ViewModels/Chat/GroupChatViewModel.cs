@@ -11,12 +11,6 @@ using Provenance.Wpf.Services;
 
 namespace Provenance.Wpf.ViewModels.Chat;
 
-/// <summary>One row of the chat log: a line said by someone else or by the player.</summary>
-public sealed record GroupChatLineItem(string Id, string Name, string Text, bool Me, DateTime When);
-
-/// <summary>One member row. <see cref="Flag"/> is "You" for the player's own character, or "" for everyone else.</summary>
-public sealed record GroupChatMemberItem(string Name, bool You, string Flag);
-
 /// <summary>
 /// The chat window for one group: joins its chat through the client hook, shows and logs the lines that arrive, sends the player's lines, and keeps unread counts per group. The window closes when it's exited, when the player leaves or is removed from the group, and when the game starts.
 /// </summary>

@@ -480,6 +480,3 @@ public sealed partial class AccountFormViewModel : ObservableObject
             : _savedAccount;
     }
 }
-
-/// <summary>Account dropdown row: a manager's id, but what's shown to the user is its own summary for the account.</summary>
-public sealed record AccountChoice(string Id, string Label);

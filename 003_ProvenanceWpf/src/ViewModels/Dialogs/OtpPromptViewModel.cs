@@ -23,10 +23,6 @@ internal sealed class LatestOnly {
     public void Cancel() => _last?.Cancel();
 }
 /// <summary>
-/// Where the two-factor prompt is at. <see cref="Typing"/> is where the player types the code by hand.
-/// </summary>
-public enum OtpStep { Typing, Fetching, Accepting, NeedsPassword, Problem, WaitingForNextCode, Installing }
-/// <summary>
 /// The two-factor prompt at sign-in. Holds where it's at rather than the window: finds the code or knows why it couldn't, and keeps the
 /// player's own attempt over one found later.
 /// </summary>

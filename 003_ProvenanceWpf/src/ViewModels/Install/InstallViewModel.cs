@@ -48,7 +48,7 @@ public partial class InstallViewModel : ObservableObject
     /// installed is dropped, which moves the ones after it down by one.
     /// </summary>
     private static readonly PolRegion[] RegionValues = new[]
-        { PolRegion.Eur, PolRegion.Usa, PolRegion.Jp }
+        { PolRegion.Europe, PolRegion.UnitedStates, PolRegion.Japan }
         .Where(r => GameInstaller.CanInstall(r)
                     && PolPaths.Supported(r)).ToArray();
 

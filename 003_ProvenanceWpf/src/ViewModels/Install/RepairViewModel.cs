@@ -235,7 +235,7 @@ public partial class RepairViewModel : ObservableObject
             try
             {
                 // With no region given, the US install and mirror folder are used.
-                var region = _region ?? PolRegion.US;
+                var region = _region ?? PolRegion.UnitedStates;
                 var mirrorRegion = MirrorLayout.RegionFolder(region);
                 var viewerDir = PolPaths.TryGetInstallFolder(region, GameProduct.Viewer);
                 var ffxiDir = PolPaths.TryGetInstallFolder(region, GameProduct.Game);

@@ -209,7 +209,7 @@ internal sealed class AccountCheck(IDialogs dialogs, PolSession session, GameLau
             AccountCheckVerdict.Cancelled => Back,
             AccountCheckVerdict.BadData => new(
                 new(false, failure ?? "PlayOnline didn't accept your login details. Check your PlayOnline ID, passwords and one-time password."), null),
-            AccountCheckVerdict.LockedOut => Offer(failure ?? PolAccountNotices.LogInRefused(-205, PolFormat.PolRegion.NorthAmerica)),
+            AccountCheckVerdict.LockedOut => Offer(failure ?? PolAccountNotices.LogInRefused(-205, PolFormat.PolRegion.UnitedStates)),
             _ => Offer(failure ?? $"Provenance couldn't log in to PlayOnline (code {result.Code})."),
         };
     }

@@ -66,6 +66,10 @@ internal sealed partial class LeanStartViewModel
 	internal bool Wanted
 		=> accounts.StartGameImmediately && Ready;
 
+	/// <summary>The lean start could happen: the game is installed and the account's login details are saved.</summary>
+	internal bool Ready
+		=> links.GameInstalled() && accounts.HasSavedCredentials;
+
 	/// <summary>The lean start is in progress.</summary>
 	internal bool Running
 		=> _lean;

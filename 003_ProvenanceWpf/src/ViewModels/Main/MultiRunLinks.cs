@@ -1,5 +1,3 @@
-using Provenance.Common.Localization;
-
 namespace Provenance.Wpf.ViewModels.Main;
 
 /// <summary>

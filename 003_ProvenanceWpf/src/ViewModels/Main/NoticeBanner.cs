@@ -8,7 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 /// The single notice above the home buttons, shown for a while or until the next thing to say.
 /// A notice that stays is kept until it is dismissed or replaced.
 /// </summary>
-public class NoticeBanner : ObservableObject
+public partial class NoticeBanner : ObservableObject
 {
     private DispatcherTimer? _timer;
 

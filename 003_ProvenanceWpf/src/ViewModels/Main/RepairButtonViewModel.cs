@@ -20,7 +20,7 @@ using Serilog;
 /// Whether the game is running or another copy holds the files is probed every five seconds while the
 /// window is shown.
 /// </summary>
-public class RepairButtonViewModel : ObservableObject
+public partial class RepairButtonViewModel : ObservableObject
 {
     internal const string GameRunningText = "FINAL FANTASY XI is running. Close it to repair the game files.";
 

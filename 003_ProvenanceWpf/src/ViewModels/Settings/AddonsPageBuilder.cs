@@ -266,7 +266,7 @@ internal static class AddonsPageBuilder
             if (!scan.AddonsXml.ContainsKey(l.Key) || scan.Tree?.Find(l.Key) is not { } t
                 || WindowerAddonTree.ReadmeLink(t, file.Branch) is not { } link) return l;
 
-            return l with { Docs = new(AddonDocsKind.Readme, link) };
+            return l with { Docs = new(AddonDocsKind.Link, link) };
         }
     }
 

@@ -349,7 +349,7 @@ public partial class HookSettings : ObservableObject, IProfileHost
     /// <summary>
     /// Any region other than US and Asia gets 2.
     /// </summary>
-    private int PlayOnlineLanguage => _settings.DetectedRegion switch { PolRegion.US => 1, PolRegion.Asia => 3, _ => 2 };
+    private int PlayOnlineLanguage => _settings.DetectedRegion switch { PolRegion.UnitedStates => 1, PolRegion.Japan => 3, _ => 2 };
 
     // Runs a profile change, reports a failure, rebuilds the lists keeping the name the change
     // returned, and saves. 'renamedFrom' is the old name after a rename.

@@ -29,7 +29,7 @@ public sealed partial class NoticeRow : ObservableObject
     public string Help { get; }
 
     /// <summary>One notice has no flash; its row shows no second switch.</summary>
-    public bool HasFlash => _kind != NoticeKind.Sent;
+    public bool HasFlash => _kind != NoticeKind.FriendOnline;
 
     /// <summary>Each switch's accessible name.</summary>
     public string ShowsName => Label + ", show a notice";

@@ -28,15 +28,15 @@ public sealed partial class NotificationSettings : ObservableObject
         [
             new NoticeRow(settings, NoticeKind.FriendOnline, "A friend comes online",
                 "A quiet notice. Not shown while you're in the game."),
-            new NoticeRow(settings, NoticeKind.NewMessage, "A new message",
+            new NoticeRow(settings, NoticeKind.Message, "A new message",
                 "When a friend sends you a message."),
             new NoticeRow(settings, NoticeKind.FriendRequest, "A friend request",
                 "When someone sends you a friend request."),
             new NoticeRow(settings, NoticeKind.GroupInvite, "A group invitation",
                 "When someone invites you to a friend group."),
-            new NoticeRow(settings, NoticeKind.Answers, "Answers and group changes",
+            new NoticeRow(settings, NoticeKind.Answer, "Answers and group changes",
                 "Replies to your requests and invitations, and group changes."),
-            new NoticeRow(settings, NoticeKind.GroupMessages, "New group chat lines",
+            new NoticeRow(settings, NoticeKind.GroupChat, "New group chat lines",
                 "Only while the group chat window isn't in front.")
         ];
     }

@@ -167,7 +167,7 @@ public partial class SettingsViewModel : ObservableObject, System.IDisposable
         var region = settings.DetectedRegion;
         RegionText = region switch
         {
-            PolRegion.NorthAmerica => "North America",
+            PolRegion.UnitedStates => "North America",
             PolRegion.Europe => "Europe",
             PolRegion.Japan => "Japan",
             _ => "No PlayOnline install found",

@@ -655,7 +655,7 @@ public sealed partial class EditProfileViewModel : ObservableObject, IDisposable
         if (!int.TryParse(result, out var code) || code >= 0) return " (" + result + ").";
         var number = -code;
         // 5440 is a refusal of the account that POL's error table doesn't cover.
-        var text = number == 5440 ? "PlayOnline said this account isn't allowed to make that change." : PolErrors.Text(number, PolRegion.English);
+        var text = number == 5440 ? "PlayOnline said this account isn't allowed to make that change." : PolErrors.Text(number, PolRegion.UnitedStates);
         // Table text holding a %d placeholder is left out, since nothing here fills it in.
         return text != null && !text.Contains("%d", StringComparison.Ordinal) ? $" (POL-{number:0000}). {text}" : $" (POL-{number:0000}).";
     }

@@ -12,4 +12,5 @@ public enum FriendSection
     Offline,
     RequestsSent,
     Others,
+    Favorites,
 }

@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Provenance.Common.PolFormat.ProfilePictureCatalog;
+using static Provenance.Common.PolFormat.ProfilePictureCatalog;
 
 
 namespace Provenance.Wpf.ViewModels.Social;

@@ -8,4 +8,5 @@ public enum SessionEnd
     Play,
     LogOut,
     Dropped,
+    Game,
 }

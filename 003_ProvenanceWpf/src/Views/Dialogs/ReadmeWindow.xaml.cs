@@ -3,7 +3,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Provenance.Common.Game.ThirdParty;
-using Provenance.Wpf.Common;
 using Provenance.Wpf.Controls;
 using Provenance.Wpf.Services;
 using Serilog;

@@ -49,7 +49,7 @@ public partial class GroupsWindow
 	private void OnInviteLanded(string who, int mid)
 	{
 		// Flashes only when the ChatPing setting allows it; "is true" also covers a missing model.
-		if (Vm?.Flashes(NoticeKind.ChatPing) is true) TaskbarFlash.StartIfBehind(this);
+		if (Vm?.Flashes(NoticeKind.GroupChat) is true) TaskbarFlash.StartIfBehind(this);
 	}
 
 	private void ReportVisible()
