@@ -175,6 +175,13 @@ public partial class HandlesViewModel : ObservableObject
 		Rebuild();
 	}
 
+	/// <summary>
+	/// Takes the snapshot and the session as they are now: handles are read-only while the game
+	/// runs.
+	/// </summary>
+	public void Refresh() => Update(_snapshot?.Invoke(), _session?.LoggedIn ?? false,
+		_session is { GameRunning: true } ? "You cannot manage handles whilst FINAL FANTASY XI is running." : null);
+
 	void Send(HandleChange op, Func<int, string, bool> write, string done)
 	{
 		// A follow-up left from an earlier change must not run on this one's result. Callers set
