@@ -40,11 +40,15 @@ public static class AdminLock
             name + ".lock");
     }
 
+    /// <summary>Stands in for the Windows user's SID, for tests on a machine without one.</summary>
+    internal static string? UserForTest { get; set; }
+
     /// <summary>
     /// The name of a lock the current Windows user alone shares.
     /// </summary>
     public static string PerUser(string name)
     {
+        if (UserForTest is { } user) return name + "-" + user;
         using var identity = WindowsIdentity.GetCurrent();
         var sid = identity.User?.Value ?? throw new InvalidOperationException("The current Windows user has no SID.");
         // For example, PerUser("settings") gives "settings-" followed by the user's SID, so each
