@@ -1277,6 +1277,8 @@ public static partial class SelfUpdate
     /// <summary>A failure found while bringing Provenance up to date, thrown so <see cref="Attempt"/> can offer trying again.</summary>
     internal sealed partial class UpdateProblem : Exception
     {
+        public UpdateProblem(Problem problem) : base(problem.Detail) => Problem = problem;
+
         /// <summary>The problem to show, including whether trying again is worth offering.</summary>
         public Problem Problem { get; }
     }
@@ -1287,7 +1289,7 @@ public static partial class SelfUpdate
     {
         /// <summary>The live operations.</summary>
         public static readonly GameOps Real = new(s => s.IsRunning(), s => GameWindow.AskToClose(s.Pid),
-            s => s.EndIfStill(0, HardEndMs, null) == ProcessStamp.Ending.AlreadyEnded);
+            s => s.EndIfStill(0, HardEndMs, null) == ProcessStamp.Ending.Ended);
     }
 
     /// <summary>What starts Update.exe and what Provenance is started again with afterwards.</summary>

@@ -167,7 +167,7 @@ public partial class SettingsViewModel : ObservableObject, System.IDisposable
         var region = settings.DetectedRegion;
         RegionText = region switch
         {
-            PolRegion.NorthAmerica => "North America",
+            PolRegion.UnitedStates => "North America",
             PolRegion.Europe => "Europe",
             PolRegion.Japan => "Japan",
             _ => "No PlayOnline install found",
@@ -363,10 +363,10 @@ public partial class SettingsViewModel : ObservableObject, System.IDisposable
         catch (System.Exception e)
         {
             Serilog.Log.Error(e, "Large Address Aware change failed");
-            outcome = Provenance.Common.Game.LargeAddressAwareSwitch.Outcome.Failed;
+            outcome = Provenance.Common.Game.LargeAddressAwareSwitch.Outcome.NextStart;
         }
         // Turning it off didn't go through, so it's cleared at the start of the next launch.
-        if (outcome != Provenance.Common.Game.LargeAddressAwareSwitch.Outcome.Changed && !on)
+        if (outcome != Provenance.Common.Game.LargeAddressAwareSwitch.Outcome.Done && !on)
         {
             _settings.SaveChange(s => s.LargeAddressAwareClearAtStart = true);
         }
