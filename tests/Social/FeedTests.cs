@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using Provenance.Common.Feeds;
 using Provenance.Common.PolFormat;
+using Provenance.Common.Settings;
 
 namespace Provenance.Tests.Social;
 
@@ -73,6 +74,29 @@ public class FeedTests : IDisposable
           "summary": "Servers down…", "category": "maintenance", "badge": "outage"},
           {"title": "Later", "url": "u", "category": "something new"}]}
         """;
+
+    [Fact]
+    public async Task NewsAndWorldStatusLoadFromTheWorkerTheSettingsName()
+    {
+        var settings = new SettingsService(Path.Combine(_dir, "settings.json"));
+        settings.Current.FeedWorker = _http.Url;
+        settings.Current.FeedRegion = "jp";
+        _http.Answer = r => (200, r.Url!.AbsolutePath == "/worlds/jp.json" ? """{"worlds": [{"name": "Asura"}]}""" : News, null);
+        var feeds = new FeedService(settings);
+        var moved = 0;
+        feeds.RegionChanged += (_, _) => moved++;
+
+        var (news, status) = await feeds.LoadAsync();
+        var worlds = await feeds.LoadWorldsAsync();
+        feeds.NotifyRegionSettingChanged();
+        settings.Current.FeedRegion = "eu";
+        feeds.NotifyRegionSettingChanged();
+
+        Assert.Equal((PolRegion.Japan, FeedKind.News, 2, FeedKind.Status), (news.Region, news.Kind, news.Items.Count, status.Kind));
+        Assert.Equal("unknown", Assert.Single(worlds.Items).Status);
+        Assert.Equal(["/feeds/jp/news.json ", "/feeds/jp/status.json ", "/worlds/jp.json "], _http.Asked.Order());
+        Assert.Equal(1, moved);
+    }
 
     [Fact]
     public async Task NewsIsReadFromTheWorkerAndAskedAgainByItsETag()
