@@ -390,7 +390,7 @@ public partial class InstallViewModel : ObservableObject
             {
                 warnings = await _installer.RunInstallAsync(root, InstallFolder,
                     Path.Combine(work, "logs"), _region, InstallStepProgress(),
-                    ct, enableBios: false);
+                    ct, payloadInPlace: false);
                 FfxiSettings.WriteFirstStartSettings(_region);
             }
 
@@ -568,7 +568,7 @@ public partial class InstallViewModel : ObservableObject
         // GameFilesLock.Lock blocks, so it runs off the UI thread, and ct ends the wait. The
         // caller owns the returned handle and releases the lock by disposing it.
         return await Task.Run(() =>
-            GameFilesLock.Lock(GameFilesLock.Job.Update, ct, waiting), ct);
+            GameFilesLock.Lock(GameFilesLock.Job.Install, ct, waiting), ct);
     }
 
     /// <summary>
@@ -633,7 +633,7 @@ public partial class InstallViewModel : ObservableObject
             {
                 warnings = await _installer.RunInstallAsync(staged, InstallFolder,
                     Path.Combine(work, "logs"), _region, InstallStepProgress(), ct,
-                    enableBios: false);
+                    payloadInPlace: true);
                 FfxiSettings.WriteFirstStartSettings(_region);
             }
         }

@@ -297,7 +297,7 @@ public partial class RepairViewModel : ObservableObject
                     Meter.Update(done, total, total > 0 ? (double)done / total : 1, downloading, true);
                 });
                 // Runs under the game files lock, so nothing else touches the files meanwhile.
-                var outcome = await Task.Run(() => GameFilesLock.Locked(GameFilesLock.Job.Repairing, ct, waiting, () =>
+                var outcome = await Task.Run(() => GameFilesLock.Locked(GameFilesLock.Job.Repair, ct, waiting, () =>
                 {
                     // The lock body runs on a pool thread, so window changes go through _ui.Run.
                     _ui.Run(() => Status = CheckingText);

@@ -530,7 +530,7 @@ public partial class MultiRunViewModel : ObservableObject, Provenance.Common.Log
 				_ui.Post(() =>
 				{
 					if (p.Fraction >= 0) left.Update(p.Fraction, p.Phase);
-					var sep = p.Phase == PatchPhase.Downloading ? "" : ". " + p.Text.TrimEnd('.');
+					var sep = p.Phase == PatchPhase.Download ? "" : ". " + p.Text.TrimEnd('.');
 					// With no time left text the line ends in a full stop, as "Updating FINAL
 					// FANTASY XI (2 of 3)."; a time left text already ending in "..." gets no
 					// extra stop.
