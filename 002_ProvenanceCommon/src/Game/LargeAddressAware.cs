@@ -252,5 +252,7 @@ public static class LargeAddressAware
         InUse,
         Denied,
         Failed,
+        /// <summary>The viewer is a build the bit can't be applied to.</summary>
+        Unsupported,
     }
 }
