@@ -57,26 +57,48 @@ public class PolFormatTests : IDisposable
         Assert.Null(PolOptionFile.Decrypt([1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16]));
     }
 
-    [Fact]
-    public void TheStringTableUnpacksItsRecords()
+    /// <summary>A StringTable.bin of the given records, every byte packed as a literal: a 0 flag, then its eight bits, low bit first.</summary>
+    private void WriteStringTable(params (int Code, string Text)[] records)
     {
         var raw = new List<byte>(new byte[16]);
-        foreach (var (code, text) in new[] { (0x7011, "Notice"), (0x7012, "Agreement") })
+        foreach (var (code, text) in records)
         {
             var body = Encoding.Unicode.GetBytes(text + "\0");
             raw.AddRange(BitConverter.GetBytes((ushort)(4 + body.Length)));
             raw.AddRange(BitConverter.GetBytes((ushort)code));
             raw.AddRange(body);
         }
-        // Every byte as a literal: a 0 flag, then its eight bits, low bit first.
         var bits = new BitArray(raw.SelectMany(b => new[] { false }.Concat(Enumerable.Range(0, 8).Select(i => (b >> i & 1) == 1))).ToArray());
         var packed = new byte[(bits.Length + 7) / 8];
         bits.CopyTo(packed, 0);
         Write("data/common/StringTable.bin", [.. "PEX\0"u8, .. BitConverter.GetBytes(raw.Count), .. new byte[8], .. packed]);
+    }
+
+    [Fact]
+    public void TheStringTableUnpacksItsRecords()
+    {
+        WriteStringTable((0x7011, "Notice"), (0x7012, "Agreement"));
 
         var table = PolStringTable.Load(_dir)!;
         Assert.Equal("Agreement", table[PolStringTable.AgreementText]);
         Assert.Equal("Notice", table[PolStringTable.AgreementNotice]);
+    }
+
+    [Fact]
+    public void TheViewersTextAndWordFilterAreReadFromItsFolder()
+    {
+        WriteStringTable((0x7011, "Notice"), (0x7012, ""));
+        Write("data/common/ngword.txt", Encoding.UTF8.GetBytes("darn\n"));
+        var settings = new Provenance.Common.Settings.SettingsService(Path.Combine(_dir, "settings.json"));
+        settings.SetDetectedRegion(PolRegion.UnitedStates);
+        settings.Current.ChatLanguageFilter = true;
+        var viewer = new ViewerResources(settings, _ => _dir);
+
+        Assert.Equal("Notice", viewer.Text(PolStringTable.AgreementNotice, "fallback"));
+        Assert.Equal("fallback", viewer.Text(PolStringTable.AgreementText, "fallback"));
+        Assert.Equal("oh **** it, ****", viewer.Filtered("oh DaRn it, darn"));
+        settings.Current.ChatLanguageFilter = false;
+        Assert.Equal("oh darn it", viewer.Filtered("oh darn it"));
     }
 
     [Fact]

@@ -4,8 +4,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using Provenance.Common.Mirror;
 using Provenance.Common.Patcher;
 using Provenance.Common.PolFormat;
+using Provenance.Common.Progress;
+using Provenance.Common.Security;
+using Provenance.Common.Settings;
 
 namespace Provenance.Tests.Patch;
 
@@ -16,7 +20,10 @@ internal sealed class TestPatchServer : IDisposable, IPatchConnector
     public string Version = "";
     public byte[] FileList = [];
     public readonly Dictionary<string, byte[]> Files = new();
-    public int Connections;
+    /// <summary>Every request's command, in the order they came.</summary>
+    public readonly List<int> Commands = [];
+    /// <summary>The files parts were asked of.</summary>
+    public readonly List<string> Parts = [];
 
     public TestPatchServer()
     {
@@ -28,7 +35,6 @@ internal sealed class TestPatchServer : IDisposable, IPatchConnector
                 TcpClient client;
                 try { client = await _listener.AcceptTcpClientAsync(); }
                 catch (Exception) { return; }
-                Interlocked.Increment(ref Connections);
                 _ = Task.Run(() => Serve(client));
             }
         });
@@ -67,6 +73,7 @@ internal sealed class TestPatchServer : IDisposable, IPatchConnector
                 var request = new byte[BinaryPrimitives.ReadInt32LittleEndian(head)];
                 head.CopyTo(request, 0);
                 await s.ReadExactlyAsync(request.AsMemory(4));
+                lock (Commands) Commands.Add(BinaryPrimitives.ReadInt32LittleEndian(request.AsSpan(12)));
                 await s.WriteAsync(BinaryPrimitives.ReadInt32LittleEndian(request.AsSpan(12)) switch
                 {
                     PatchProtocol.Version => Reply(PatchProtocol.VersionData, [.. new byte[72], .. BitConverter.GetBytes(Version.Length), .. Encoding.Latin1.GetBytes(Version)]),
@@ -83,6 +90,7 @@ internal sealed class TestPatchServer : IDisposable, IPatchConnector
         var offset = (int)BinaryPrimitives.ReadUInt32LittleEndian(request.AsSpan(16));
         var length = BinaryPrimitives.ReadInt32LittleEndian(request.AsSpan(20));
         var name = Encoding.Latin1.GetString(request, 36, BinaryPrimitives.ReadInt32LittleEndian(request.AsSpan(32)) - 1);
+        lock (Parts) if (!Parts.Contains(name)) Parts.Add(name);
         return Reply(PatchProtocol.RangeData, [.. new byte[4], .. BitConverter.GetBytes(length), .. new byte[4], .. Files[name].AsSpan(offset, length)]);
     }
 
@@ -104,11 +112,14 @@ internal sealed class TestPatchServer : IDisposable, IPatchConnector
 public class UpdateTests : IDisposable
 {
     private readonly TestPatchServer _server = new();
+    private readonly TestMirror _mirror = new();
     private readonly string _dir = Directory.CreateTempSubdirectory("prov-update").FullName;
 
     public void Dispose()
     {
+        AdminLock.Dir = null;
         _server.Dispose();
+        _mirror.Dispose();
         Directory.Delete(_dir, true);
     }
 
@@ -136,7 +147,7 @@ public class UpdateTests : IDisposable
 
         var check = updater.Check(default);
         Assert.False(check.UpToDate);
-        var result = updater.Run(new Common.Progress.InlineProgress<PatchProgress>(p => phases.Add(p.Phase)), default, () => changed++, check);
+        var result = updater.Run(new InlineProgress<PatchProgress>(p => phases.Add(p.Phase)), default, () => changed++, check);
 
         Assert.Equal(PatchResult.Updated, result);
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(_dir, "new.dat")));
@@ -184,5 +195,101 @@ public class UpdateTests : IDisposable
 
         Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(Path.Combine(_dir, ViewerQueue.LiveFolder, "polcore.dll")));
         Assert.False(ViewerQueue.QueuedWorkPending(_dir));
+    }
+
+    [Fact]
+    public void AnUpdateComesFromTheMirrorFirstAndFromPlayOnlineForWhatItCouldNotHave()
+    {
+        var files = new Dictionary<string, byte[]> { ["a.dat"] = RandomNumberGenerator.GetBytes(4000), ["b.dat"] = [5, 6, 7] };
+        _server.Version = "30";
+        _server.FileList = TestPatchServer.Pack(Serve("a.dat", files["a.dat"], "30") + Serve("b.dat", files["b.dat"], "30") + "end\n");
+        var index = _mirror.Publish("us", "ffxi", "30", files);
+        var changed = 0;
+
+        var result = GameUpdate.Run(Ffxi(), PolRegion.UnitedStates, null, () => changed++, default,
+            connector: _server, client: _mirror.Client());
+
+        Assert.Equal(PatchResult.Updated, result);
+        Assert.Equal(files["a.dat"], File.ReadAllBytes(Path.Combine(_dir, "a.dat")));
+        Assert.Equal("30", PatchVer.Read(Ffxi()));
+        Assert.Equal(new[] { PatchProtocol.Version }, _server.Commands);
+
+        // The mirror's copy of a.dat is damaged: only a.dat comes from PlayOnline.
+        File.Delete(Path.Combine(_dir, "a.dat"));
+        PatchVer.Drop(_dir);
+        var pack = MirrorLayout.PackKey("us", index.Packs![0].Sha256);
+        _mirror.Store[pack] = [.. _mirror.Store[pack].Select((b, i) => i < index.Files[0].CompressedSize ? (byte)~b : b)];
+        MirrorDownloads.RoundWait = TimeSpan.Zero;
+
+        result = GameUpdate.Run(Ffxi(), PolRegion.UnitedStates, null, () => changed++, default,
+            connector: _server, client: _mirror.Client());
+
+        Assert.Equal(PatchResult.Updated, result);
+        Assert.Equal(files["a.dat"], File.ReadAllBytes(Path.Combine(_dir, "a.dat")));
+        Assert.Equal(new[] { "a.dat.slc" }, _server.Parts);
+        Assert.Equal("30", PatchVer.Read(Ffxi()));
+        Assert.Equal(2, changed);
+    }
+
+    [Fact]
+    public void TheMirrorAnswersTheVersionCheckWhenItAdvertisesWhatIsInstalled()
+    {
+        PatchVer.Write(Ffxi(), "30");
+        _mirror.Point("us", TestMirror.Floor.AddDays(1), ("ffxi", "30"));
+        var mirror = new MirrorCheck((folder, ct) => _mirror.Client().GetPointerAsync(folder, ct));
+
+        var check = mirror.Check(new PolUpdater(Ffxi()) { Connector = _server }, default);
+
+        Assert.True(check.UpToDate && check.FromMirror);
+        Assert.Empty(_server.Commands);
+        // Another installed version is PlayOnline's to judge.
+        _server.Version = "31";
+        PatchVer.Write(Ffxi(), "29");
+        Assert.Equal("31", mirror.Check(new PolUpdater(Ffxi()) { Connector = _server }, default).Server);
+    }
+
+    [Fact]
+    public void AtOpenTheRegionsPointerIsFetchedOnce()
+    {
+        var settings = new SettingsService(Path.Combine(_dir, "settings.json"));
+        settings.SetDetectedRegion(PolRegion.Europe);
+        _mirror.Point("eu", TestMirror.Floor.AddDays(1), ("viewer", "7"));
+        var shared = MirrorClient.Shared;
+        MirrorClient.Shared = _mirror.Client();
+        try
+        {
+            MirrorCheck.StartAtOpen(settings);
+            var product = PatchProduct.Viewer(_dir, PolRegion.Europe);
+            Assert.True(SpinWait.SpinUntil(() => _mirror.Gets.Count > 0, 5000));
+            Assert.True(MirrorCheck.Shared.Answer(product, "7", default)!.UpToDate);
+            Assert.Null(MirrorCheck.Shared.Answer(product, "6", default));
+            Assert.Single(_mirror.Gets);
+        }
+        finally { MirrorClient.Shared = shared; }
+    }
+
+    [Fact]
+    public void TheViewerUpdatePutsQueuedWorkInPlaceBeforeAndAfter()
+    {
+        AdminLock.Dir = _dir;
+        var live = Directory.CreateDirectory(Path.Combine(_dir, ViewerQueue.LiveFolder)).FullName;
+        var staged = Directory.CreateDirectory(Path.Combine(_dir, ViewerQueue.BootCopyFolder)).FullName;
+        File.WriteAllBytes(Path.Combine(staged, "app.dll"), [1]);
+        var freed = 0;
+        bool? idle = null;
+
+        var result = PolUpdates.UpdateViewer(_dir, null, () => freed++, default, i => idle = i, beforeChange =>
+        {
+            Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(Path.Combine(live, "app.dll")));
+            beforeChange();
+            File.WriteAllBytes(Path.Combine(staged, "polcore.dll"), [2]);
+            return PatchResult.UpdatedQueued;
+        });
+
+        Assert.Equal(PatchResult.UpdatedQueued, result);
+        Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(Path.Combine(live, "polcore.dll")));
+        Assert.False(idle);
+        Assert.Equal(3, freed);
+        Assert.Null(GameFilesLock.Holder());
     }
 }
