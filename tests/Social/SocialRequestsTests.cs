@@ -166,11 +166,15 @@ public class SocialRequestsTests : HookFolderTests
     }
 
     [Fact]
-    public void AProfilePictureIsPicked()
+    public void AProfilePictureIsPickedFromTheCatalogue()
     {
-        Assert.True(SocialRequests.SetProfilePicture(Pid, 17, "c1"));
+        var catalog = Provenance.Common.PolFormat.ProfilePictureCatalog.Parse(
+            "Animals\tani\t2\nSecret\tsec\t4", "1\tani\t-\t2\tCat\tAl\n0\tani\t-\t\tDog\n1\tani\t-\t\tOwl", region: 1, _ => true);
+        var owl = catalog.ProfilePictures.Single(p => p.Name == "Owl");
 
-        Assert.Equal("17\nc1", Request("pic"));
+        Assert.Equal(["Animals"], catalog.Categories.Select(c => c.Name));
+        Assert.True(SocialRequests.SetProfilePicture(Pid, owl.Id, "c1"));
+        Assert.Equal($"{owl.Id}\nc1", Request("pic"));
     }
 
     [Fact]

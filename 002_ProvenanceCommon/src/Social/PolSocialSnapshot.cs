@@ -9,7 +9,7 @@ public sealed record PolSocialSnapshot(PolStatus MyStatus, string MyHandle, int 
     string FfxiService = "active", int Notice = 0, string Presence = "")
 {
     /// <summary>
-    /// Appear-offline, no handle, picture id -1, no friends or messages, and every init property at
+    /// Appear-offline, no handle, picture id -1, no friends or messages, and every other property at
     /// its default.
     /// </summary>
     public static readonly PolSocialSnapshot Empty = new(PolStatus.AppearOffline, "", -1,
