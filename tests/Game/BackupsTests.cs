@@ -62,4 +62,22 @@ public class BackupsTests : IDisposable
         Assert.False(GameSettingsBackup.IsEntry("USER/notHex/keys.dat"));
         Assert.False(GameSettingsBackup.IsEntry("user/tig.dat"));
     }
+
+    [Fact]
+    public void AFileIsTakenWholeOnlyWhereItWasFoundAndNotThroughALink()
+    {
+        var user = Directory.CreateDirectory(Path.Combine(_dir, "USER")).FullName;
+        File.WriteAllBytes(Path.Combine(user, "tig.dat"), [1, 2, 3]);
+        File.WriteAllBytes(Path.Combine(user, "empty.dat"), []);
+        File.CreateSymbolicLink(Path.Combine(user, "link.dat"), Path.Combine(user, "tig.dat"));
+
+        using (BackupReader.OpenChecked(Path.Combine(user, "tig.dat"), user, false, out var stat))
+            Assert.Equal(3, stat.Size);
+        var found = new BackupReader.Found("USER/tig.dat", Path.Combine(user, "tig.dat"), user, true, default);
+        Assert.Equal([1, 2, 3], BackupReader.ReadSteady(found)!.Data);
+        Assert.Null(BackupReader.ReadSteady(found with { Path = Path.Combine(user, "empty.dat") }));
+        Assert.Empty(BackupReader.ReadSteady(found with { Path = Path.Combine(user, "empty.dat"), ZeroIsTorn = false })!.Data);
+        Assert.Throws<IOException>(() => BackupReader.ReadSteady(found with { Path = Path.Combine(user, "link.dat") }));
+        Assert.Throws<IOException>(() => BackupReader.ReadSteady(found with { Folder = _dir }));
+    }
 }
