@@ -231,7 +231,7 @@ public sealed class LaunchCredentials
     {
         // Recorded so CleanupOneShots can remove it when the hook never reads it.
         var key = Key(kind);
-        Wrapped.Save(key, user, secret, sessionOnly: true);
+        Wrapped.Save(key, user, secret, oneShot: true);
         keys.Add(key);
         return Target(key);
     }
@@ -282,7 +282,7 @@ public sealed class LaunchCredentials
 
     /// <summary>Saves the handle name the launch created, for the hook to claim if PlayOnline asks for one.</summary>
     internal void SaveHandle(string name) =>
-        Wrapped.Save(Key(HandleKind), "handle", string.IsNullOrWhiteSpace(name) ? "" : name.Trim(), sessionOnly: true);
+        Wrapped.Save(Key(HandleKind), "handle", string.IsNullOrWhiteSpace(name) ? "" : name.Trim(), oneShot: true);
 
     /// <summary>Removes every entry this launch has written so far, for when the hook did not take them in time.</summary>
     internal void CleanupOneShots(List<string> keys)
@@ -309,7 +309,7 @@ public sealed class LaunchCredentials
         try
         {
             // The token goes in the user-name field.
-            Wrapped.Save(ChatKey(id), token, password, sessionOnly: true);
+            Wrapped.Save(ChatKey(id), token, password, oneShot: true);
             return true;
         }
         catch (Exception e)
@@ -333,7 +333,7 @@ public sealed class LaunchCredentials
 
     /// <summary>Authorizes the hook to click Play once, for this launch only.</summary>
     internal void SavePlay() =>
-        Wrapped.Save(Key(PlayKind), "play", "go", sessionOnly: true);
+        Wrapped.Save(Key(PlayKind), "play", "go", oneShot: true);
 
     /// <summary>Removes the Play entry, since the hook never opened it (the game was never started).</summary>
     internal void DeletePlay()
