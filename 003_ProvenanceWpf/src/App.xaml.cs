@@ -104,7 +104,7 @@ public partial class App : Application
         {
             string? restartWhy = null;
             restart = RestartStart.Resolve(settings.Current, pid,
-                SessionRecords.GameRunningFor, DateTime.UtcNow, ref restartWhy);
+                SessionRecords.GameRunningFor, DateTime.UtcNow, out restartWhy);
             // A restart that resolves is still dropped when the game isn't installed or setup is
             // pending.
             if (restart != null && MainViewModel.CommandLineNotReady(
@@ -131,7 +131,7 @@ public partial class App : Application
         {
             var problem = args.Problem;
             if (args.Play is { } play)
-                commandLine = CommandLineLaunch.Resolve(settings.Current, play, ref problem);
+                commandLine = CommandLineLaunch.Resolve(settings.Current, play, out problem);
             if (commandLine != null)
                 problem = MainViewModel.CommandLineNotReady(
                     MainViewModel.GameInstalledIn(settings.DetectedRegion),

@@ -145,7 +145,7 @@ public static partial class SelfUpdate
         if (InstalledCopy)
         {
             return RunAsync(args, noAutoLogin, Open, WindowManager.ShowUpdate,
-                text => StartupErrors.Show("Provenance", text, shutDown: false));
+                text => StartupErrors.Show("Provenance", text, offerLogs: false));
         }
 
         Log.Information("Not an installed copy, so no update check");

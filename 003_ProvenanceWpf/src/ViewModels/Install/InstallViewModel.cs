@@ -390,7 +390,7 @@ public partial class InstallViewModel : ObservableObject
             {
                 warnings = await _installer.RunInstallAsync(root, InstallFolder,
                     Path.Combine(work, "logs"), _region, InstallStepProgress(),
-                    ct, enableBios: false);
+                    ct);
                 FfxiSettings.WriteFirstStartSettings(_region);
             }
 
@@ -632,8 +632,7 @@ public partial class InstallViewModel : ObservableObject
             using (await UpdateLockAsync(ct))
             {
                 warnings = await _installer.RunInstallAsync(staged, InstallFolder,
-                    Path.Combine(work, "logs"), _region, InstallStepProgress(), ct,
-                    enableBios: false);
+                    Path.Combine(work, "logs"), _region, InstallStepProgress(), ct);
                 FfxiSettings.WriteFirstStartSettings(_region);
             }
         }

@@ -127,7 +127,7 @@ internal sealed class AccountCheck(IDialogs dialogs, PolSession session, GameLau
         string? failure = null;
         var progress = new InlineProgress<LaunchProgress>(p =>
         {
-            if (p.Kind is LaunchProgressKind.Failed or LaunchProgressKind.Timeout)
+            if (p.Kind is LaunchProgressKind.Failed or LaunchProgressKind.Stopped)
             {
                 failure = p.Detail;
             }
@@ -188,11 +188,11 @@ internal sealed class AccountCheck(IDialogs dialogs, PolSession session, GameLau
         {
             refused.Clear(typed.PolId);
         }
-        else if (verdict == AccountCheckVerdict.BadData)
+        else if (verdict == AccountCheckVerdict.Refused)
         {
             refused.Add(typed.PolId);
         }
-        else if (verdict == AccountCheckVerdict.LockedOut)
+        else if (verdict == AccountCheckVerdict.Locked)
         {
             refused.MarkLocked(typed.PolId);
         }
@@ -207,9 +207,9 @@ internal sealed class AccountCheck(IDialogs dialogs, PolSession session, GameLau
         {
             AccountCheckVerdict.Accepted => new(new(true), snap),
             AccountCheckVerdict.Cancelled => Back,
-            AccountCheckVerdict.BadData => new(
+            AccountCheckVerdict.Refused => new(
                 new(false, failure ?? "PlayOnline didn't accept your login details. Check your PlayOnline ID, passwords and one-time password."), null),
-            AccountCheckVerdict.LockedOut => Offer(failure ?? PolAccountNotices.LogInRefused(-205, PolFormat.PolRegion.UnitedStates)),
+            AccountCheckVerdict.Locked => Offer(failure ?? PolAccountNotices.LogInRefused(-205, Common.PolFormat.PolRegion.UnitedStates)),
             _ => Offer(failure ?? $"Provenance couldn't log in to PlayOnline (code {result.Code})."),
         };
     }

@@ -26,7 +26,7 @@ public partial class AccountsViewModel : ObservableObject
     private void LearnCharacters(string? profileId, PolSocialSnapshot snap)
     {
         if (profileId is null || Profiles.FirstOrDefault(p => p.Id == profileId) is not { } owner) return;
-        if (AutoLogin.Learn(owner, snap)) PersistProfileList();
+        if (Common.Login.AutoLogin.Learn(owner, snap)) PersistProfileList();
     }
 
     public AccountsViewModel(IDialogs dialogs, ICredentialService credentials, ISettingsService settings, AvatarService avatars)
@@ -411,7 +411,7 @@ public partial class AccountsViewModel : ObservableObject
             if (done.Answer.Finish) { tried = profile; seen = done.Snapshot; }
             return done.Answer;
         }) : null : null;
-        var typed = _dialogs.AskAccount(checker: checker);
+        var typed = _dialogs.AskAccount("", false, false, check: checker);
         if (typed is null) return false;
 
         // Checked again here because the checker may not have run.
@@ -464,7 +464,7 @@ public partial class AccountsViewModel : ObservableObject
         requireAll |= AccountRules.NeedsAllDetails(_credentials.HasUsableDetails(p.Id),
             _settings.Current.MultiAccounts.FirstOrDefault(e => e.ProfileId == p.Id)?.Problem);
         var result = _dialogs.AskAccount(NameOf(p), typed?.UseOtp ?? p.UseOtp,
-            allowUseSaved: true, typed?.OtpSource ?? p.OtpSource, typed?.OtpItem ?? p.OtpItem, requireAll,
+            edit: true, typed?.OtpSource ?? p.OtpSource, typed?.OtpItem ?? p.OtpItem, requireAll,
             typed?.PolId ?? "", typed?.SeaId ?? "", typed?.OtpAccount ?? p.OtpAccount);
         if (result is null) return false;
 

@@ -131,7 +131,7 @@ internal sealed class GameStart
             _links.SetPhase(SessionPhase.LoggedIn);
             _dialogs.Error("Can't start FINAL FANTASY XI",
                 signal.KeyProblem ?? "Provenance couldn't tell PlayOnline to start the game. Try again.",
-                openLogs: true);
+                offerLogs: true);
             return;
         }
         _links.SetPhase(SessionPhase.InGame);
@@ -184,7 +184,7 @@ internal sealed class GameStart
         _links.SetPhase(SessionPhase.LoggedOut);
         _links.Show();
         _pol.Prestarter.Prestart();
-        if (endText is not null) _dialogs.Error("Can't start FINAL FANTASY XI", endText, openLogs: true);
+        if (endText is not null) _dialogs.Error("Can't start FINAL FANTASY XI", endText, offerLogs: true);
     }
 
     private async Task FinishWindowerUpdateAsync()
@@ -253,7 +253,7 @@ internal sealed class GameStart
                 alreadyRunning
                     ? "One of the FINAL FANTASY XI files is in use, so it couldn't be updated. Close every FINAL FANTASY XI window, then press Play again."
                     : ErrorText.Of(error, "The FINAL FANTASY XI update didn't finish. Press Play to try again, and if it keeps happening, press Open logs to see what went wrong."),
-                openLogs: !ErrorText.Ours(error));
+                offerLogs: !ErrorText.Ours(error));
             return false;
         }
         finally

@@ -156,7 +156,7 @@ internal sealed partial class LeanStartViewModel
 		return () =>
 		{
 			var progress = new InlineProgress<PatchProgress>(p =>
-				ui.Post(() => links.Report(new LaunchProgress("Checking", p.Text, -1, null, LaunchProgressKind.Normal))));
+				ui.Post(() => links.Report(new LaunchProgress("Checking", p.Text, -1, null, LaunchProgressKind.Progress))));
 			var check = launch.CheckGame(progress, ct);
 			// No check result lets the login carry on as if up to date.
 			if (check == null)
@@ -227,7 +227,7 @@ internal sealed partial class LeanStartViewModel
 			// ended, so going full no longer listens to the login token.
 			ct = CancellationToken.None;
 		}
-		links.Report(new LaunchProgress("Logged in", "Loading your friends and profile...", -1, null, LaunchProgressKind.Normal));
+		links.Report(new LaunchProgress("Logged in", "Loading your friends and profile...", -1, null, LaunchProgressKind.Progress));
 		var full = await launch.GoFullAsync(ct);
 		if (full.Code != 0)
 		{
@@ -277,8 +277,8 @@ internal sealed partial class LeanStartViewModel
 			links.Report(LaunchProgress.Notice(windower));
 		launch.WriteOptions(profileId);
 		links.NewProgress("Starting FINAL FANTASY XI", "Starting FINAL FANTASY XI...");
-		await links.BackUpGameSettings(null, text => links.Report(new LaunchProgress("Starting game", text, -1, null, LaunchProgressKind.Normal)));
-		links.Report(new LaunchProgress("Starting game", "Starting FINAL FANTASY XI...", 0.5, null, LaunchProgressKind.Normal));
+		await links.BackUpGameSettings(null, text => links.Report(new LaunchProgress("Starting game", text, -1, null, LaunchProgressKind.Progress)));
+		links.Report(new LaunchProgress("Starting game", "Starting FINAL FANTASY XI...", 0.5, null, LaunchProgressKind.Progress));
 		var signal = launch.SignalPlay();
 		if (!signal.Sent)
 		{

@@ -50,6 +50,113 @@ public partial class MainViewModel : ObservableObject
     public event Action<bool, bool>? RequestAttention;
     public event Action? AttentionCleared;
 
+    /// <summary>
+    /// Builds the main window's parts over one PolSession and sets them going: the session's phase, the
+    /// snapshots and the session's end reach this model, the social events become notices, and the polls
+    /// tick while their phases last. The last four stand in for the UI thread, the viewer's resources
+    /// and a restart's wait and online check; null takes the real ones.
+    /// </summary>
+    public MainViewModel(IDialogs dialogs, IWindowManager windows, ICredentialService credentials, ISettingsService settings,
+        FeedService feeds, PolSession pol, AvatarService avatars, UiThread? ui, ViewerResources? viewer,
+        Func<TimeSpan, CancellationToken, Task>? restartWait, Func<Task<bool>>? restartOnline)
+    {
+        _dialogs = dialogs;
+        _windows = windows;
+        _settings = settings;
+        _feeds = feeds;
+        _pol = pol;
+        _avatars = avatars;
+        _ui = ui ?? new UiThread();
+        Viewer = viewer ?? new ViewerResources(settings);
+        RestartWait = restartWait ?? Task.Delay;
+        RestartOnline = restartOnline ?? PlayOnlineResolvesAsync;
+        _launch = new GameLaunch(pol, settings);
+        _refused = new RefusedPasswords(settings);
+        _progressLog = new ProgressLog();
+        _timeLeft = new PhaseTimeLeft(text => TimeLeftText = text);
+        Session = new SessionState(pol);
+        Notice = new NoticeBanner();
+        News = new NewsViewModel(feeds, _ui, url => OpenLink(url));
+        Accounts = new AccountsViewModel(dialogs, credentials, settings, avatars);
+        Social = new SocialViewModel(dialogs, windows, pol, avatars, settings, Session, Viewer) { PostToUi = _ui.Post };
+        Handles = new HandlesViewModel(dialogs, () => _pol.Pid, avatars.ProfilePicture, Session, () => Social.Last, null, Viewer.Text);
+        Setup = new SetupViewModel(dialogs, settings);
+        PlayPlatform = new PlayPlatform(pol, settings);
+        Repair = new RepairButtonViewModel(dialogs, windows, settings, pol, Session, () => News.WindowShown, RefreshInstallState);
+        _updateRestart = new UpdateRestart(dialogs, SelfUpdate.PrepareRestartAsync, () => RequestUpdateRestart?.Invoke(), RestartBlocked);
+        UpdateNotice = new UpdateBanner(_updateRestart);
+        GameStart = new GameStart(dialogs, windows, settings, pol, _launch, this, new GameStartLinks(SetPhase, BeginCancellable,
+            EndCancellable, ResetProgress, OnProgress, ShowHandles, () => RequestHide?.Invoke(), () => RequestShow?.Invoke(), RaiseExit));
+        Multi = new MultiRunViewModel(dialogs, settings, credentials, pol, _ui, Accounts, Session, _launch, new MultiRunLinks(SetPhase,
+            EnsureMemberAgreement, PromptHandleName, GameStart.BackUpGameSettingsAsync, text => Notice.Show(text, "InformationOutline")));
+        Lean = new LeanStartViewModel(dialogs, windows, settings, pol, _ui, Accounts, _launch, this, new LeanStartLinks(() => GameInstalled,
+            SetPhase, OnProgress, ResetProgress, EndCancellable, GameStart.BackUpGameSettingsAsync, id => StartSocial(id), OnSnapshot,
+            GameStart.PlayWithAsync, () => RequestShow?.Invoke(), RaiseExit, () => GameUp = true));
+        _accountCheck = new AccountCheck(dialogs, pol, _launch, _refused, () => !IsLaunching && !Multi.Running && !UpdatingNow,
+            EnsureMemberAgreement, Accounts.AskOtp);
+        Accounts.Check = _accountCheck;
+        Accounts.MessagesEnding = Social.StopKeeping;
+
+        // Each poll runs only in its phases (SetPhase starts and stops them).
+        _socialPoll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+        _socialPoll.Tick += (_, _) => { _pol.Poll(); Social.TickZones(); };
+        _listPoll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _listPoll.Tick += (_, _) => { _pol.Poll(); Social.CheckGameFeed(); };
+        _playSwitchPoll = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+        _playSwitchPoll.Tick += async (_, _) => await CheckPlaySwitchAsync();
+        _elapsedTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _elapsedTimer.Tick += (_, _) => ElapsedText = TextBits.Seconds(DateTime.UtcNow - _launchStarted);
+
+        Session.PhaseChanged += OnPhaseChanged;
+        pol.SnapshotUpdated += OnSnapshot;
+        // A session that ends under a logged-in window is ended here as dropped; a game's end is the game start's.
+        pol.SessionEnded += why => _ui.Post(() =>
+        {
+            if (Session.Phase != SessionPhase.LoggedIn) return;
+            EndSession(SessionEnd.Dropped);
+            Notice.Show(why, "AlertCircleOutline", NoticeTarget.None, null, 0, true);
+        });
+        Setup.Finished += OnSetupFinished;
+        Multi.RequestShow += () => RequestShow?.Invoke();
+        Multi.RequestExit += RaiseExit;
+        _accountCheck.RunningChanged += LogInCommand.NotifyCanExecuteChanged;
+        _updateRestart.BusyChanged += () => { OnPropertyChanged(nameof(PlayEnabled)); LogInCommand.NotifyCanExecuteChanged(); };
+        Accounts.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(AccountsViewModel.HasProfile)) RefreshSetupCard(); };
+        Social.OpenChatRequested += OpenChatWith;
+        Social.GroupChatRequested += OpenGroupChat;
+        Social.GroupChat.LineArrived += OnGroupChatLine;
+        Social.SnapshotApplied += _ => Notice.DropIfAnswered(Social.IsWaiting);
+        Social.MessageReceived += (who, text) => Alert(NoticeKind.Message, who, $"{who}: {TextBits.Preview(text, 60)}");
+        Social.NoticeReceived += (who, text) => Alert(NoticeKind.Answer, who, $"{who}: {TextBits.Preview(text, 60)}");
+        Social.FriendRequestReceived += (who, mid) => Alert(NoticeKind.FriendRequest, null, $"{who} wants to be your friend", "AccountPlus", true, mid);
+        Social.GroupInviteReceived += (who, mid) => Alert(NoticeKind.GroupInvite, null, $"{who} invited you to a friend group", "AccountGroup", true, mid);
+        Social.FriendCameOnline += who => Alert(NoticeKind.FriendOnline, who, $"{who} is online", "AccountCheck");
+        Social.GroupChat.UnreadChanged += ClearAttention;
+        Social.PropertyChanged += (_, e) =>
+        {
+            switch (e.PropertyName)
+            {
+                case nameof(SocialViewModel.CanPlay):
+                    OnPropertyChanged(nameof(PlayText));
+                    OnPropertyChanged(nameof(PlayEnabled));
+                    break;
+                case nameof(SocialViewModel.FriendsLocked) or nameof(SocialViewModel.GameFeedFault):
+                    RaiseGameFriends();
+                    break;
+                case nameof(SocialViewModel.UnseenCount):
+                    ClearAttention();
+                    break;
+            }
+        };
+        RefreshInstallState();
+    }
+
+    // The flash and the badge's ask end once nothing calls for attention.
+    private void ClearAttention()
+    {
+        if (!WantsAttention) { AttentionCleared?.Invoke(); }
+    }
+
     public SessionState Session { get; }
     public bool LoggedIn => Session.LoggedIn;
     public bool IsLaunching => Session.Launching;
@@ -82,7 +189,7 @@ public partial class MainViewModel : ObservableObject
 
     internal async Task CheckPlaySwitchAsync()
     {
-        try { Social.ApplyPlaySwitch(await _launch.PlaySwitchAsync()); }
+        try { Social.ApplyPlaySwitch(await _launch.PlaySwitchAsync(default)); }
         catch (Exception ex) { Log.Warning(ex, "Couldn't check whether Play is switched on"); }
     }
 
@@ -145,6 +252,7 @@ public partial class MainViewModel : ObservableObject
                 // window closing that LoggingOut does are done here.
                 if (from == SessionPhase.InGame)
                 {
+                    Social.Messages.SettleSends(SessionEnd.Game);
                     _socialPoll.Stop();
                     _windows.CloseSessionWindows(false);
                 }
@@ -260,7 +368,7 @@ public partial class MainViewModel : ObservableObject
         }
         TrackTimeLeft(p.Patch);
         _progressLog.Write(p);
-        if (p.Kind is LaunchProgressKind.Failed or LaunchProgressKind.Denied)
+        if (p.Kind is LaunchProgressKind.Failed or LaunchProgressKind.Stopped)
         {
             _elapsedTimer.Stop();
         }
@@ -383,8 +491,8 @@ public partial class MainViewModel : ObservableObject
             // A failure here is logged and never stops the login.
             switch (AccountCheckRules.Judge(code, _pol.LastRefusalReason))
             {
-                case AccountCheckVerdict.Success: _refused.Clear(polId); break;
-                case AccountCheckVerdict.WrongPassword: _refused.Add(polId); break;
+                case AccountCheckVerdict.Accepted: _refused.Clear(polId); break;
+                case AccountCheckVerdict.Refused: _refused.Add(polId); break;
                 case AccountCheckVerdict.Locked: _refused.MarkLocked(polId); break;
             }
         }
@@ -1024,7 +1132,7 @@ public partial class MainViewModel : ObservableObject
         var progress = new Progress<LaunchProgress>(p =>
         {
             OnProgress(p);
-            if (p.Kind is LaunchProgressKind.Failed or LaunchProgressKind.Denied) { lastFailure = p.Detail; }
+            if (p.Kind is LaunchProgressKind.Failed or LaunchProgressKind.Stopped) { lastFailure = p.Detail; }
         });
         try
         {
@@ -1054,7 +1162,7 @@ public partial class MainViewModel : ObservableObject
                     loggedIn = true;
                     startAfter = !lean && Accounts.StartGameImmediately;
                 }
-                else if (Restarting is not null && !token.IsCancellationRequested && Restart.Judge(code, _pol.LastRefusalReason, lastFailure) == RestartEnd.Retry)
+                else if (Restarting is not null && !token.IsCancellationRequested && Restart.Judge(code, _pol.LastRefusalReason, lastFailure) == RestartEnd.TryAgain)
                 {
                     CanCancel = false;
                     await ReleaseHeldSessionAsync();
@@ -1067,7 +1175,7 @@ public partial class MainViewModel : ObservableObject
                     CanCancel = false;
                     Lean.Finish(commandLine is null);
                     await ReleaseHeldSessionAsync();
-                    if (Restarting is not null && Restart.Judge(code, _pol.LastRefusalReason, lastFailure) == RestartEnd.StopAccount)
+                    if (Restarting is not null && Restart.Judge(code, _pol.LastRefusalReason, lastFailure) == RestartEnd.GiveAndStop)
                     {
                         StopRestarts(profile.Id);
                     }
