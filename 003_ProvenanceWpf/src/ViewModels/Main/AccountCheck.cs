@@ -127,7 +127,7 @@ internal sealed class AccountCheck(IDialogs dialogs, PolSession session, GameLau
         string? failure = null;
         var progress = new InlineProgress<LaunchProgress>(p =>
         {
-            if (p.Kind is LaunchProgressKind.Failed or LaunchProgressKind.Stopped)
+            if (p.Kind is LaunchProgressKind.Failed)
             {
                 failure = p.Detail;
             }
@@ -174,7 +174,7 @@ internal sealed class AccountCheck(IDialogs dialogs, PolSession session, GameLau
                 session.StopHold();
                 // Closing the hold does not close the log-in's session, so the next start would answer
                 // with leftovers of this one.
-                session.Prestarter.Prestart(background: false);
+                session.Prestarter.Prestart(loginComing: false);
             });
             _seen = null;
             Running = false;

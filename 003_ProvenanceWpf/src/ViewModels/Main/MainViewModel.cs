@@ -368,7 +368,7 @@ public partial class MainViewModel : ObservableObject
         }
         TrackTimeLeft(p.Patch);
         _progressLog.Write(p);
-        if (p.Kind is LaunchProgressKind.Failed or LaunchProgressKind.Stopped)
+        if (p.Kind is LaunchProgressKind.Failed)
         {
             _elapsedTimer.Stop();
         }
@@ -1132,7 +1132,7 @@ public partial class MainViewModel : ObservableObject
         var progress = new Progress<LaunchProgress>(p =>
         {
             OnProgress(p);
-            if (p.Kind is LaunchProgressKind.Failed or LaunchProgressKind.Stopped) { lastFailure = p.Detail; }
+            if (p.Kind is LaunchProgressKind.Failed) { lastFailure = p.Detail; }
         });
         try
         {

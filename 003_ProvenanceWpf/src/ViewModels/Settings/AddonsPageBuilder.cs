@@ -388,7 +388,7 @@ internal static class AddonsPageBuilder
             var replaced = kind == AddonKind.Addon && Replaced(key, "autologin", autoLogin, badges);
             var on = state == AshitaLoad.On;
             var usable = installed && problem is null;
-            var byScript = state == AshitaLoad.Scripted;
+            var byScript = state == AshitaLoad.ByScript;
 
             return new(kind, listing)
             {
