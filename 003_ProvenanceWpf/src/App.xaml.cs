@@ -104,7 +104,7 @@ public partial class App : Application
         {
             string? restartWhy = null;
             restart = RestartStart.Resolve(settings.Current, pid,
-                SessionRecords.GameRunningFor, DateTime.UtcNow, ref restartWhy);
+                SessionRecords.GameRunningFor, DateTime.UtcNow, out restartWhy);
             // A restart that resolves is still dropped when the game isn't installed or setup is
             // pending.
             if (restart != null && MainViewModel.CommandLineNotReady(
@@ -131,7 +131,7 @@ public partial class App : Application
         {
             var problem = args.Problem;
             if (args.Play is { } play)
-                commandLine = CommandLineLaunch.Resolve(settings.Current, play, ref problem);
+                commandLine = CommandLineLaunch.Resolve(settings.Current, play, out problem);
             if (commandLine != null)
                 problem = MainViewModel.CommandLineNotReady(
                     MainViewModel.GameInstalledIn(settings.DetectedRegion),
@@ -177,7 +177,7 @@ public partial class App : Application
         CatchUpHookLogs();
         SelfUpdate.TellIfUpdateWaiting(mainVm.UpdateNotice);
         SelfUpdate.TellIfHeldBack(args, mainVm.Notice);
-        StartMainViewModel(mainVm, noAutoLogin);
+        StartMainViewModel(mainVm, noAutoLogin, settings.Current.SearchServer);
         // Queued on the dispatcher so the logs notice comes after the current start-up work.
         _ = Dispatcher.InvokeAsync(() =>
             LogsNotice.Tell(WpfDialogs.Default, Program.LogsProblem));
@@ -432,7 +432,7 @@ public partial class App : Application
         return ask;
     }
 
-    private void StartMainViewModel(MainViewModel mainVm, bool suppressed)
+    private void StartMainViewModel(MainViewModel mainVm, bool suppressed, string? searchServer)
     {
         Task.Run(() => BannerImages.Prune(TimeSpan.FromDays(60)));
         if (mainVm.News.WindowShown)
@@ -440,7 +440,7 @@ public partial class App : Application
             mainVm.News.LoadFeedsAsync(false);
             mainVm.News.LoadWorldsAsync();
         }
-        mainVm.Social.ZoneSearch = FriendZoneSearch.Retail();
+        mainVm.Social.ZoneSearch = FriendZoneSearch.Retail(searchServer);
         mainVm.Startup(suppressed);
         if (MainWindow is { } window)
             ShowIfNothingStarted(window, mainVm);

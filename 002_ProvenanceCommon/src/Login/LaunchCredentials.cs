@@ -276,8 +276,8 @@ public sealed class LaunchCredentials
 
         // Needs NewLaunchId first; ChatTarget is built from LaunchId.
         return new HookEnvironment.Targets(pol, sea, keysTried, otp,
-            HandleTarget: TargetOf(HandleKind), PlayTarget: TargetOf(PlayKind),
-            ChatTarget: ChatTarget(LaunchId!));
+            Handle: TargetOf(HandleKind), Play: TargetOf(PlayKind),
+            Chat: ChatTarget(LaunchId!));
     }
 
     /// <summary>Saves the handle name the launch created, for the hook to claim if PlayOnline asks for one.</summary>

@@ -235,7 +235,7 @@ public partial class RepairViewModel : ObservableObject
             try
             {
                 // With no region given, the US install and mirror folder are used.
-                var region = _region ?? PolRegion.US;
+                var region = _region ?? PolRegion.UnitedStates;
                 var mirrorRegion = MirrorLayout.RegionFolder(region);
                 var viewerDir = PolPaths.TryGetInstallFolder(region, GameProduct.Viewer);
                 var ffxiDir = PolPaths.TryGetInstallFolder(region, GameProduct.Game);
@@ -297,7 +297,7 @@ public partial class RepairViewModel : ObservableObject
                     Meter.Update(done, total, total > 0 ? (double)done / total : 1, downloading, true);
                 });
                 // Runs under the game files lock, so nothing else touches the files meanwhile.
-                var outcome = await Task.Run(() => GameFilesLock.Locked(GameFilesLock.Job.Repairing, ct, waiting, () =>
+                var outcome = await Task.Run(() => GameFilesLock.Locked(GameFilesLock.Job.Repair, ct, waiting, () =>
                 {
                     // The lock body runs on a pool thread, so window changes go through _ui.Run.
                     _ui.Run(() => Status = CheckingText);
