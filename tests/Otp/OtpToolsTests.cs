@@ -4,6 +4,12 @@ using Provenance.Common.Security;
 
 namespace Provenance.Tests.Otp;
 
+/// <summary>
+/// The Otp tests set process-wide seams and AdminLock's folder, which other tests set too: they run alone.
+/// </summary>
+[CollectionDefinition("Otp tools", DisableParallelization = true)]
+public class OtpToolsCollection;
+
 /// <summary>The flows above bw and op, run against fake tools: bash scripts that answer as the real ones do.</summary>
 [Collection("Otp tools")]
 public class OtpToolsTests : IDisposable
