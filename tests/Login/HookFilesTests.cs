@@ -3,11 +3,14 @@ using Provenance.Common.Login;
 
 namespace Provenance.Tests.Login;
 
-/// <summary>HookFiles.Dir is one folder for the whole process: tests that set it share this collection.</summary>
-[CollectionDefinition("HookFiles.Dir", DisableParallelization = true)]
-public class HookDirCollection;
+/// <summary>
+/// HookFiles.Dir, ProcessStamp.Look and the settings file's lock are one for the whole process: the tests that use
+/// them run in this collection, alone.
+/// </summary>
+[CollectionDefinition("Process-wide", DisableParallelization = true)]
+public class ProcessWideCollection;
 
-[Collection("HookFiles.Dir")]
+[Collection("Process-wide")]
 public class HookFilesTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("prov-hook").FullName;
