@@ -382,6 +382,14 @@ public partial class MultiRunViewModel : ObservableObject, Provenance.Common.Log
 		}
 	}
 
+	// One account's part of the run; a failure that calls for it turns the account off in Settings.
+	private async Task<AccountFailure?> RunAccountAsync(MultiRunAccount account, CancellationToken ct)
+	{
+		var failure = await RunOneAccountAsync(account, ct);
+		if (failure is not null) ApplyFailure(account, failure);
+		return failure;
+	}
+
 	private async Task<AccountFailure?> RunOneAccountAsync(MultiRunAccount account, CancellationToken ct)
 	{
 		// A stop before this account's turn leaves before anything is claimed.

@@ -78,7 +78,7 @@ public sealed class PlayPlatform : ObservableObject
         {
             // For Ashita, the current pick is matched by file, and the display uses the boot
             // file's name.
-            return AshitaBootFiles.Names(target.Dir).Select(n => new Choice(n.File, n.Name, target.Is(n.File))).ToList();
+            return AshitaBootFiles.Names(target.Dir).Select(n => new Choice(n.Item1, n.Item2, target.Is(n.Item1))).ToList();
         }
 
         if (target.Platform == ThirdPartyHook.Windower)
