@@ -347,7 +347,7 @@ public sealed class FileSvgReader
         {
             return ColorConverter.ConvertFromString(value) as Color?;
         }
-        catch (FormatException)
+        catch (Exception ex) when (ex is FormatException or NotSupportedException)
         {
             return null;
         }
