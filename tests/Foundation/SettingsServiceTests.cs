@@ -3,6 +3,7 @@ using Provenance.Common.Settings;
 
 namespace Provenance.Tests.Foundation;
 
+[Collection("Process-wide")]
 public class SettingsServiceTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("prov-settings").FullName;

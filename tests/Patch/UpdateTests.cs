@@ -109,6 +109,7 @@ internal sealed class TestPatchServer : IDisposable, IPatchConnector
     public void Dispose() => _listener.Stop();
 }
 
+[Collection("Process-wide")]
 public class UpdateTests : IDisposable
 {
     private readonly TestPatchServer _server = new();
