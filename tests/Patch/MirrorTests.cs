@@ -95,6 +95,7 @@ internal sealed class TestMirror : IDisposable
     }
 }
 
+[Collection("Process-wide")]
 public class MirrorTests : IDisposable
 {
     private readonly TestMirror _mirror = new();

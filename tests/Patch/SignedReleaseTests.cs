@@ -6,6 +6,7 @@ using Provenance.Common.PolFormat;
 
 namespace Provenance.Tests.Patch;
 
+[Collection("Process-wide")]
 public class SignedReleaseTests : IDisposable
 {
     private readonly TestMirror _mirror = new();
