@@ -859,7 +859,7 @@ public sealed partial class ChatRoomsViewModel : ObservableObject, IDisposable
             if (l.Kind == "say")
             {
                 var e = ChatLook.Emote(l.Emote);
-                item.Emote = e > 0 ? _emote?.Invoke(e) : null;
+                item = item with { Emote = e > 0 ? _emote?.Invoke(e) : null };
             }
             Lines.Add(item);
             _seenSeq = l.Seq;

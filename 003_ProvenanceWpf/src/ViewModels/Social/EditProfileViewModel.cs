@@ -409,10 +409,10 @@ public sealed partial class EditProfileViewModel : ObservableObject, IDisposable
             SexChoices = Choices("z_sex");
             JobChoices = Choices("z_job");
             LanguageChoices = Choices("z_lang0");
-            Location = new CascadePick(Tables("z_area"), otherKinds: 3, NotSet);
-            Interest1 = new CascadePick(Tables("z_fav0"), otherKinds: 2, NotSet);
-            Interest2 = new CascadePick(Tables("z_fav0"), otherKinds: 2, NotSet);
-            Interest3 = new CascadePick(Tables("z_fav0"), otherKinds: 2, NotSet);
+            Location = new CascadePick(Tables("z_area"), levels: 3, NotSet);
+            Interest1 = new CascadePick(Tables("z_fav0"), levels: 2, NotSet);
+            Interest2 = new CascadePick(Tables("z_fav0"), levels: 2, NotSet);
+            Interest3 = new CascadePick(Tables("z_fav0"), levels: 2, NotSet);
             // The picks are new on each Fill, so these handlers belong to this load's picks only.
             foreach (var pick in new[] { Location, Interest1, Interest2, Interest3 }) pick.Changed += Dirty;
             // The mail is text, so it is kept apart in _savedMail rather than as a number.

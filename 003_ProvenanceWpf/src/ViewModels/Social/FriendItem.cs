@@ -16,7 +16,7 @@ public sealed record FriendItem(
 	FriendSection Section = FriendSection.Favorites)
 {
 	/// <summary>The wire presence status.</summary>
-	public required PolStatus Status { get; init; }
+	public PolStatus Status { get; init; }
 
 	/// <summary>Whether <see cref="StatusLabel"/> shows at all.</summary>
 	public bool HasStatus { get { return StatusLabel.Length > 0; } }
@@ -25,7 +25,7 @@ public sealed record FriendItem(
 	public string SectionTitle { get { return FriendSections.Title(Section); } }
 
 	/// <summary>What this friend is up to.</summary>
-	public required PartyState Party { get; init; }
+	public PartyState Party { get; init; }
 
 	/// <summary>The badge file for <see cref="Party"/>, or "" for no badge.</summary>
 	public string PartyIconFile { get { return PartyIcons.For(Party); } }

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using Provenance.Common;
+using PolFormat = Provenance.Common.PolFormat;
 using Provenance.Common.Social;
 using Provenance.Wpf.ViewModels.Shared;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -389,7 +390,7 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
 
     public IReadOnlyList<Provenance.Wpf.ViewModels.Shared.MenuAction> LineMenu(ChatEntry entry) => [new(
         Header: "Delete message",
-        IsEnabled: ChatStore.CanDelete(entry),
+        Enabled: ChatStore.CanDelete(entry),
         Run: () => DeleteLine(entry))];
 
     // 29.5.13 - the friend's own menu, then, below a separator, clearing the conversation.
@@ -400,7 +401,7 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
         if (actions.Count > 0) actions.Add(Provenance.Wpf.ViewModels.Shared.MenuAction.Separator);
         actions.Add(new(
             Header: "Clear conversation...",
-            IsEnabled: Conversation.Any(ChatStore.CanDelete),
+            Enabled: Conversation.Any(ChatStore.CanDelete),
             Run: () =>
             {
                 // Captured before the question, so only what was shown is cleared.

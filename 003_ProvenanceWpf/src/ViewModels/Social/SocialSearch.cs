@@ -238,7 +238,7 @@ public sealed partial class SocialSearch : ObservableObject
         // Only one friend request at a time, because PerLogin holds a single RequestName and
         // RequestKey. These cases return silently because CanRequest already disables the button.
         if (hit.IsFriend || hit.RequestSent || _login.Request.Running) return;
-        if (!_social.BeginEdit(out var pid, out var guard, shared: true)) return;
+        if (!_social.BeginEdit(out var pid, out var guard, followSend: true)) return;
 
         // RequestName, RequestKey and RequestCharacter are read when the send settles, to word the
         // outcome and to mark the matching row.
@@ -297,7 +297,7 @@ public sealed partial class SocialSearch : ObservableObject
         }
         // All the refusals come before BeginEdit, so a refused answer never takes the edit slot or
         // starts a watch.
-        if (!_social.BeginEdit(out var pid, out var guard, shared: true)) return;
+        if (!_social.BeginEdit(out var pid, out var guard, followSend: true)) return;
 
         _login.Answer.Begin(guard, HookLimits.Answer, _social.Now);
         _login.AnswerFor = f;

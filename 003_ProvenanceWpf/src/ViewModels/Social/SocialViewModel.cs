@@ -1773,10 +1773,10 @@ public partial class SocialViewModel : ObservableObject, ISocialSession
 
     public void AskUnignore(PolBlocked b)
     {
-        if (_dialogs.Confirm("Stop ignoring " + b.Name, StopIgnoringQuestion(b.Name), okText: "STOP IGNORING")) Unignore(b);
+        if (_dialogs.Confirm("Stop ignoring " + b.Name, StopIgnoringQuestion(b.Name), ok: "STOP IGNORING")) Unignore(b);
     }
     internal bool ConfirmDestructive(string title, string body, string ok) =>
-        _dialogs.Confirm(title, body, okText: ok, style: ConfirmStyle.Destructive);
+        _dialogs.Confirm(title, body, ok: ok, style: ConfirmStyle.Destructive);
 
     private void DeclineRequest(FriendItem f)
     {

@@ -1,3 +1,4 @@
+using Provenance.Wpf.Controls;
 using Provenance.Wpf.ViewModels.Social;
 using System.Windows;
 using System.Windows.Controls;

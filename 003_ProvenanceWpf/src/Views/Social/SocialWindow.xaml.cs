@@ -297,7 +297,7 @@ public partial class SocialWindow : AppWindow
 		switch (e.NewFocus)
 		{
 			case null:
-			case ContextMenu:
+			case System.Windows.Controls.ContextMenu:
 			case MenuItem: break;
 			default: UndoComment(); break;
 		}
