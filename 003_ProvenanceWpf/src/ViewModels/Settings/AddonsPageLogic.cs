@@ -4,7 +4,7 @@ namespace Provenance.Wpf.ViewModels.Settings;
 
 public sealed record AddonsTarget(ThirdPartyHook Platform, string? Folder, string? Profile);
 
-public sealed record AddonBadge(string Text, string Tip, bool Warn = false);
+public sealed record AddonBadge(string Text, string Tip, bool PluginBadge = false);
 
 /// <summary>
 /// Note and Failure default to null when the load reports neither.

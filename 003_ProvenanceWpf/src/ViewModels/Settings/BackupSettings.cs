@@ -213,7 +213,7 @@ public partial class BackupSettings : ObservableObject
                 // end of this block, before the folder is shown. A null hold is reported as a
                 // folder that goes through a link.
                 string folderNow = folder;
-                using BackupFolderHold _ = GameSettingsBackup.HoldFolder(folder) ?? throw new BackupFolderLinkedException(folderNow);
+                using var _ = GameSettingsBackup.HoldFolder(folder) ?? throw new BackupFolderLinkedException(folderNow);
             }
 
             ShowBackupFolderForTest(folder);

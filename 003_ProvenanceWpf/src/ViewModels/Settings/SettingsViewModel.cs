@@ -138,9 +138,9 @@ public partial class SettingsViewModel : ObservableObject, System.IDisposable
         // context lambdas read `_session` each time they're called, not once.
         _session = session ??= new SessionState();
         _context = new SettingsContext(
-            multiRunning: () => _session.InMultiRun,
-            polInUse: () => _session.PolInUse,
-            gameRunning: gameRunning ?? PolUpdates.GameRunning);
+            MultiRunning: () => _session.InMultiRun,
+            LoggedIn: () => _session.PolInUse,
+            GameRunning: gameRunning ?? PolUpdates.GameRunning);
         _dialogs = dialogs;
         Handles = handles ?? new HandlesViewModel(dialogs, () => null, null, null, null);
         _gameKey = gameKey;
@@ -149,7 +149,7 @@ public partial class SettingsViewModel : ObservableObject, System.IDisposable
             // A re-read rewrites the profile shown and the checkboxes inside, so it stands
             // down while the game's settings showing belong somewhere else.
             GameFollows);
-        Windower = new(Hooks, settings, dialogs, updater: windowerUpdater);
+        Windower = new(Hooks, settings, dialogs, newUpdater: windowerUpdater);
         Ashita = new(Hooks);
         Multi = new(Hooks, settings, _context);
         CharacterLogin = new(settings);
