@@ -382,6 +382,14 @@ public partial class MultiRunViewModel : ObservableObject, Provenance.Common.Log
 		}
 	}
 
+	// One account's part of the run; a failure that calls for it turns the account off in Settings.
+	private async Task<AccountFailure?> RunAccountAsync(MultiRunAccount account, CancellationToken ct)
+	{
+		var failure = await RunOneAccountAsync(account, ct);
+		if (failure is not null) ApplyFailure(account, failure);
+		return failure;
+	}
+
 	private async Task<AccountFailure?> RunOneAccountAsync(MultiRunAccount account, CancellationToken ct)
 	{
 		// A stop before this account's turn leaves before anything is claimed.
@@ -530,7 +538,7 @@ public partial class MultiRunViewModel : ObservableObject, Provenance.Common.Log
 				_ui.Post(() =>
 				{
 					if (p.Fraction >= 0) left.Update(p.Fraction, p.Phase);
-					var sep = p.Phase == PatchPhase.Downloading ? "" : ". " + p.Text.TrimEnd('.');
+					var sep = p.Phase == PatchPhase.Download ? "" : ". " + p.Text.TrimEnd('.');
 					// With no time left text the line ends in a full stop, as "Updating FINAL
 					// FANTASY XI (2 of 3)."; a time left text already ending in "..." gets no
 					// extra stop.
