@@ -73,7 +73,7 @@ public sealed partial class SessionState
     public bool IdleForReuse => !LoggedIn && !Launching && !InMultiRun;
 
     /// <summary>A PlayOnline session is up or on its way: logged in, or logging in.</summary>
-    private bool PolInUse => LoggedIn || Launching;
+    public bool PolInUse => LoggedIn || Launching;
 
     /// <summary>
     /// Why this account's Large Address Aware setting can't be changed right now, or <c>null</c> when it can.
