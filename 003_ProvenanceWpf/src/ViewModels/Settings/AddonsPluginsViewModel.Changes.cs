@@ -91,8 +91,8 @@ public partial class AddonsPluginsViewModel
     {
         if (row?.Docs is not { } docs)
             return;
-        // A folder isn't checked here. Only a file target is.
-        if (docs.Kind != AddonDocsKind.Folder && !File.Exists(docs.Target))
+        // A folder or a web link isn't checked here. Only a file target is.
+        if (docs.Kind is AddonDocsKind.Text or AddonDocsKind.Page && !File.Exists(docs.Target))
         {
             Status.Fail($"{row.Name}'s documentation isn't there any more.");
             _ = Refreshing = RefreshAsync();
