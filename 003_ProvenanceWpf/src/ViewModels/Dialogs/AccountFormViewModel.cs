@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Provenance.Common.Login;
 using Provenance.Common.Otp;
 using Provenance.Wpf.ViewModels.Dialogs;
+using Provenance.Wpf.ViewModels.Shared;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -38,6 +39,13 @@ public sealed partial class AccountFormViewModel : ObservableObject
 
     // The 1Password accounts to choose from.
     public ObservableCollection<AccountChoice> Accounts { get; } = [];
+
+    // The sources to choose from, by name; "" stands for none.
+    public IReadOnlyList<Choice<string>> SourceChoices { get; } =
+        [.. Sources.Select(s => new Choice<string>(s, s == "" ? "None" : OtpSources.Name(s)))];
+
+    // Bitwarden's own server, or "" for a self-hosted one at the address typed.
+    public IReadOnlyList<Choice<string>> BwServers { get; } = [new("bitwarden.com", "bitwarden.com"), new("", "Self-hosted")];
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(PolIdHint))]
