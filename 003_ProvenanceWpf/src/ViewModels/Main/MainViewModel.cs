@@ -116,6 +116,11 @@ public partial class MainViewModel : ObservableObject
             EndSession(SessionEnd.Dropped);
             Notice.Show(why, "AlertCircleOutline", NoticeTarget.None, null, 0, true);
         });
+        // The settings file's problems are worded for the user: a file that couldn't be used at start, and each
+        // stretch of saves that failed.
+        if (settings.LoadProblem is { } loadProblem) { Notice.Show(loadProblem, "AlertCircleOutline", NoticeTarget.None, null, 0, true); }
+        settings.SaveFailed += why => _ui.Post(() =>
+            Notice.Show("Provenance couldn't save your settings: " + why, "AlertCircleOutline", NoticeTarget.None, null, 0, true));
         Setup.Finished += OnSetupFinished;
         Multi.RequestShow += () => RequestShow?.Invoke();
         Multi.RequestExit += RaiseExit;
