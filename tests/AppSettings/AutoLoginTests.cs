@@ -4,38 +4,17 @@ using System.Text.Json;
 using Provenance.Common.Game.ThirdParty;
 using Provenance.Common.Hook;
 using Provenance.Common.Login;
-using Provenance.Common.Security;
 using Provenance.Common.Settings;
 using AutoLoginSettings = app::Provenance.Wpf.ViewModels.Settings.AutoLoginSettings;
 
 namespace Provenance.Tests.AppSettings;
 
-[Collection("Process-wide")]
-public class AutoLoginTests : IDisposable
+public class AutoLoginTests : HookFolderTests
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("prov-autologin").FullName;
-    private readonly string _hook = Directory.CreateTempSubdirectory("prov-hook").FullName;
-    private readonly string? _was = HookFiles.Dir;
-    private string PathIn => Path.Combine(_dir, "settings.json");
-
-    public AutoLoginTests()
-    {
-        AdminLock.Dir ??= Directory.CreateTempSubdirectory("prov-locks").FullName;
-        AdminLock.UserForTest = "tester";
-        HookFiles.Dir = _hook;
-    }
-
-    public void Dispose()
-    {
-        HookFiles.Dir = _was;
-        Directory.Delete(_dir, true);
-        Directory.Delete(_hook, true);
-    }
-
     [Fact]
     public void APickIsSavedForItsAccountAndForcesTheLicence()
     {
-        var settings = new SettingsService(PathIn);
+        var settings = new SettingsService(Path.Combine(Dir, "settings.json"));
         var known = new Account { DisplayName = "Main", Characters = [new("Aldo", "Asura"), new("Bea")] };
         var fresh = new Account { DisplayName = "Alt" };
         settings.Current.Profiles.AddRange([known, fresh]);
@@ -51,22 +30,22 @@ public class AutoLoginTests : IDisposable
         main.Index = 1;
         alt.Index = 3;
 
-        var saved = new SettingsService(PathIn).Current.Profiles;
+        var saved = new SettingsService(Path.Combine(Dir, "settings.json")).Current.Profiles;
         Assert.Equal(("Aldo", "Asura"), (saved[0].AutoLoginCharacter, saved[0].AutoLoginWorld));
         Assert.Null(saved[1].AutoLoginCharacter);
         Assert.Equal(3, saved[1].AutoLoginSlot);
         Assert.True(page.LicenceForced && page.AcceptLicence);
-        Assert.Equal(3, new AutoLoginSettings(new SettingsService(PathIn)).Rows[1].Index);
+        Assert.Equal(3, new AutoLoginSettings(new SettingsService(Path.Combine(Dir, "settings.json"))).Rows[1].Index);
     }
 
     [Fact]
     public void TurningLoggingBackInOffForgetsTheAccountsRestart()
     {
-        var settings = new SettingsService(PathIn);
+        var settings = new SettingsService(Path.Combine(Dir, "settings.json"));
         var account = new Account { DisplayName = "Main", RestartOnDrop = true };
         settings.Current.Profiles.Add(account);
         settings.Save(settings.Current);
-        var record = Path.Combine(_hook, "pol_hook.4242.restart");
+        var record = Path.Combine(Dir, "pol_hook.4242.restart");
         File.WriteAllText(record, JsonSerializer.Serialize(new RestartRecord(account.Id, ThirdPartyHook.Windower, "", 4242, 1, 0)));
 
         var page = new AutoLoginSettings(settings);
@@ -74,7 +53,7 @@ public class AutoLoginTests : IDisposable
         page.Rows[0].Restart = false;
 
         Assert.False(File.Exists(record));
-        Assert.False(new SettingsService(PathIn).Current.Profiles[0].RestartOnDrop);
+        Assert.False(new SettingsService(Path.Combine(Dir, "settings.json")).Current.Profiles[0].RestartOnDrop);
         Assert.False(page.LicenceForced);
     }
 }

@@ -1,45 +1,27 @@
 using Provenance.Common.Hook;
 using Provenance.Common.Login;
-using Provenance.Common.Security;
 using Provenance.Common.Settings;
 
 namespace Provenance.Tests.Login;
 
-[Collection("Process-wide")]
-public class AutoLoginTests : IDisposable
+public class AutoLoginTests : HookFolderTests
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("prov-lobby").FullName;
-    private readonly string? _was = HookFiles.Dir;
-
-    public AutoLoginTests()
-    {
-        HookFiles.Dir = _dir;
-        AdminLock.Dir ??= Directory.CreateTempSubdirectory("prov-locks").FullName;
-        AdminLock.UserForTest = "tester";
-    }
-
-    public void Dispose()
-    {
-        HookFiles.Dir = _was;
-        Directory.Delete(_dir, true);
-    }
-
     [Fact]
     public void TheGamesCharacterListBecomesTheAccountsAndItsSlotPicksTheCharacter()
     {
-        var settings = new SettingsService(Path.Combine(_dir, "settings.json"));
+        var settings = new SettingsService(Path.Combine(Dir, "settings.json"));
         settings.SaveChange(s => s.Profiles.Add(new Account
         {
             Id = "acc1", AutoLoginSlot = 2, Characters = [new("Lion", "Bahamut")],
         }));
-        File.WriteAllText(Path.Combine(_dir, "pol_hook.40.slots"), "1\tLion\tbahamut\n2\tZeid\tAsura\n");
+        File.WriteAllText(Path.Combine(Dir, "pol_hook.40.slots"), "1\tLion\tbahamut\n2\tZeid\tAsura\n");
 
         Assert.True(LobbyList.Take(settings, () => [(40, "acc1"), (41, "gone")]));
 
         var account = settings.Current.Profiles.Single();
         Assert.Equal([new AccountCharacter("Lion", "Bahamut", 1), new AccountCharacter("Zeid", "Asura", 2)], account.Characters);
         Assert.Equal(("Zeid", "Asura", (int?)null), (account.AutoLoginCharacter, account.AutoLoginWorld, account.AutoLoginSlot));
-        Assert.False(File.Exists(Path.Combine(_dir, "pol_hook.40.slots")));
+        Assert.False(File.Exists(Path.Combine(Dir, "pol_hook.40.slots")));
 
         var options = AutoLogin.Apply(new SessionOptions(), account, settings.Current);
         Assert.Equal(("Zeid", "Asura", true, true), (options.Character, options.CharacterWorld, options.AcceptLicence, options.TakesOver));

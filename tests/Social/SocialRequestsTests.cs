@@ -1,38 +1,7 @@
 using Provenance.Common.Hook;
-using Provenance.Common.Security;
 using Provenance.Common.Social;
 
 namespace Provenance.Tests.Social;
-
-/// <summary>HookFiles.Dir is one folder for the whole process, so the tests that set it run on their own.</summary>
-[CollectionDefinition("Social hook folder", DisableParallelization = true)]
-public class SocialHookFolder;
-
-/// <summary>A temp hook folder for one game pid: the test writes the hook's snapshot and answer files,
-/// and reads back the request files the code writes for the hook.</summary>
-[Collection("Social hook folder")]
-public abstract class HookFolderTests : IDisposable
-{
-    protected const int Pid = 4242;
-    protected readonly string Dir = Directory.CreateTempSubdirectory("prov-hook").FullName;
-
-    protected HookFolderTests()
-    {
-        HookFiles.Dir = Dir;
-        AdminLock.Dir ??= Directory.CreateTempSubdirectory("prov-locks").FullName;
-        AdminLock.UserForTest = "tester";
-    }
-
-    public void Dispose()
-    {
-        HookFiles.Dir = null;
-        Directory.Delete(Dir, true);
-    }
-
-    protected static void Write(string name, string json) => File.WriteAllText(HookFiles.PathFor(Pid, name), json);
-
-    protected static string Request(string name) => File.ReadAllText(HookFiles.PathFor(Pid, name));
-}
 
 public class SocialRequestsTests : HookFolderTests
 {
