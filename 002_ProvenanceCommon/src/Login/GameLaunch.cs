@@ -115,7 +115,8 @@ public sealed class GameLaunch
     }
 
     /// <summary>
-    /// ProfileId is the account's Id, while the options' HandleKey is its HandleKey.
+    /// ProfileId is the account's Id and the options' HandleKey its HandleKey. The character and
+    /// world go in as overrides, which the session names ahead of the account's saved ones.
     /// </summary>
     internal static LoginRequest RequestFor(LaunchLogin l) =>
         new(l.Pol, l.SquareEnix, l.Otp)
@@ -124,7 +125,7 @@ public sealed class GameLaunch
             Progress = l.Progress,
             AskHandleName = l.AskHandleName,
             BeforePol = l.BeforePol,
-            Options = new(l.Lean, l.ThirdPartyHookProfile, l.HomeSlot, HandleKey: l.Account.HandleKey, Plain: l.Plain, Platform: l.Platform, Character: l.Character, CharacterWorld: l.World)
+            Options = new(l.Lean, l.ThirdPartyHookProfile, l.HomeSlot, HandleKey: l.Account.HandleKey, Plain: l.Plain, Platform: l.Platform, CharacterOverride: l.Character, WorldOverride: l.World)
         };
 
     public (string Windower, string App, PolRegion Region)? GameFolders()
@@ -185,7 +186,7 @@ public sealed class GameLaunch
         {
             // The check's version, if any, goes to the update. The token also goes to Task.Run, so
             // a cancel before it starts skips the update.
-            await Task.Run(() => update(dirs.Value.App, dirs.Value.Windower, dirs.Value.Region, known?.Version, progress, ct), ct);
+            await Task.Run(() => update(dirs.Value.Windower, dirs.Value.App, dirs.Value.Region, known?.Version, progress, ct), ct);
 
             return new(true, false, null);
         }
@@ -215,7 +216,7 @@ public sealed class GameLaunch
         try
         {
             var check = CheckSeam ?? PolUpdates.CheckFfxi;
-            return new(check(dirs.Value.App, dirs.Value.Windower, dirs.Value.Region, progress, ct), null);
+            return new(check(dirs.Value.Windower, dirs.Value.App, dirs.Value.Region, progress, ct), null);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {

@@ -73,7 +73,7 @@ public sealed class WindowerProfiles : ILaunchProfiles
 
         WindowerSettingsFile.Update(
             dir,
-            settings.Current.WindowerAddonLists,
+            settings.Current.WindowerAddonLists ??= [],
             (f, l) => result = change(f, l));
 
         then?.Invoke();

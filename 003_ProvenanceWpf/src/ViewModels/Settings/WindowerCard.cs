@@ -273,7 +273,7 @@ public partial class WindowerCard : ObservableObject
             return;
 
         // Taken here: the write runs off the window thread
-        var lists = _settings.Current.WindowerAddonLists;
+        var lists = _settings.Current.WindowerAddonLists ??= [];
         // Kept so the latest write can be awaited.
         WindowerWork = _work.Run(() =>
         {
@@ -352,7 +352,7 @@ public partial class WindowerCard : ObservableObject
             }
 
             // the files are in place before settings.xml names the branch
-            var lists = _settings.Current.WindowerAddonLists;
+            var lists = _settings.Current.WindowerAddonLists ??= [];
             // Awaited, so a failure here reaches the catch below and the checkbox goes back.
             await _work.Run(() =>
             {
