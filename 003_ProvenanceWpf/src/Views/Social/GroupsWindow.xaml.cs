@@ -48,8 +48,8 @@ public partial class GroupsWindow
 
 	private void OnInviteLanded(string who, int mid)
 	{
-		// Flashes only when the ChatPing setting allows it; "is true" also covers a missing model.
-		if (Vm?.Flashes(NoticeKind.GroupChat) is true) TaskbarFlash.StartIfBehind(this);
+		// Flashes only when the group invite setting allows it; "is true" also covers a missing model.
+		if (Vm?.Flashes(NoticeKind.GroupInvite) is true) TaskbarFlash.StartIfBehind(this);
 	}
 
 	private void ReportVisible()
