@@ -578,7 +578,7 @@ public partial class InstallViewModel : ObservableObject
     internal async Task<bool> InstallFromMirrorAsync(string work, CancellationToken ct)
     {
         var staging = Path.Combine(work, MirrorFolder);
-        var mirror = _mirror;
+        var mirror = _mirror = new InstallFromMirror(MirrorClient.Shared, MirrorLayout.RegionFolder(_region));
         var progress = new Progress<InstallProgress>(p =>
         {
             Stage = p.Stage;
@@ -608,16 +608,18 @@ public partial class InstallViewModel : ObservableObject
             return false;
         }
 
-        string staged;
+        string? staged;
         try
         {
-            staged = await Task.Run(() => mirror!.StageAsync(staging, InstallFolder, progress, ct), ct);
+            staged = await Task.Run(() => mirror.StageAsync(staging, InstallFolder, progress, ct), ct);
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex)
         {
             return await Fallback(ex.Message);
         }
+        // A skip falls back as a throw does, with the reason it gave.
+        if (staged is null) return await Fallback(mirror.SkipReason!);
 
         FromMirror = true;
         CurrentStep = 2;
@@ -635,6 +637,7 @@ public partial class InstallViewModel : ObservableObject
                     Path.Combine(work, "logs"), _region, InstallStepProgress(), ct,
                     payloadInPlace: true);
                 FfxiSettings.WriteFirstStartSettings(_region);
+                mirror.WriteVersions();
             }
         }
         catch (OperationCanceledException) { throw; }
