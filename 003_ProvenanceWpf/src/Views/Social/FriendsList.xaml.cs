@@ -30,6 +30,7 @@ public partial class FriendsList
     {
         InitializeComponent();
         ((INotifyCollectionChanged)List.Items).CollectionChanged += OnRowsChanged;
+        List.SelectionChanged += OnSelectionChanged;
 
         // Clicking the friend that is already selected does not change the
         // selection, so the conversation would never open. Checked on the
@@ -63,6 +64,14 @@ public partial class FriendsList
 
     /// <summary>The shared model; null while the data context is something else.</summary>
     private SocialViewModel? Vm => DataContext as SocialViewModel;
+
+    private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // A friend picked is kept for the put-back. A selection cleared while its row is still
+        // listed was cleared by the user, so nothing is kept; a rebuild takes the row out first.
+        if (List.SelectedItem is FriendItem picked) _kept = picked;
+        else if (e.RemovedItems.OfType<FriendItem>().Any(List.Items.Contains)) _kept = null;
+    }
 
     private void OnRowsChanged(object sender, NotifyCollectionChangedEventArgs e)
     {
