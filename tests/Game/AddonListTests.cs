@@ -1,5 +1,6 @@
 using Provenance.Common.Game.Ashita;
 using Provenance.Common.Game.ThirdParty;
+using Provenance.Common.Game.Windower;
 
 namespace Provenance.Tests.Game;
 
@@ -43,5 +44,41 @@ public class AddonListTests : IDisposable
         Write("addons/x/x.lua", "local n = 'Named'\naddon.name = n\naddon.name = 'second'\n");
 
         Assert.Equal("Named", Assert.Single(AshitaAddons.Scan(_dir)).Listing.Name);
+    }
+
+    [Fact]
+    public void AddonsAndPluginsAreListedWithWhatTheirFilesAndTheUpdatersListsSay()
+    {
+        Write("addons/timers/timers.lua", "_addon.name = 'Timers'\n-- _addon.author = 'hidden'\n_addon.version = 1.5\n");
+        Write("addons/timers/readme.md", "# Timers");
+        Write("addons/Plain/plain.lua", "print('no header')");
+        Write("addons/libs/libs.lua", "");
+        Write("updates/addons.xml", "<addons><addon><name> timers </name><author>Arcon</author><description>Keeps\n  timers</description></addon></addons>");
+        Write("updates/manifest.xml", "<manifest><plugins><plugin><name>LuaCore</name><version>1.2.0.0</version><required>true</required></plugin>"
+            + "<plugin><name>Timestamp</name><version>3.2.0.0</version></plugin></plugins></manifest>");
+        Write("plugins/Timestamp.dll", "not a program");
+        Write("plugins/Extra.dll", "not a program");
+
+        var addons = WindowerAddons.Scan(_dir, readmes: true);
+        var plugins = WindowerPlugins.Scan(_dir);
+
+        Assert.Equal(["Plain", "timers"], addons.Select(a => a.Listing.Key));
+        var timers = addons[1].Listing;
+        Assert.Equal(("Timers", "1.5", "Arcon", "Keeps timers"), (timers.Name, timers.Version, timers.Author, timers.Description));
+        Assert.Equal(AddonDocsKind.Text, timers.Docs!.Kind);
+        Assert.Equal(("Plain", null), (addons[0].Listing.Name, addons[0].Listing.Author));
+
+        Assert.Equal(["LuaCore", "Timestamp", "Extra"], plugins.Select(p => p.Listing.Key));
+        Assert.Equal((false, true, true), (plugins[0].Installed, plugins[0].IsWindowerPlugin, plugins[0].Required));
+        Assert.Equal((true, false, "3.2.0.0"), (plugins[1].Installed, plugins[1].IsWindowerPlugin, plugins[1].Listing.Version));
+        Assert.Equal((true, false, false), (plugins[2].Installed, plugins[2].IsWindowerPlugin, plugins[2].InManifest));
+    }
+
+    [Fact]
+    public void OnlyTheFirstUncommentedLiteralOfAFieldCounts()
+    {
+        var header = WindowerAddons.ReadHeader("-- _addon.name = 'Old'\n_addon.name = 7\n_addon.name = [==[Long]==]\nmy_addon.author = 'no'\n_addon.author = \"A\\tB\"\n");
+
+        Assert.Equal(new WindowerAddons.Header("Long", "AB", null), header);
     }
 }
