@@ -53,9 +53,9 @@ public static class FfxiRegistry
                     var parts = pads.Split(',');
                     // At most six modes are read and extra entries are ignored. An entry that
                     // doesn't parse takes the default for its position.
-                    for (var i = 0; i < 6 && i < parts.Length; i++)
+                    for (var i = 0; i < 6; i++)
                     {
-                        settings.PadMode[i] = int.TryParse(parts[i].Trim(), out var p) ? p : defaults.PadMode[i];
+                        settings.PadMode[i] = i < parts.Length && int.TryParse(parts[i].Trim(), out var p) ? p : defaults.PadMode[i];
                     }
                 }
                 else
