@@ -314,7 +314,7 @@ internal sealed class MarkdownInlines(Markdown.Budget budget, Dictionary<string,
                 : label.Count == 0 && website is not null ? [new MdText(target)] : label;
             // A target that is not a web address keeps only the label's words, and the brackets
             // and target are consumed: `[a](file:x)` renders as "a".
-            if (website is null || label.Count == 0) foreach (var node in label) Add(node);
+            if (website is null || open.Image || label.Count == 0) foreach (var node in label) Add(node);
             else Add(new MdLink(label, website));
         }
 
