@@ -172,9 +172,10 @@ namespace Provenance.Common.Game.Windower
 				skipped.Add(note);
 			}
 
-			// Anything the profile's init command loads is sent even if it wasn't ticked.
+			// Anything the profile's init command loads is sent even if it wasn't ticked, unless it is left out.
 			var initAddons = addons
-				.Where(a => addonScript.GetValueOrDefault(a.Listing.Key) == "the profile's init command")
+				.Where(a => addonScript.GetValueOrDefault(a.Listing.Key) == "the profile's init command"
+					&& (leaveOut == null || !leaveOut.Contains(a.Listing.Key, StringComparer.OrdinalIgnoreCase)))
 				.Select(a => a.Listing.Key)
 				.ToList();
 			sendAddons.AddRange(initAddons.Where(n => !sendAddons.Contains(n, StringComparer.OrdinalIgnoreCase)));
