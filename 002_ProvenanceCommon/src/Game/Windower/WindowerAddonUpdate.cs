@@ -66,6 +66,7 @@ internal sealed class WindowerAddonUpdate
             var old = new Dictionary<string, string>(StringComparer.Ordinal);
             // A path listed twice in the cached list keeps its first blob id.
             foreach (var f in cached?.Addons.SelectMany(a => a.Files) ?? Array.Empty<WindowerAddonFile>()) old.TryAdd(f.Path, f.Sha);
+            foreach (var f in cached?.Libs ?? Enumerable.Empty<WindowerAddonFile>()) old.TryAdd(f.Path, f.Sha);
             // Libs are written once, in their own pass, not as part of an addon.
             var libs = freshTree.Libs.Select(f => f.Path).ToHashSet(StringComparer.Ordinal);
             using var zip = ZipFile.OpenRead(zipPath);
