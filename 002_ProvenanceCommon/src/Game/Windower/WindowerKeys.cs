@@ -91,7 +91,7 @@ public static class WindowerKeys
         ("WebHome",          178,  "webhome"),
         ("WebSearch",        229,  "websearch"),
         ("WebBookmarks",     230,  "webfav"),
-        ("Mail",             236,  "webfav"),
+        ("Mail",             236,  "mail"),
         ("Computer",         235,  "mycomputer"),
         ("Calculator",       161,  "calculator"),
         ("Yen",              125,  "yen"),
