@@ -164,7 +164,7 @@ public static class WindowerPlugins
         var addr = (ulong)rva;
         // At most three hops, so a chain or loop of jumps can't run on forever; a fourth thunk
         // gives null.
-        for (var hop = 0; hop < 3; hop++)
+        for (var hop = 0; hop < 4; hop++)
         {
             // Fewer than 16 bytes may come back, which is why every read below checks the length
             // first.
