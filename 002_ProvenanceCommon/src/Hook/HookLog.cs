@@ -38,7 +38,7 @@ public sealed class HookLog(string path, long offset = 0)
         try
         {
             using FileStream fs = SharedFile.OpenRead(Path, 4096, FileOptions.None);
-            if (fs.Length < _offset) _offset = 0;      // truncated: start over
+            if (fs.Length < _offset) { _offset = 0; _pending.Clear(); }      // truncated: start over
             fs.Seek(_offset, SeekOrigin.Begin);
             var buf = new byte[fs.Length - _offset];
             int n = fs.Read(buf, 0, buf.Length);
