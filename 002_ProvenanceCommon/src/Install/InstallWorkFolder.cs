@@ -50,7 +50,7 @@ public static class InstallWorkFolder
         // no new folders under it.
         if (problem(dir) is { } blocked) throw new FolderRefusedException(blocked);
         while (missing.TryPop(out var folder)) CreateLocked(folder, Intended(true));
-        using var chosenHandle = OpenLinkItself(target, ListAccess, ShareRead);
+        var chosenHandle = OpenLinkItself(target, ListAccess, ShareRead);
         if (chosenHandle.IsInvalid)
         {
             // A sharing violation means another program has the folder open. Say so plainly, rather
