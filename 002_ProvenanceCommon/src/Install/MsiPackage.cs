@@ -241,7 +241,7 @@ public sealed class MsiPackage : IDisposable
                 // With keepExisting an existing count is left alone and not counted.
                 if (keepExisting && k.GetValue(kf.Target) != null) continue;
                 k.SetValue(kf.Target, (k.GetValue(kf.Target) is int n ? n : 0) + 1, RegistryValueKind.DWord);
-                if (keepExisting) written++;
+                written++;
             }
         var (classes, shell) = ComRegistration.RegisterClasses(_db, Enabled, ComPath, sandbox, keepExisting);
         var libs = ComRegistration.RegisterTypeLibs(_db, Enabled, ComPath, sandbox, keepExisting);
