@@ -282,7 +282,7 @@ internal static class UninstallRecord
         }
         // Recorded folders, deepest first, leaving out special folders, drive roots and anything
         // under the owned tree.
-        folders.RemoveWhere(f => special.Contains(f) || Path.GetPathRoot(f) == f + "\\"
+        folders.RemoveWhere(f => special.Contains(f) || Path.GetPathRoot(f) == f
             || OwnedTree(f));
         // Longer paths come first, so a child is listed before its parent: C:\A\B (6) comes before
         // C:\A (4).
