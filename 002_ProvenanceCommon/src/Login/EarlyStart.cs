@@ -120,14 +120,19 @@ internal sealed class EarlyStart
 			// The hand-over is refused if the lock timed out, a stop was requested, or the pid no
 			// longer belongs to the stamped process.
 			if (fence is null || File.Exists(HookFiles.PathFor(pid, "stop")) || !_pol.Ours(stamp)) return false;
-			File.Delete(HookFiles.PathFor(pid, "prestart"));
-			HookEnvironment.WriteGoFile(pid, env);
+			lock (_endGate)
+			{
+				// A start that End already took is not handed over.
+				if (_state != 0) return false;
+				File.Delete(HookFiles.PathFor(pid, "prestart"));
+				HookEnvironment.WriteGoFile(pid, env);
+				// Marked in use only after the go file is written. End then returns without stopping
+				// anything.
+				_state = 1;
+			}
 		}
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
 		{ Log.Warning(ex, "Could not hand the early pol.exe its login"); return false; }
-		// Marked in use only after the go file is written. End then returns without stopping
-		// anything.
-		lock (_endGate) _state = 1;
 		// The cancellation belonged to the throw-away start only; the hand-over must not stay wired to it.
 		_cts.Dispose();
 		return true;
