@@ -38,9 +38,9 @@ public static class LobbyList
                     var list = Parse(text);
                     if (list is not null) settings.SaveChange(s =>
                         any |= s.Profiles.FirstOrDefault(a => a.Id == profileId) is { } a && AutoLogin.Listed(a, list));
-                    // The file is only deleted if it is still what was read: the game can write the list again while it is
-                    // being taken up, and that newer list is left for the next look.
-                    if (Read(file) == text) HookFiles.Delete(pid, "slots");
+                    // The file is only deleted if it is still what was read and was finished: the game can write the list
+                    // again while it is being taken up, and an unfinished or newer list is left for the next look.
+                    if (Read(file) == text && (text.Length == 0 || text.EndsWith('\n'))) HookFiles.Delete(pid, "slots");
                 }
                 catch (Exception e)
                 {
