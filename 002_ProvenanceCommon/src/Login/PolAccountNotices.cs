@@ -111,7 +111,7 @@ public static class PolAccountNotices
             -201 => "This PlayOnline ID is already logged in elsewhere.",
             -204 => "This version of PlayOnline is too old to log in with.",
 
-            < -220 and > -253 => For(-reason, region) is { } notice
+            < -220 and > -256 => For(-reason, region) is { } notice
                 ? notice.Text + " (" + notice.Code + ")"
                 : "Unable to log in due to unexpected error.",
 
