@@ -68,7 +68,7 @@ public sealed partial class PolSession : IDisposable
     {
         // Left null when the launch names neither a platform nor a hook profile, so
         // SessionPlatform then follows the account setting. A Plain launch records None.
-        _launched = options.Platform is not null || options.ThirdPartyHookProfile is not null
+        _launched = options.Plain || options.Platform is not null || options.ThirdPartyHookProfile is not null
             ? (PlatformFor(options), options.ThirdPartyHookProfile)
             : null;
     }
