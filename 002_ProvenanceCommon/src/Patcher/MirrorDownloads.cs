@@ -231,9 +231,10 @@ public static class MirrorDownloads
                 {
                     // This is reported per work entry, so every path sharing the failed body is
                     // told, with the number of the round that failed.
+                    HashSet<Location> retrying = new(pending, ReferenceEqualityComparer.Instance);
                     for (int i = 0; i < work.Count; i++)
                     {
-                        if (locOf[i].Last is { } last)
+                        if (retrying.Contains(locOf[i]) && locOf[i].Last is { } last)
                         {
                             onRetry?.Invoke(work[i], round - 1, last);
                         }
