@@ -162,7 +162,7 @@ public sealed class PolUpdater(PatchProduct product, Func<string, bool>? only = 
 
     /// <summary>Whether the connection continues where it is, begins again at `_s1=`, or stops.</summary>
     public static RedirectDecision DecideRedirect(string? s1, IPAddress current) =>
-        s1.Length == 0 ? RedirectDecision.None :
+        string.IsNullOrEmpty(s1) ? RedirectDecision.None :
         s1 == current.ToString() || IsPolHost(s1) ? RedirectDecision.Reconnect :
         RedirectDecision.Refuse;
 
