@@ -146,8 +146,7 @@ public static class PatchVer
     public static void Drop(string folder)
     {
         var path = FileIn(folder);
-        if (File.Exists(path))
-            File.Delete(path);
+        AtomicFile.DeleteReadOnly(path);
     }
 
     private static string FileIn(string folder) => Path.Combine(folder, "patch.ver");
