@@ -34,8 +34,8 @@ public sealed record ProfilePictureCrop(double Cx, double Cy, double Diameter)
         var half = d / 2;
         // Since d never exceeds width or height, the lower bound never passes the upper one and
         // Clamp cannot throw. A centre outside the rectangle ends up against its nearer edge.
-        var x = Math.Clamp(Cx, left + half, left + width - half);
-        var y = Math.Clamp(Cy, top + half, top + height - half);
+        var x = Math.Clamp(left + Cx, left + half, left + width - half);
+        var y = Math.Clamp(top + Cy, top + half, top + height - half);
         return new Region(x - half, y - half, d);
     }
 }
