@@ -6,13 +6,13 @@ using IOPath = System.IO.Path;
 namespace Provenance.Common.PolFormat;
 
 /// <summary>
-/// The version the game understands, and the viewer files known to belong to it. Version numbers compare as plain strings.
+/// The version the game understands, and the viewer files known to belong to it. Version numbers compare part by part, numbers by value.
 /// </summary>
 public static class ViewerBuild
 {
 	/// <summary>
-	/// Compared ordinally with the text of version.dat, so "1.18.9" sorts after "1.18.15f" ('9'
-	/// &gt; '1') and reads as Unknown rather than Outdated.
+	/// Compared part by part with the text of version.dat, numbers by value, so "1.18.9" sorts
+	/// before "1.18.15f" and reads as Outdated.
 	/// </summary>
 	public const string CurrentVersion = "1.18.15f";
 
@@ -92,7 +92,27 @@ public static class ViewerBuild
 			return State.Supported;
 
 		var v = Version(viewerDir);
-		return v is not null && string.CompareOrdinal(v, CurrentVersion) < 0 ? State.Outdated : State.Unknown;
+		return v is not null && CompareVersions(v, CurrentVersion) < 0 ? State.Outdated : State.Unknown;
+	}
+
+	static int CompareVersions(string a, string b)
+	{
+		var x = a.Split('.');
+		var y = b.Split('.');
+		for (int i = 0; i < Math.Min(x.Length, y.Length); i++)
+		{
+			int c = ComparePart(x[i], y[i]);
+			if (c != 0) return c;
+		}
+		return x.Length.CompareTo(y.Length);
+	}
+
+	static int ComparePart(string a, string b)
+	{
+		int na = a.TakeWhile(char.IsAsciiDigit).Count(), nb = b.TakeWhile(char.IsAsciiDigit).Count();
+		string da = a[..na].TrimStart('0'), db = b[..nb].TrimStart('0');
+		int c = da.Length != db.Length ? da.Length.CompareTo(db.Length) : string.CompareOrdinal(da, db);
+		return c != 0 ? c : string.CompareOrdinal(a[na..], b[nb..]);
 	}
 
 	/// <summary>
