@@ -28,7 +28,7 @@ public static class CodeIntegrity
         try
         {
             // Two seconds of slack, so a refusal logged just before the given time is still found.
-            var since = sinceUtc.ToUniversalTime().AddSeconds(-2).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            var since = sinceUtc.ToUniversalTime().AddSeconds(-2).ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
             using var reader = new EventLogReader(new EventLogQuery(LogName, PathType.LogName,
                 "*[System[(EventID=3033 or EventID=3077) and TimeCreated[@SystemTime>='" + since + "']]]"));
             // Every matching record is read and disposed in turn; the first whose string fields
