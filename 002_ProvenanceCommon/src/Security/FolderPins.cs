@@ -293,10 +293,10 @@ public sealed class FolderPins : IDisposable
     public static bool Plain(string root, string path, bool lastIsFolder)
     {
         if (!PathInside.IsUnder(root, path)) return false;
-        string trimmed = Path.GetFullPath(root).TrimEnd('\\');
-        // The +1 skips the separator after the root. For example, root C:\data and path
+        string trimmed = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
+        // The separator after the root is skipped. For example, root C:\data and path
         // C:\data\a\b give parts a and b.
-        var parts = Path.GetFullPath(path).Substring(trimmed.Length + 1).Split('\\');
+        var parts = PartsBelow(trimmed, Path.GetFullPath(path));
         string so_far = trimmed;
         for (int i = 0; i < parts.Length; i++)
         {
