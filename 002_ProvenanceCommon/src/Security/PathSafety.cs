@@ -15,7 +15,8 @@ public static class PathSafety
         FileSystemRights.CreateFiles | FileSystemRights.AppendData
         | FileSystemRights.WriteExtendedAttributes | FileSystemRights.DeleteSubdirectoriesAndFiles
         | FileSystemRights.WriteAttributes | FileSystemRights.Delete
-        | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership;
+        | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership
+        | (FileSystemRights)0x40000000 | (FileSystemRights)0x10000000; // GENERIC_WRITE | GENERIC_ALL
     /// <summary>
     /// Compared against raw ACE masks, where generic bits stay as stored.
     /// </summary>
