@@ -234,9 +234,10 @@ public sealed partial class SettingsService : ISettingsService
         var saved = ReadSaved();
         if (saved is not null)
         {
-            // Another copy of Provenance on this machine can have moved the last played page since this copy took its
-            // settings: keep the higher of the two.
-            if (saved.LastHomeSlot > settings.LastHomeSlot)
+            // Another copy of Provenance on this machine can have moved the last home slot given out since this copy took its
+            // settings: keep the higher of the two, unless this copy moved it itself since it last wrote or loaded them.
+            if (saved.LastHomeSlot > settings.LastHomeSlot
+                && JsonNode.DeepEquals(Node(settings)["LastHomeSlot"], _known["LastHomeSlot"]))
                 settings.LastHomeSlot = saved.LastHomeSlot;
         }
 
