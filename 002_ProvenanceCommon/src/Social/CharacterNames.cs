@@ -123,8 +123,12 @@ public sealed class CharacterNames {
         if (now == _fileWas) return false;   // the same file; nothing to look at
         _fileWas = now;
         var went = _known.Count;
-        foreach (var (key, c) in Read(_path))
-            _known.TryAdd(key, c);
+        try {
+            foreach (var (key, c) in Read(_path))
+                _known.TryAdd(key, c);
+        } catch (Exception x) when (x is IOException or UnauthorizedAccessException) {
+            _fileWas = default;   // couldn't be read just now: looked at again next time
+        }
         var came = _known.Count;
         return came != went;
     }
@@ -167,7 +171,9 @@ public sealed class CharacterNames {
                 .ToDictionary(kv => kv.Key, kv => (KnownCharacter?)(kv.Value! with {
                     Name = kv.Value.Name ?? "", Why = kv.Value.Why ?? "",
                     Heard = kv.Value.Heard ?? "" }), StringComparer.Ordinal);
-        } catch { return new(); }   // an unreadable file gives nothing
+        } catch (Exception x) when (x is IOException and not FileNotFoundException or UnauthorizedAccessException) {
+            throw;   // there but held just now: Save mustn't write over it
+        } catch { return new(); }   // a damaged file gives nothing
     }
 
     void Save() {
