@@ -61,7 +61,7 @@ public static class ChatRoomFiles
   /// name and the speaker's name are taken off.
   /// </summary>
   public static int MaxTextBytes(string room, string chatName)
-    => 512 - (MaxOccupancy + room.Length) - (9 + ShiftJis.ByteCount(chatName));
+    => 512 - (MaxOccupancy + ShiftJis.ByteCount(room)) - (9 + ShiftJis.ByteCount(chatName));
 
   /// <summary>The room's scrollback file, where the hook keeps it.</summary>
   public static string LinesPathForPid(int pid)
