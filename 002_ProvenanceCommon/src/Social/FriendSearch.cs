@@ -26,10 +26,10 @@ public static class FriendSearch
     public static bool HandleOk(string s)
         => s.Length is >= 1 and <= 15 && s.All(c => c >= 0x20 && c <= 0x7E) && s.Any(c => c != ' ');
 
-    // A Player ID is up to 13 digits, dashes and spaces allowed, at most 17592186044415.
+    // A Player ID is up to 14 digits, dashes and spaces allowed, at most 17592186044415.
     public static bool HidOk(string s)
     {
-        // Rejects long input before parsing; 13 digits plus separators fit in 20.
+        // Rejects long input before parsing; 14 digits plus separators fit in 20.
         if (s.Length > 20)
             return false;
         ulong value = 0;
@@ -38,9 +38,9 @@ public static class FriendSearch
         {
             if (c == ' ' || c == '-')
                 continue;
-            // The digit cap is checked before accumulating, so value stays below 10^13 and cannot
+            // The digit cap is checked before accumulating, so value stays below 10^14 and cannot
             // overflow ulong.
-            if (c is < '0' or > '9' || ++digits > 13)
+            if (c is < '0' or > '9' || ++digits > 14)
                 return false;
             value = value * 10 + (uint)(c - '0');
         }
