@@ -48,14 +48,14 @@ public static class HandleOrder
 		// [a, x, b] and keys [b, a], the result is [b, x, a].
 		var ids = listed.Select(c => c.Type == ContentIdType.Ffxi ? ffxi[ffxiKeys[next++]] : c).ToList();
 		var bytes = listed.Select(c => c.Order).ToList();
-		// A repeated byte anywhere, ffxi or not, renumbers every position by its index, so
+		// A repeated byte anywhere, ffxi or not, renumbers every position 8 apart by its index, so
 		// non-ffxi records can appear in the result too.
 		var tied = bytes.Distinct().Count() != bytes.Count;
 
 		// Without ties, each position keeps its byte and the records move between positions. For
 		// bytes 0, 8, 16 and keys c, a, b, c gets 0, a gets 8 and b gets 16. Only records whose
 		// byte changes are returned.
-		return ids.Select((c, i) => new ContentIdOrder(c, tied ? i : bytes[i]))
+		return ids.Select((c, i) => new ContentIdOrder(c, tied ? i * 8 : bytes[i]))
 			.Where(o => o.Order != o.Record.Order)
 			.ToList();
 	}
