@@ -187,7 +187,8 @@ namespace BriviTo.Provenance
             if (string.IsNullOrEmpty(s)) return "Unknown";
             StringBuilder sb = new StringBuilder(s.Length);
             foreach (char c in s)
-                if (c != '=' && c != '\n' && c != '\r' && c != '\t') sb.Append(c);
+                if (c != '=' && c != '\n' && c != '\r' && c != '\t' && c != '\\' && c != '"'
+                    && c != '\'' && c != '[' && c != ']') sb.Append(c);
             string r = sb.ToString().Trim();
             return string.IsNullOrEmpty(r) ? "Unknown" : r;
         }
