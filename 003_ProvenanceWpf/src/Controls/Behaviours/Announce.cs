@@ -34,6 +34,11 @@ public static class Announce
     public static bool GetOnce(DependencyObject d) => (bool)d.GetValue(OnceProperty);
     public static void SetOnce(DependencyObject d, bool value) => d.SetValue(OnceProperty, value);
 
+    // The handler still waiting for the first show, kept so it can be removed when Once changes.
+    private static readonly DependencyProperty PendingOnceProperty =
+        DependencyProperty.RegisterAttached("PendingOnce", typeof(DependencyPropertyChangedEventHandler), typeof(Announce),
+            new PropertyMetadata(null));
+
     /// <summary>
     /// Announces at once if the element is already visible. Otherwise it waits for the first time
     /// the element becomes visible and announces only then.
@@ -41,6 +46,11 @@ public static class Announce
     private static void OnOnceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
         if (d is not UIElement element) return;
+        if (element.GetValue(PendingOnceProperty) is DependencyPropertyChangedEventHandler pending)
+        {
+            element.IsVisibleChanged -= pending;
+            element.ClearValue(PendingOnceProperty);
+        }
         if (e.NewValue is not bool once || !once)
         {
             element.ClearValue(AutomationProperties.LiveSettingProperty);
@@ -60,6 +70,7 @@ public static class Announce
             Raise(element);
         };
         element.IsVisibleChanged += first;
+        element.SetValue(PendingOnceProperty, first);
     }
 
     private static void OnChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
