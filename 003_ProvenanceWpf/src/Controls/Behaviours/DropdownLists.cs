@@ -13,7 +13,7 @@ namespace Provenance.Wpf.Controls.Behaviours;
 /// Keeps a drop-down list still under the pointer. A row the pointer has just
 /// entered does not bring itself into view, so a partly visible row does not
 /// scroll the list when the pointer rests on it. The wheel over a list that
-/// scrolls by item moves it by the row height per line instead.
+/// scrolls by item moves it by one row per line instead.
 /// </summary>
 public static class DropdownLists
 {
@@ -51,7 +51,7 @@ public static class DropdownLists
     }
 
     // Over a virtualised list that scrolls by item, the wheel moves the list by
-    // the system's wheel lines times the row height, or by a page when the
+    // one row per system wheel line, or by a page when the
     // system setting asks for pages.
     private static void OnWheel(object sender, MouseWheelEventArgs e)
     {
@@ -65,9 +65,9 @@ public static class DropdownLists
         if (part is not ScrollViewer scroll) return;
 
         var lines = SystemParameters.WheelScrollLines;
-        // A negative setting means a page per notch. For example, 3 lines over 24px rows with one
-        // notch up (Delta 120) scroll 72px up.
-        var px = lines < 0 ? scroll.ViewportHeight : lines * item.ActualHeight;
+        // A negative setting means a page per notch. The offset counts rows, so 3 lines with one
+        // notch up (Delta 120) scroll 3 rows up.
+        var px = lines < 0 ? scroll.ViewportHeight : lines;
         scroll.ScrollToVerticalOffset(scroll.VerticalOffset - px * e.Delta / 120);
         // Marked handled so the list's own item-based scroll does not add to it.
         e.Handled = true;
