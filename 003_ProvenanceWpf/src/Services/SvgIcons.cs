@@ -45,7 +45,7 @@ namespace Provenance.Wpf.Services
         /// One glyph tinted to a live colour; filled also fills its fill="none" parts with that colour.
         public static ImageSource Tinted(string glyph, Color colour, bool filled = false) => Cached(
             $"status-{glyph}.svg#{colour}{(filled ? "#filled" : "")}", () =>
-            WholeOnButton.Contains(glyph) ? AroundInk(Load($"status-{glyph}.svg", colour, Whole))
+            WholeOnButton.Contains(glyph) ? AroundInk(Load($"status-{glyph}.svg", colour, svg => filled ? Solid(colour)(Whole(svg)) : Whole(svg)))
                 : Frame(Load($"status-{glyph}.svg", colour, filled ? Solid(colour) : null), GlyphFrame(glyph)));
 
         /// Any asset by file name, coloured like the Tinted glyphs.
