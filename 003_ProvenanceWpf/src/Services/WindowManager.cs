@@ -234,7 +234,7 @@ public sealed class WindowManager : IWindowManager
             // The open card switches to the clicked friend and asks for its profile again.
             open.SetFriend(friend);
             social.Profile.Request(friend);
-            open.Activate();
+            BringBack(open);
             return;
         }
 
