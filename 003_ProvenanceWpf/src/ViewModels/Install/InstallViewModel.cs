@@ -236,11 +236,10 @@ public partial class InstallViewModel : ObservableObject
             }
             else
             {
-                // 26,843,545,600 bytes is 25 × 1024³. This is the one threshold used when a single
-                // drive holds both.
-                EnoughSpace = freeGame >= 26_843_545_600L;
+                // A single drive that holds both needs room for the game and the download together.
+                EnoughSpace = freeGame >= GameDriveBytes + DownloadDriveBytes;
                 FreeSpaceText = $"There's {ByteText.Gb(freeGame, 1)} free on {gameRoot}, and the install needs " +
-                                $"about {ByteText.Gb(26_843_545_600L, 0)}.";
+                                $"about {ByteText.Gb(GameDriveBytes + DownloadDriveBytes, 0)}.";
             }
         }
         catch
