@@ -1047,10 +1047,15 @@ public partial class MainViewModel : ObservableObject
         {
             try
             {
-                // If StopHold throws, the pre-start isn't restarted, but the finally still ends
-                // the phase.
-                _pol.StopHold();
+                // If StopHold throws, it is logged and the pre-start is still asked for (it refuses
+                // while the session is held), and the finally still ends the phase.
+                try { _pol.StopHold(); }
+                catch (Exception ex) { Log.Warning(ex, "Releasing the held PlayOnline session failed"); }
                 _pol.Prestarter.Prestart();
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "Restarting the pre-start failed");
             }
             finally
             {
