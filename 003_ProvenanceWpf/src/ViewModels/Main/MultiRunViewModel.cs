@@ -513,9 +513,8 @@ public partial class MultiRunViewModel : ObservableObject, Provenance.Common.Log
 		// The account's identity: the snapshot from the worker, else the run's own.
 		var snapshot = _pol.Pid is { } workerPid
 			? SocialSnapshotFiles.TryRead(workerPid) : null;
-		var identity = RunSnapshot ?? snapshot;
-		var ident = snapshot ?? identity;
-		if (ident is not null) _accounts.LearnIdentity(profile.Id, ident);
+		var identity = snapshot ?? RunSnapshot;
+		if (identity is not null) _accounts.LearnIdentity(profile.Id, identity);
 		if (AccountRules.PlayGateFailure(identity) is { } playBlocked)
 			return await FailHere(playBlocked.Kind, playBlocked.Text);
 		if (token.IsCancellationRequested) return await StoppedHere();
