@@ -35,7 +35,7 @@ public partial class NewsViewModel : ObservableObject
     // Periodic check while the window is shown; it re-reads only what is
     // older than its max age (task 17).
     private readonly DispatcherTimer _worldsTimer;
-    private bool _worldsLoading, _feedsLoading, _feedsAgain;
+    private bool _worldsLoading, _feedsLoading, _feedsAgain, _worldsAgain;
     // So the banner doesn't slide while a reader is looking at it (hovering
     // it or its dots): no point rotating today's news under their click,
     // and the full content is still one click away on the site.
@@ -147,7 +147,7 @@ public partial class NewsViewModel : ObservableObject
             if (WindowShown) await RefreshIfStaleAsync();
         };
         // The news region changed: reload the news and the worlds for it.
-        _feeds.RegionChanged += (_, _) => ui.Post(async () => { await LoadFeedsAsync(true); await LoadWorldsAsync(); });
+        _feeds.RegionChanged += (_, _) => ui.Post(async () => { await LoadFeedsAsync(true); _worldsAgain = true; await LoadWorldsAsync(); });
     }
 
     [RelayCommand]
@@ -296,10 +296,11 @@ public partial class NewsViewModel : ObservableObject
 
     public async Task LoadWorldsAsync()
     {
-        // An overlapping caller (the timer, a region switch, the window
-        // showing) just skips the refresh.
+        // An overlapping caller (the timer, the window showing) just skips
+        // the refresh; a region switch runs one more read after it.
         if (_worldsLoading) return;
         _worldsLoading = true;
+        _worldsAgain = false;
         try
         {
         var result = await _feeds.LoadWorldsAsync();
@@ -335,6 +336,7 @@ public partial class NewsViewModel : ObservableObject
         finally
         {
             _worldsLoading = false;
+            if (_worldsAgain) { _worldsAgain = false; _ = LoadWorldsAsync(); }
         }
     }
 
