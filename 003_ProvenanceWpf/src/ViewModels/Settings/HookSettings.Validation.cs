@@ -69,7 +69,7 @@ public partial class HookSettings
         // If _gameFollows refuses, the pick is undone and nothing is saved.
         if (!_gameFollows())
         {
-            Later(() => AshitaBootConfig = oldValue); // deferred: the combo box hasn't finished this change yet
+            Later(() => UndoPick(() => AshitaBootConfig = oldValue)); // deferred: the combo box hasn't finished this change yet
             return;
         }
         SaveThirdPartyHook();
@@ -83,10 +83,23 @@ public partial class HookSettings
         // Same rule as the Ashita pick: a refused change is undone, not saved.
         if (!_gameFollows())
         {
-            Later(() => WindowerProfile = oldValue); // deferred: the combo box hasn't finished this change yet
+            Later(() => UndoPick(() => WindowerProfile = oldValue)); // deferred: the combo box hasn't finished this change yet
             return;
         }
         SaveThirdPartyHook();
         WindowerReload?.Invoke();
+    }
+
+    private void UndoPick(System.Action undo)
+    {
+        _loading = true;
+        try
+        {
+            undo();
+        }
+        finally
+        {
+            _loading = false;
+        }
     }
 }
