@@ -232,7 +232,7 @@ public sealed partial class GroupsViewModel : ObservableObject {
 	public static bool CanSetRole(GroupItem g, GroupMemberItem m, GroupRole role) =>
 		!m.Me && role switch {
 			GroupRole.Removed => g.CanInvite && m.Role != GroupRole.GroupMaster,
-			GroupRole.Member => g.CanInvite && m.Role == GroupRole.SubMaster,
+			GroupRole.Member => g.IsMaster && m.Role == GroupRole.SubMaster,
 			GroupRole.SubMaster => g.IsMaster && m.Role == GroupRole.Member,
 			GroupRole.GroupMaster => g.IsMaster && m.Role is GroupRole.Member or GroupRole.SubMaster,
 			_ => false,
