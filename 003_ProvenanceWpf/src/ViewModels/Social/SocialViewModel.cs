@@ -452,15 +452,17 @@ public partial class SocialViewModel : ObservableObject, ISocialSession
 
     // A hook that was never expected to answer neither locks the box nor is declared faulty.
     private bool _gameFeedExpected;
+    private bool _gameFeedLost;
     private DateTime _gameBegan, _gameFeedAt;
     private GameWrites _gameWrites = GameWrites.None;
 
     public bool GameRunning => _session.GameRunning;
 
     /// <summary>
-    /// Locked only in the InGame phase until the hook's feed delivers a complete answer.
+    /// Locked only in the InGame phase, when the feed was expected or lost, until the hook's feed
+    /// delivers a complete answer.
     /// </summary>
-    public bool FriendsLocked => _session.Phase == GamePhase.InGame && !GameFeedLive;
+    public bool FriendsLocked => _session.Phase == GamePhase.InGame && !GameFeedLive && (_gameFeedExpected || _gameFeedLost);
 
     /// <summary>
     /// LoseGameFeed clears _gameFeedExpected, so a feed that went stale or never came within the
@@ -528,6 +530,7 @@ public partial class SocialViewModel : ObservableObject, ISocialSession
     internal void GameBegan(bool expected)
     {
         _gameFeedExpected = expected;
+        _gameFeedLost = false;
         _gameBegan = Now;
         _gameWrites = GameWrites.None;
         GameFeedLive = false;
@@ -546,6 +549,7 @@ public partial class SocialViewModel : ObservableObject, ISocialSession
     private void LoseGameFeed()
     {
         _gameFeedExpected = false;
+        _gameFeedLost = true;
         _gameWrites = GameWrites.None;
         GameFeedLive = false;
         RaiseFriendsLocked();
