@@ -218,7 +218,7 @@ public partial class SocialWindow : AppWindow
 					WindowStartupLocation = WindowStartupLocation.Manual;
 					// Left is NaN until the window has been placed.
 					Left = room.Left + (room.Width - target) / 2;
-					Top = room.Top + Math.Max(0, (room.Height - ActualHeight) / 2);
+					Top = room.Top + Math.Max(0, (room.Height - (ActualHeight > 0 ? ActualHeight : double.IsNaN(Height) ? 0 : Height)) / 2);
 				}
 
 				// Moved left where it would run past the screen's right edge
