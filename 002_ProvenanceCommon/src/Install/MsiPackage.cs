@@ -256,8 +256,8 @@ public sealed class MsiPackage : IDisposable
                 // With keepExisting an existing .lnk is neither replaced nor counted.
                 if (keepExisting && File.Exists(path)) continue;
                 // An empty or unknown WkDir gives an empty working folder. A known one loses its
-                // trailing backslash.
-                var wd = s[6].Length > 0 && dirs.TryGetValue(s[6], out var w) ? w.TrimEnd('\\') : "";
+                // trailing backslash, unless it is a drive root.
+                var wd = s[6].Length > 0 && dirs.TryGetValue(s[6], out var w) ? Path.TrimEndingDirectorySeparator(w) : "";
                 IO.Shortcut.Create(path, Resolve(s[3]), Resolve(s[4]), Resolve(s[5]), wd);
                 links++;
             }
