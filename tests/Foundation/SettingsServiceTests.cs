@@ -39,6 +39,13 @@ public class SettingsServiceTests : IDisposable
         Assert.True(again.Current.MinimizeToTray);
         Assert.False(again.Current.ShowTimestamps);
         Assert.Equal("hero", Assert.Single(again.Current.Profiles).HandleName);
+
+        // Home slots start over at 1 past the last one, and the lower counter is what's saved.
+        again.Current.LastHomeSlot = HomeSlots.Shared - 1;
+        again.Save(again.Current);
+        HomeSlots.Assign(again.Current, again.ReadSaved());
+        again.Save(again.Current);
+        Assert.Equal((1, 1), (again.Current.Profiles[0].HomeSlot, new SettingsService(PathIn).Current.LastHomeSlot));
     }
 
     [Fact]

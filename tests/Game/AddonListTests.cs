@@ -75,6 +75,19 @@ public class AddonListTests : IDisposable
     }
 
     [Fact]
+    public void AnAddonLeftOutForAutoLoginIsSkippedEvenWhenTheInitCommandLoadsIt()
+    {
+        Write("addons/autoenterkey/autoenterkey.lua", "_addon.name = 'AutoEnterKey'\n");
+        var profile = new WindowerProfile { InitCommand = "lua load autoenterkey" };
+
+        var lists = WindowerAddonList.ForLaunch(_dir, profile, new() { Addons = ["autoenterkey"] }, [],
+            WindowerAddons.Scan(_dir), leaveOut: ["autoenterkey"]);
+
+        Assert.Empty(lists.Addons);
+        Assert.Equal(["autoenterkey (Auto-login is on)"], lists.Skipped);
+    }
+
+    [Fact]
     public void OnlyTheFirstUncommentedLiteralOfAFieldCounts()
     {
         var header = WindowerAddons.ReadHeader("-- _addon.name = 'Old'\n_addon.name = 7\n_addon.name = [==[Long]==]\nmy_addon.author = 'no'\n_addon.author = \"A\\tB\"\n");

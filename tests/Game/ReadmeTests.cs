@@ -13,7 +13,7 @@ public class ReadmeTests : IDisposable
     {
         File.WriteAllText(Path.Combine(_dir, "README.html"), "<p>page</p>");
         File.WriteAllText(Path.Combine(_dir, "readme.md"),
-            "# Rings\r\n\r\nA **ring** [site](https://example.org/x) and [bad](javascript:alert(1)).\n\n"
+            "# Rings\r\n\r\nA **ring** [site](https://example.org/x) and [bad](javascript:alert(1)) ![logo](https://example.org/l.png).\n\n"
             + "- one\n- two\n\n```\ncode\n```\n\n> quoted\n\n---\n\n| a | b |\n|---|---|\n| 1 | 2 |\n");
 
         var docs = ReadmeFiles.Find(_dir);

@@ -34,6 +34,13 @@ public class AutoLoginTests : HookFolderTests
         Assert.Null(LobbyList.Parse("1\tLion\tBahamut\n1\tZeid\tAsura\n"));
         Assert.Null(LobbyList.Parse("17\tLion\tBahamut\n"));
         Assert.Equal([new AccountCharacter("Lion", "Ragnarok", 3)], LobbyList.Parse("3\tLion\tragnarok\r\n"));
+
+        var settings = new SettingsService(Path.Combine(Dir, "settings.json"));
+        settings.SaveChange(s => s.Profiles.Add(new Account { Id = "acc1" }));
+        var slots = Path.Combine(Dir, "pol_hook.40.slots");
+        File.WriteAllText(slots, "1\tLion\tBahamut\n2\tZe");
+        Assert.False(LobbyList.Take(settings, () => [(40, "acc1")]));
+        Assert.True(File.Exists(slots));
     }
 
     [Fact]

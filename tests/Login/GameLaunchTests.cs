@@ -1,3 +1,4 @@
+using Provenance.Common.Game.ThirdParty;
 using Provenance.Common.Login;
 using Provenance.Common.Patcher;
 using Provenance.Common.PolFormat;
@@ -23,6 +24,11 @@ public class GameLaunchTests
         HookEnvironment.SetAutoLogin(env, session.ForLaunch(request.Options, request.ProfileId));
 
         Assert.Equal(("Zeid", "Asura"), (env["POL_CHARACTER"], env["POL_CHARACTER_WORLD"]));
+
+        // A plain launch holds a game with no Windower or Ashita, whatever the account's platform.
+        settings.Current.ThirdPartyHookPlatform = ThirdPartyHook.Windower;
+        session.NoteLaunch(new SessionOptions(Plain: true));
+        Assert.Equal(ThirdPartyHook.None, session.SessionPlatform);
     }
 
     [Fact]

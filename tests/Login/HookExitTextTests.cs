@@ -23,6 +23,7 @@ public class HookExitTextTests
 
         Assert.Equal((-2, "Incorrect PlayOnline ID and/or password."), End("login: refused reason=-202"));
         Assert.Equal((-2, HookExitText.RefusedText), End("login: refused"));
+        Assert.Equal(End("login: refused reason=-221"), End("login: refused reason=-254"));
         Assert.Equal((-12, "PlayOnline didn't send your friend list, so you've been logged out. Try again in a moment."),
             End("login: couldn't load friends"));
         Assert.Equal((-9, "PlayOnline didn't accept that handle name. Log in again to try a different one."), End("handle name rejected"));

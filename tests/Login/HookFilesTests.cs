@@ -106,6 +106,12 @@ public class HookFilesTests : IDisposable
         Assert.Equal(["[9] login: stop requested"], log.ReadRemainingLines());
         Assert.Equal([new AuthRefused("[2] login: refused reason=-202", -202)],
             File.ReadAllLines(path).Take(2).Select(HookLog.Parse).OfType<AuthRefused>());
+
+        // A log begun anew drops the old unfinished line.
+        File.AppendAllText(path, "[10] login: sta");
+        Assert.Empty(log.ReadNewLines());
+        File.WriteAllText(path, "[1] x\n");
+        Assert.Equal(["[1] x"], log.ReadNewLines());
     }
 
     [Fact]

@@ -66,6 +66,9 @@ public class SignedReleaseTests : IDisposable
 
         Assert.Equal(ViewerBuild.State.Unknown, SignedBuilds.Check(viewer));
         Assert.Contains("Repair", ViewerBuild.Problem(viewer));
+        File.WriteAllText(Path.Combine(viewer, "version.dat"), "1.18.9");
+        Assert.Equal(ViewerBuild.State.Outdated, SignedBuilds.Check(viewer));
+        File.WriteAllText(Path.Combine(viewer, "version.dat"), "1.18.15f");
 
         _mirror.Store[MirrorLayout.BuildsKey] = _mirror.Sign(new MirrorBuilds(1, TestMirror.Floor.AddDays(1),
             [new MirrorBuild("UnitedStates", "1.18.16", pol, new string('0', 64), core)]).ToBytes());

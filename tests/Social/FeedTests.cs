@@ -133,6 +133,15 @@ public class FeedTests : IDisposable
     }
 
     [Fact]
+    public void AnArticlesTimesAreShownInTheReadersZone()
+    {
+        string Utc(string text) => ArticleTimes.ToLocal(text, TimeZoneInfo.Utc, System.Globalization.CultureInfo.InvariantCulture);
+
+        Assert.Equal("Sunday, 03 May 2020 13:30 to 15:00", Utc("May 3, 2020 6:30~8:00 AM (PDT)"));
+        Assert.Equal("Tuesday, 12 May 2020 21:00 to 23:00", Utc("Tuesday, May 12, 2020 1:00~3:00 PM (PST)"));
+    }
+
+    [Fact]
     public async Task NoWorkerAndNoCopyIsNothing()
     {
         _http.Answer = _ => (500, "", null);

@@ -38,6 +38,22 @@ public class SocialRequestsTests : HookFolderTests
     }
 
     [Fact]
+    public void ANamesFileAnotherCopyHoldsIsNotSavedOver()
+    {
+        var path = Path.Combine(Dir, "characters.json");
+        var names = new CharacterNames(path);
+        names.Remember("1:1", new("Al"));
+        new CharacterNames(path).Remember("1:3", new("Cy"));
+
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            names.Remember("1:2", new("Bo"));
+        names.Remember("1:4", new("Di"));
+
+        var saved = new CharacterNames(path);
+        Assert.Equal(["Al", "Bo", "Cy", "Di"], new[] { "1:1", "1:2", "1:3", "1:4" }.Select(k => saved.Get(k)?.Name));
+    }
+
+    [Fact]
     public void MyStatusAndCommentGoToTheHook()
     {
         Assert.True(SocialRequests.SetStatus(Pid, PolStatus.Away));

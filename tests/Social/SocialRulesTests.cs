@@ -6,6 +6,7 @@ public class SocialRulesTests
 {
     [Theory]
     [InlineData(FriendSearchKind.Hid, "00-1234567", true)]
+    [InlineData(FriendSearchKind.Hid, "17592186044415", true)]
     [InlineData(FriendSearchKind.Hid, "17592186044416", false)]
     [InlineData(FriendSearchKind.Hid, "- -", false)]
     [InlineData(FriendSearchKind.Character, "Alice", true)]
@@ -31,6 +32,9 @@ public class SocialRulesTests
         Assert.Equal([("b", 0), ("a", 16)], changes.Select(c => (c.Record.Key!, c.Order)));
         Assert.Empty(HandleOrder.Changes(ids, ["a", "b"]));
         Assert.Empty(HandleOrder.Changes(ids, ["b", "b"]));
+        // Tied bytes number the records 8 apart.
+        List<PolContentId> tied = [Character(0, "a", 0), Character(1, "b", 0), Character(2, "c", 0)];
+        Assert.Equal([("a", 8), ("b", 16)], HandleOrder.Changes(tied, ["c", "a", "b"]).Select(c => (c.Record.Key!, c.Order)));
     }
 
     [Fact]
