@@ -19,12 +19,12 @@ public partial class NewsViewModel : ObservableObject
     private readonly FeedService _feeds;
     private readonly Action<string> _openLink;
     // The clock behind the worlds refresh, the banner slide and how long
-    // stats placeholders stay (task 17): a test swaps it for one it owns.
+    // stats placeholders stay: a test swaps it for one it owns.
     private readonly TimeProvider _time;
     private DateTime Now => _time.GetUtcNow().UtcDateTime;
 
     // How long server stats sit before updating: the online count goes stale
-    // inside hours and regions shuffle (task 17).
+    // inside hours and regions shuffle.
     private static readonly TimeSpan WorldsMaxAge = TimeSpan.FromMinutes(10);
 
     // Which news index the banner slide came from, so the UI animates each
@@ -33,7 +33,7 @@ public partial class NewsViewModel : ObservableObject
     private int _slideFrom = -1;
     private readonly DispatcherTimer _slideTimer;
     // Periodic check while the window is shown; it re-reads only what is
-    // older than its max age (task 17).
+    // older than its max age.
     private readonly DispatcherTimer _worldsTimer;
     private bool _worldsLoading, _feedsLoading, _feedsAgain, _worldsAgain;
     // So the banner doesn't slide while a reader is looking at it (hovering
@@ -50,7 +50,7 @@ public partial class NewsViewModel : ObservableObject
 
     // Server status lives at the bottom of the News card (fetched with the
     // news); the Worlds are its detailed grid. Grouped so the card can drop
-    // them as one unit when the news region splits off (task 14).
+    // them as one unit when the news region splits off.
     public ObservableCollection<WorldStatus> Worlds { get; } = [];
     [ObservableProperty] private string _worldsSummary = "Checking server status...";
     [ObservableProperty] private string _worldsState = "";
@@ -106,7 +106,7 @@ public partial class NewsViewModel : ObservableObject
     }
 
     /// <summary>Informs the VM whether the host window is visible, cheap with
-    /// hidden-to-tray main windows (task 17). Showing again re-reads only
+    /// hidden-to-tray main windows. Showing again re-reads only
     /// when the read is older than the max age.</summary>
     public void SetWindowShown(bool shown)
     {
@@ -142,7 +142,7 @@ public partial class NewsViewModel : ObservableObject
         _slideTimer.Tick += (_, _) => AdvanceNews(1);
         _worldsTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(10) };
         _worldsTimer.Tick += async (_, _) =>
-        { // visible only: stale data refreshes when the window shows (task 17).
+        { // visible only: stale data refreshes when the window shows.
             // Ticks while hidden do nothing; the next show checks for stale data instead.
             if (WindowShown) await RefreshIfStaleAsync();
         };
