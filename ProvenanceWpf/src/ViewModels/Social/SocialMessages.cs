@@ -6,7 +6,7 @@ using Provenance.Wpf.ViewModels.Shared;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 namespace Provenance.Wpf.ViewModels.Social;
-// One conversation at a time (section 12.2.3) - the bubbles, the composing box, the send, and the place
+// One conversation at a time - the bubbles, the composing box, the send, and the place
 // a conversation opens at when you pick a friend. The parent is what holds them: the chat log on disk,
 // the unread counts, and the model the friend list reads.
 public sealed partial class SocialMessages(SocialViewModel social, Func<FriendItem> friend) : ObservableObject
@@ -82,8 +82,8 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
         }
     } = "";
 
-    // The bytes rather than the characters - a kanji in a PlayOnline message is two of them
-    // (section 30.6). Trimmed, as the message is when it is sent.
+    // The bytes rather than the characters - a kanji in a PlayOnline message is two of them.
+    // Trimmed, as the message is when it is sent.
     public int ComposeBytes => PolFormat.ShiftJis.ByteCount(Compose.Trim());
     public string ComposeCount => $"{ComposeBytes}/{MaxComposeBytes}";
     /// <summary>
@@ -94,7 +94,7 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
     // Whether double-byte characters are pushing the byte count above the character count.
     private bool ComposeHasWide => ComposeBytes > Compose.Trim().Replace("\r", "", StringComparison.Ordinal).Length;
 
-    // 12.2.3 - messages go only to a friend who is still on the list, and not while sending is blocked.
+    // Messages go only to a friend who is still on the list, and not while sending is blocked.
     public bool CanCompose
     {
         get
@@ -139,8 +139,8 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
         }
     }
 
-    // 12.2.3/12.5 - opening a conversation reads it: what was waiting from this friend is marked read,
-    // on PlayOnline too (section 30.4.3).
+    // Opening a conversation reads it: what was waiting from this friend is marked read,
+    // on PlayOnline too.
     public bool ConversationVisible
     {
         get => _conversationVisible;
@@ -180,7 +180,7 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
         SendCommand.NotifyCanExecuteChanged();
     }
 
-    // Read on PlayOnline too (section 30.4.3), and the unread counts restated from the log. The friend
+    // Read on PlayOnline too, and the unread counts restated from the log. The friend
     // list is rebuilt only when `rebuild` asks for it.
     private void ReadConversation(FriendItem f, bool rebuild)
     {
@@ -191,7 +191,7 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
         if (rebuild) _social.RebuildFriends();
     }
 
-    // Keeps the draft of whoever we are leaving (section 28.2.14), or drops it when it is empty.
+    // Keeps the draft of whoever we are leaving, or drops it when it is empty.
     internal void Release()
     {
         if (_draftFor is not null)
@@ -212,7 +212,7 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
         OnPropertyChanged(nameof(Friend));
         OnPropertyChanged(nameof(ComposeNote));
         string? key = value is null ? null : DraftKey(value);
-        // Probably the same person with new details (section 28.2.14).
+        // Probably the same person with new details.
         bool carried = value != null && _draftPerson != null
             && value.Is(_draftPerson) && (value.Key.Length > 0 || _draftPerson.Key.Length > 0 || key == _draftFor);
         // The same person's draft moves to their new key; anyone else's is saved under its own.
@@ -278,7 +278,7 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
             (a, b) => a == b);
     }
 
-    // 28.2.8 - "Today" and "Yesterday", otherwise the weekday and the date in the local culture, with
+    // "Today" and "Yesterday", otherwise the weekday and the date in the local culture, with
     // the year when it isn't this one.
     private static string DayLabel(DateTime d)
     {
@@ -295,7 +295,7 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
     private bool CanSend() =>
         CanCompose && !string.IsNullOrWhiteSpace(Compose) && ComposeBytes <= MaxComposeBytes && _social.Session.Pid is not null;
 
-    // 28.2.6 - the message is queued for delivery, and what was waiting from the friend counts as read.
+    // The message is queued for delivery, and what was waiting from the friend counts as read.
     [RelayCommand(CanExecute = nameof(CanSend))]
     private void Send()
     {
@@ -317,7 +317,7 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
             Refresh();
     }
 
-    // 29.5.2 - deletes one message that may be deleted, with its files.
+    // Deletes one message that may be deleted, with its files.
     public void DeleteLine(ChatEntry e)
     {
         if (_social.Chat is not { } chat) return;
@@ -328,7 +328,7 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
         AfterDelete();
     }
 
-    // 29.5.2 - deletes the given messages at once, so the log is rewritten once rather than once per line.
+    // Deletes the given messages at once, so the log is rewritten once rather than once per line.
     public void ClearConversation(IReadOnlyCollection<string> keys)
     {
         if (_social.Chat is not { } chat) return;
@@ -353,7 +353,7 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
         _social.RebuildFriends();
     }
 
-    // What the context menu's "Try sending again" calls (section 29.5.2).
+    // What the context menu's "Try sending again" calls.
     public void Resend(ChatEntry e)
     {
         if (!e.Failed || _social.Chat is not { } chat || !CanCompose || Friend is not { } f || _social.Session.Pid is null) return;
@@ -383,7 +383,7 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
         _social.RefreshConversations();
     }
 
-    // 29.5.3 - the question asked before clearing; the wording depends on whether the game is running.
+    // The question asked before clearing; the wording depends on whether the game is running.
     public static string ClearConversationQuestion(string name, bool gameRunning = false) => gameRunning
         ? $"Delete every message with {name}? FINAL FANTASY XI and PlayOnline Viewer keep their copies while the game's running. This can't be undone."
         : $"Delete every message with {name}? They're deleted from FINAL FANTASY XI and PlayOnline Viewer as well. This can't be undone.";
@@ -393,7 +393,7 @@ public sealed partial class SocialMessages(SocialViewModel social, Func<FriendIt
         Enabled: ChatStore.CanDelete(entry),
         Run: () => DeleteLine(entry))];
 
-    // 29.5.13 - the friend's own menu, then, below a separator, clearing the conversation.
+    // The friend's own menu, then, below a separator, clearing the conversation.
     public IReadOnlyList<Provenance.Wpf.ViewModels.Shared.MenuAction> ConversationMenu(FriendItem f, Action<FriendItem>? openConversation = null)
     {
         List<Provenance.Wpf.ViewModels.Shared.MenuAction> actions = [.. _social.FriendMenu(f, openConversation)];
