@@ -12,7 +12,7 @@ namespace Provenance.Wpf.Controls;
 public class TitleBar : ContentControl
 {
     // The bar's template and colours, one dictionary for every bar.
-    private static readonly ResourceDictionary Light = new() { Source = new Uri("/Provenance;component/Themes/TitleBar.xaml", UriKind.Relative) };
+    private static readonly ResourceDictionary BarResources = new() { Source = new Uri("/Provenance;component/Themes/TitleBar.xaml", UriKind.Relative) };
 
     // The crystal glyph, loaded once and frozen - every bar shares it.
     private static ImageSource? _crystal;
@@ -61,7 +61,7 @@ public class TitleBar : ContentControl
     public TitleBar()
     {
         // The same static dictionary instance is merged into every bar's resources.
-        Resources.MergedDictionaries.Add(Light);
+        Resources.MergedDictionaries.Add(BarResources);
 
         // Only the first bar loads the image; later bars reuse the frozen one.
         if (_crystal is null)

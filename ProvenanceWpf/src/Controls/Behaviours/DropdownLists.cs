@@ -67,8 +67,8 @@ public static class DropdownLists
         var lines = SystemParameters.WheelScrollLines;
         // A negative setting means a page per notch. The offset counts rows, so 3 lines with one
         // notch up (Delta 120) scroll 3 rows up.
-        var px = lines < 0 ? scroll.ViewportHeight : lines;
-        scroll.ScrollToVerticalOffset(scroll.VerticalOffset - px * e.Delta / 120);
+        var rows = lines < 0 ? scroll.ViewportHeight : lines;
+        scroll.ScrollToVerticalOffset(scroll.VerticalOffset - rows * e.Delta / 120);
         // Marked handled so the list's own item-based scroll does not add to it.
         e.Handled = true;
     }

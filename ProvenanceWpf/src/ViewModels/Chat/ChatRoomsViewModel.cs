@@ -553,8 +553,8 @@ public sealed partial class ChatRoomsViewModel : ObservableObject, IDisposable
     internal bool ConfirmLeave()
     {
         var others = Members.Count(m => !m.Me) > 0;
-        var masterAlone = Members.Any(m => m.Me && m.Master) && others;
-        return _dialogs.Confirm(DialogTitle, masterAlone ? LeaveAsMaster : LeaveQuestion,
+        var masterWithOthers = Members.Any(m => m.Me && m.Master) && others;
+        return _dialogs.Confirm(DialogTitle, masterWithOthers ? LeaveAsMaster : LeaveQuestion,
             "LEAVE", ConfirmStyle.Normal, null);
     }
 
