@@ -89,17 +89,4 @@ public partial class HookSettings
         SaveThirdPartyHook();
         WindowerReload?.Invoke();
     }
-
-    private void UndoPick(System.Action undo)
-    {
-        _loading = true;
-        try
-        {
-            undo();
-        }
-        finally
-        {
-            _loading = false;
-        }
-    }
 }

@@ -298,12 +298,15 @@ public partial class HookSettings : ObservableObject, IProfileHost
     };
 
     // After the restart goes unconfirmed: back to what it was.
-    private void PutPlatformBack(ThirdPartyHook hook)
+    private void PutPlatformBack(ThirdPartyHook hook) => UndoPick(() => Hook = hook);
+
+    // A pick put back by code rather than by the player.
+    private void UndoPick(Action undo)
     {
         _loading = true;
         // Guarded so that putting it back neither asks again nor saves. The finally still clears
         // the flag if the change handler throws.
-        try { Hook = hook; } finally { _loading = false; }
+        try { undo(); } finally { _loading = false; }
     }
 
     [RelayCommand]
