@@ -56,16 +56,16 @@ public static class ArticleTimes
 			if (mon <= 0 || !int.TryParse(m.Groups["day"].Value, out var day) ||
 				!int.TryParse(m.Groups["year"].Value, out var year)) return m.Value;
 			var t1 = m.Groups["t1"].Value;
+			var until = m.Groups["t2"].Success ? Moment(year, mon, day, m.Groups["t2"].Value, offset) : null;
 			// A start with no am/pm takes the end's marker ("1:00~3:00 PM"), unless that would put it after the end.
 			var mark = m.Groups["t2"].Success ? TimeOnly.Match(m.Groups["t2"].Value.Trim()).Groups[3] : null;
 			if (mark is { Success: true } && !TimeOnly.Match(t1.Trim()).Groups[3].Success &&
-				Moment(year, mon, day, t1 + " " + mark.Value + "m", offset) is { } borrowed &&
-				Moment(year, mon, day, m.Groups["t2"].Value, offset) is { } until && borrowed <= until)
-				t1 += " " + mark.Value + "m";
+				Moment(year, mon, day, $"{t1} {mark.Value}m", offset) <= until)
+				t1 += $" {mark.Value}m";
 			if (Moment(year, mon, day, t1, offset) is not { } from) return m.Value;
 			var start = TimeZoneInfo.ConvertTime(from, local);
 			var text2 = start.ToString("D", culture) + " " + start.ToString("t", culture);
-			if (m.Groups["t2"].Success && Moment(year, mon, day, m.Groups["t2"].Value, offset) is { } t2)
+			if (until is { } t2)
 			{
 				// An end earlier than its start is taken to cross midnight: "11:00 PM~1:00 AM
 				// (PST)" ends at 1:00 AM the next day.
