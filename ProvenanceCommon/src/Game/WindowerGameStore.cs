@@ -46,10 +46,10 @@ public sealed class WindowerGameStore : IGameSettingsStore
 
     /// <summary>
     /// A named profile must exist in the file. An empty name falls back to the unnamed profile, or
-    /// to a new default profile when the file has none.
+    /// to a new default one added to the file when it has none, so a save lands in it.
     /// </summary>
     private WindowerProfile Profile(WindowerSettingsFile file) =>
-        file.Find(profileName) ?? (profileName.Length == 0 ? file.Unnamed ?? new WindowerProfile() : null) ??
+        file.Find(profileName) ?? (profileName.Length == 0 ? file.GetOrAddUnnamed() : null) ??
         throw Shown.Mark(new InvalidOperationException(
             $"The Windower profile {profileName} isn't in Windower's settings any more. Choose another one under Windower/Ashita."));
 
